@@ -1,0 +1,15 @@
+using System.Windows;
+
+namespace Extensibility
+{
+    /// <summary>
+    /// Interaction logic for ChildWindow.xaml
+    /// </summary>
+    public partial class ChildWindow : Window
+    {
+        public ChildWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
