@@ -411,7 +411,7 @@ namespace Extensibility
         {
             // A workaround for a known issue in the Runtime SketchEditor that involves odd shading at the end of edit,
             // this workaround implments a RubberBand-like experience without leaving normal editing paths
-            bool bLine = _tcCurrent.SketchType == SketchCreationMode.Polyline;
+            bool bLine = _tcCurrent.SketchType == SketchCreationMode.Polyline || _tcCurrent.SketchType == SketchCreationMode.FreehandLine;
             var symDraw = _tcCurrent.SketchStyle.LineSymbol;
             if (!bLine) symDraw = _tcCurrent.SketchStyle.FillSymbol;
             _rb.IsLine = bLine;

@@ -1,0 +1,237 @@
+// Stand-in for the mapping runtime's map control (Esri.ArcGISRuntime.UI.Controls): a WPF Control
+// that draws nothing. It keeps a viewpoint (centre and scale) and converts between screen and map
+// positions from it; a click is a tap at the map position under the mouse, and taps feed the
+// sketch editor.
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.Mapping;
+
+namespace Esri.ArcGISRuntime.UI.Controls
+{
+    public sealed class GeoViewInputEventArgs : EventArgs
+    {
+        internal GeoViewInputEventArgs(Point position, MapPoint location) { Position = position; Location = location; }
+        public Point Position { get; }
+        public MapPoint Location { get; }
+        public bool Handled { get; set; }
+    }
+
+    public abstract class GeoView : Control
+    {
+        private const double DefaultViewWidth = 800, DefaultViewHeight = 600;
+
+        public static readonly DependencyProperty ViewOverlayAnchorProperty = DependencyProperty.RegisterAttached(
+            "ViewOverlayAnchor", typeof(MapPoint), typeof(GeoView), new PropertyMetadata(null));
+
+        public static void SetViewOverlayAnchor(UIElement element, MapPoint value) => element.SetValue(ViewOverlayAnchorProperty, value);
+        public static MapPoint GetViewOverlayAnchor(UIElement element) => (MapPoint)element.GetValue(ViewOverlayAnchorProperty);
+
+        public GraphicsOverlayCollection GraphicsOverlays { get; } = new GraphicsOverlayCollection();
+        public ItemsControl Overlays { get; } = new ItemsControl();
+        public SelectionProperties SelectionProperties { get; set; } = new SelectionProperties();
+        public DrawStatus DrawStatus { get; private set; } = DrawStatus.Completed;
+        public bool IsNavigating { get; private set; }
+
+        public event EventHandler<DrawStatusChangedEventArgs> DrawStatusChanged;
+        public event EventHandler NavigationCompleted;
+        public event EventHandler ViewpointChanged;
+        public event EventHandler SpatialReferenceChanged;
+        public event EventHandler<GeoViewInputEventArgs> GeoViewTapped;
+        public event EventHandler<GeoViewInputEventArgs> GeoViewDoubleTapped;
+
+        /// <summary>The view's size in device-independent pixels, a default before it is laid out.</summary>
+        protected double ViewWidth => ActualWidth > 0 ? ActualWidth : DefaultViewWidth;
+        protected double ViewHeight => ActualHeight > 0 ? ActualHeight : DefaultViewHeight;
+
+        /// <summary>The stand-in draws nothing: the exported image is blank, at the view's size.</summary>
+        public Task<RuntimeImage> ExportImageAsync()
+        {
+            int w = (int)Math.Round(ViewWidth), h = (int)Math.Round(ViewHeight);
+            return Task.FromResult(new RuntimeImage(new byte[w * h * 4], w, h));
+        }
+
+        protected void RaiseNavigation()
+        {
+            IsNavigating = true;
+            DrawStatus = DrawStatus.InProgress;
+            DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.InProgress));
+            ViewpointChanged?.Invoke(this, EventArgs.Empty);
+            IsNavigating = false;
+            NavigationCompleted?.Invoke(this, EventArgs.Empty);
+            DrawStatus = DrawStatus.Completed;
+            DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.Completed));
+        }
+
+        protected void RaiseSpatialReferenceChanged() => SpatialReferenceChanged?.Invoke(this, EventArgs.Empty);
+
+        protected abstract MapPoint ScreenToMap(Point screenPoint);
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            var pos = e.GetPosition(this);
+            var args = new GeoViewInputEventArgs(pos, ScreenToMap(pos));
+            GeoViewTapped?.Invoke(this, args);
+            if (!args.Handled) OnTapped(args);
+        }
+
+        protected override void OnMouseDoubleClick(MouseButtonEventArgs e)
+        {
+            base.OnMouseDoubleClick(e);
+            var pos = e.GetPosition(this);
+            var args = new GeoViewInputEventArgs(pos, ScreenToMap(pos));
+            GeoViewDoubleTapped?.Invoke(this, args);
+            if (!args.Handled) OnDoubleTapped(args);
+        }
+
+        protected virtual void OnTapped(GeoViewInputEventArgs e) { }
+        protected virtual void OnDoubleTapped(GeoViewInputEventArgs e) { }
+    }
+
+    public class MapView : GeoView
+    {
+        /// <summary>Pixels per inch, and metres per inch, relating a view's units per pixel to its scale.</summary>
+        private const double Dpi = 96, MetersPerInch = 0.0254, MetersPerDegree = 111319.49079327357;
+
+        private Map _map;
+        private MapPoint _center;
+        private double _scale = double.NaN;
+
+        public MapView()
+        {
+            Focusable = true;
+            SketchEditor = new SketchEditor();
+        }
+
+        public Map Map
+        {
+            get { return _map; }
+            set
+            {
+                _map = value;
+                var sr = value?.SpatialReference ?? value?.InitialViewpoint?.TargetGeometry?.SpatialReference;
+                if (!SpatialReference.IsEqual(sr, SpatialReference))
+                {
+                    SpatialReference = sr;
+                    RaiseSpatialReferenceChanged();
+                }
+            }
+        }
+
+        public SpatialReference SpatialReference { get; private set; }
+        public SketchEditor SketchEditor { get; set; }
+        public BackgroundGrid BackgroundGrid { get; set; } = new BackgroundGrid();
+        public MapViewInteractionOptions InteractionOptions { get; set; } = new MapViewInteractionOptions();
+        public double MapScale => _scale;
+        public double MapRotation => 0;
+
+        /// <summary>Map units covered by one device-independent pixel at the current scale.</summary>
+        public double UnitsPerPixel
+        {
+            get
+            {
+                if (double.IsNaN(_scale) || SpatialReference == null) return double.NaN;
+                return _scale * MetersPerInch / Dpi / MetersPerUnit;
+            }
+        }
+
+        public Polygon VisibleArea
+        {
+            get
+            {
+                if (_center == null || double.IsNaN(_scale)) return null;
+                double w = ViewWidth * UnitsPerPixel / 2, h = ViewHeight * UnitsPerPixel / 2;
+                return new Polygon(new Envelope(_center.X - w, _center.Y - h, _center.X + w, _center.Y + h, SpatialReference).AllPoints.ToList(), SpatialReference);
+            }
+        }
+
+        private double MetersPerUnit => SpatialReference != null && SpatialReference.IsGeographic ? MetersPerDegree : 1;
+
+        public Viewpoint GetCurrentViewpoint(ViewpointType viewpointType)
+        {
+            if (_center == null) return null;
+            if (viewpointType == ViewpointType.BoundingGeometry) return new Viewpoint(VisibleArea.Extent);
+            return new Viewpoint(_center, _scale);
+        }
+
+        public Task<bool> SetViewpointAsync(Viewpoint viewpoint)
+        {
+            if (viewpoint == null) return Task.FromResult(false);
+            if (SpatialReference == null)
+            {
+                SpatialReference = viewpoint.TargetGeometry.SpatialReference;
+                RaiseSpatialReferenceChanged();
+            }
+            var target = GeometryEngine.Project(viewpoint.TargetGeometry, SpatialReference);
+            if (target is MapPoint pt)
+            {
+                _center = pt;
+                if (!double.IsNaN(viewpoint.TargetScale)) _scale = viewpoint.TargetScale;
+                else if (double.IsNaN(_scale)) _scale = 1000000;
+            }
+            else
+            {
+                var env = target.Extent;
+                _center = env.GetCenter();
+                double upp = Math.Max(env.Width / ViewWidth, env.Height / ViewHeight);
+                if (upp <= 0 || double.IsNaN(upp)) upp = double.IsNaN(UnitsPerPixel) ? 1 : UnitsPerPixel;
+                _scale = upp * MetersPerUnit * Dpi / MetersPerInch;
+            }
+            RaiseNavigation();
+            return Task.FromResult(true);
+        }
+
+        public Task<bool> SetViewpointScaleAsync(double scale)
+        {
+            if (_center == null) return Task.FromResult(false);
+            return SetViewpointAsync(new Viewpoint(_center, scale));
+        }
+
+        public Task<bool> SetViewpointCenterAsync(MapPoint center)
+        {
+            return SetViewpointAsync(new Viewpoint(center, _scale));
+        }
+
+        public Task<bool> SetViewpointCenterAsync(MapPoint center, double scale)
+        {
+            return SetViewpointAsync(new Viewpoint(center, scale));
+        }
+
+        public Task<bool> SetViewpointGeometryAsync(Geometry.Geometry boundingGeometry)
+        {
+            return SetViewpointAsync(new Viewpoint(boundingGeometry));
+        }
+
+        public MapPoint ScreenToLocation(Point screenPoint) => ScreenToMap(screenPoint);
+
+        public Point LocationToScreen(MapPoint mapPoint)
+        {
+            if (_center == null) return new Point(double.NaN, double.NaN);
+            var p = (MapPoint)GeometryEngine.Project(mapPoint, SpatialReference);
+            double upp = UnitsPerPixel;
+            return new Point(ViewWidth / 2 + (p.X - _center.X) / upp, ViewHeight / 2 - (p.Y - _center.Y) / upp);
+        }
+
+        protected override MapPoint ScreenToMap(Point screenPoint)
+        {
+            if (_center == null) return null;
+            double upp = UnitsPerPixel;
+            return new MapPoint(_center.X + (screenPoint.X - ViewWidth / 2) * upp, _center.Y - (screenPoint.Y - ViewHeight / 2) * upp, SpatialReference);
+        }
+
+        protected override void OnTapped(GeoViewInputEventArgs e)
+        {
+            if (SketchEditor.IsActive && e.Location != null) SketchEditor.AddPoint(e.Location);
+        }
+
+        protected override void OnDoubleTapped(GeoViewInputEventArgs e)
+        {
+            if (SketchEditor.CompleteCommand.CanExecute(null)) SketchEditor.CompleteCommand.Execute(null);
+        }
+    }
+}

@@ -1,0 +1,281 @@
+// Stand-in for the mapping runtime's geometry types (Esri.ArcGISRuntime.Geometry): plain planar
+// geometry. Sizes, centres, builders and unit conversions are computed here; topological operations
+// hand on to NetTopologySuite.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Nts = NetTopologySuite.Geometries;
+
+namespace Esri.ArcGISRuntime.Geometry
+{
+    public enum GeometryType { Unknown = -1, Point = 1, Envelope = 2, Polyline = 3, Polygon = 4, Multipoint = 5 }
+
+    public abstract class Geometry
+    {
+        protected Geometry(SpatialReference spatialReference)
+        {
+            SpatialReference = spatialReference;
+        }
+
+        public SpatialReference SpatialReference { get; }
+        public abstract bool IsEmpty { get; }
+        public abstract GeometryType GeometryType { get; }
+        public abstract Envelope Extent { get; }
+
+        internal abstract IEnumerable<MapPoint> AllPoints { get; }
+        internal abstract Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr);
+
+        public override string ToString()
+        {
+            return GeometryType + " " + string.Join(" ", AllPoints.Select(p => p.X + "," + p.Y));
+        }
+    }
+
+    public class MapPoint : Geometry
+    {
+        public MapPoint(double x, double y) : this(x, y, null) { }
+        public MapPoint(double x, double y, SpatialReference spatialReference) : base(spatialReference)
+        {
+            X = x; Y = y; Z = double.NaN;
+        }
+        public MapPoint(double x, double y, double z, SpatialReference spatialReference) : base(spatialReference)
+        {
+            X = x; Y = y; Z = z;
+        }
+
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public bool HasZ => !double.IsNaN(Z);
+        public override bool IsEmpty => double.IsNaN(X) || double.IsNaN(Y);
+        public override GeometryType GeometryType => GeometryType.Point;
+        public override Envelope Extent => new Envelope(X, Y, X, Y, SpatialReference);
+        internal override IEnumerable<MapPoint> AllPoints { get { yield return this; } }
+        internal override Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr)
+        {
+            var p = map(this);
+            return new MapPoint(p.X, p.Y, sr);
+        }
+    }
+
+    public class Envelope : Geometry
+    {
+        public Envelope(double x1, double y1, double x2, double y2, SpatialReference spatialReference) : base(spatialReference)
+        {
+            XMin = Math.Min(x1, x2); XMax = Math.Max(x1, x2);
+            YMin = Math.Min(y1, y2); YMax = Math.Max(y1, y2);
+        }
+        public Envelope(MapPoint corner1, MapPoint corner2) : this(corner1.X, corner1.Y, corner2.X, corner2.Y, corner1.SpatialReference) { }
+        public Envelope(MapPoint center, double width, double height)
+            : this(center.X - width / 2, center.Y - height / 2, center.X + width / 2, center.Y + height / 2, center.SpatialReference) { }
+
+        public double XMin { get; }
+        public double YMin { get; }
+        public double XMax { get; }
+        public double YMax { get; }
+        public double Width => XMax - XMin;
+        public double Height => YMax - YMin;
+        public MapPoint GetCenter() => new MapPoint((XMin + XMax) / 2, (YMin + YMax) / 2, SpatialReference);
+        public override bool IsEmpty => double.IsNaN(XMin) || double.IsNaN(YMin);
+        public override GeometryType GeometryType => GeometryType.Envelope;
+        public override Envelope Extent => this;
+        internal override IEnumerable<MapPoint> AllPoints
+        {
+            get
+            {
+                yield return new MapPoint(XMin, YMin, SpatialReference);
+                yield return new MapPoint(XMin, YMax, SpatialReference);
+                yield return new MapPoint(XMax, YMax, SpatialReference);
+                yield return new MapPoint(XMax, YMin, SpatialReference);
+            }
+        }
+        internal override Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr)
+        {
+            var a = map(new MapPoint(XMin, YMin, SpatialReference));
+            var b = map(new MapPoint(XMax, YMax, SpatialReference));
+            return new Envelope(a.X, a.Y, b.X, b.Y, sr);
+        }
+    }
+
+    public class Multipoint : Geometry
+    {
+        public Multipoint(IEnumerable<MapPoint> points) : this(points, points.FirstOrDefault()?.SpatialReference) { }
+        public Multipoint(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(spatialReference)
+        {
+            Points = points.ToList();
+        }
+        public IReadOnlyList<MapPoint> Points { get; }
+        public override bool IsEmpty => Points.Count == 0;
+        public override GeometryType GeometryType => GeometryType.Multipoint;
+        public override Envelope Extent => GeometryEngine.ExtentOf(Points, SpatialReference);
+        internal override IEnumerable<MapPoint> AllPoints => Points;
+        internal override Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr)
+        {
+            return new Multipoint(Points.Select(map).Select(p => new MapPoint(p.X, p.Y, sr)).ToList(), sr);
+        }
+    }
+
+    /// <summary>A part of a polyline or polygon: a path or ring of points.</summary>
+    public class ReadOnlyPart : IEnumerable<Segment>
+    {
+        public ReadOnlyPart(IEnumerable<MapPoint> points, SpatialReference spatialReference)
+        {
+            Points = points.ToList();
+            SpatialReference = spatialReference;
+        }
+        public IReadOnlyList<MapPoint> Points { get; }
+        public SpatialReference SpatialReference { get; }
+        public int PointCount => Points.Count;
+        public int SegmentCount => Math.Max(0, Points.Count - 1);
+        public MapPoint StartPoint => Points.FirstOrDefault();
+        public MapPoint EndPoint => Points.LastOrDefault();
+        public Segment GetSegment(int index) => new LineSegment(Points[index], Points[index + 1]);
+        public IEnumerator<Segment> GetEnumerator()
+        {
+            for (int i = 0; i < SegmentCount; i++) yield return GetSegment(i);
+        }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ReadOnlyPartCollection : List<ReadOnlyPart>
+    {
+        internal ReadOnlyPartCollection(IEnumerable<ReadOnlyPart> parts) : base(parts) { }
+    }
+
+    public abstract class Segment
+    {
+        protected Segment(MapPoint start, MapPoint end) { StartPoint = start; EndPoint = end; }
+        public MapPoint StartPoint { get; }
+        public MapPoint EndPoint { get; }
+    }
+
+    public class LineSegment : Segment
+    {
+        public LineSegment(MapPoint start, MapPoint end) : base(start, end) { }
+    }
+
+    public abstract class Multipart : Geometry
+    {
+        protected Multipart(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(spatialReference)
+        {
+            Parts = new ReadOnlyPartCollection(parts.Select(p => new ReadOnlyPart(p, spatialReference)));
+        }
+        public ReadOnlyPartCollection Parts { get; }
+        public override bool IsEmpty => Parts.All(p => p.PointCount == 0);
+        public override Envelope Extent => GeometryEngine.ExtentOf(AllPoints, SpatialReference);
+        internal override IEnumerable<MapPoint> AllPoints => Parts.SelectMany(p => p.Points);
+    }
+
+    public class Polyline : Multipart
+    {
+        public Polyline(IEnumerable<MapPoint> points) : this(points, points.FirstOrDefault()?.SpatialReference) { }
+        public Polyline(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(new[] { points }, spatialReference) { }
+        public Polyline(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference) { }
+        public override GeometryType GeometryType => GeometryType.Polyline;
+        internal override Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr)
+        {
+            return new Polyline(Parts.Select(p => p.Points.Select(map).ToList()).ToList(), sr);
+        }
+    }
+
+    public class Polygon : Multipart
+    {
+        public Polygon(IEnumerable<MapPoint> points) : this(points, points.FirstOrDefault()?.SpatialReference) { }
+        public Polygon(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(new[] { points }, spatialReference) { }
+        public Polygon(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference) { }
+        public override GeometryType GeometryType => GeometryType.Polygon;
+        internal override Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr)
+        {
+            return new Polygon(Parts.Select(p => p.Points.Select(map).ToList()).ToList(), sr);
+        }
+    }
+
+    /// <summary>A part that a builder edits.</summary>
+    public class Part : List<MapPoint>
+    {
+        public Part(SpatialReference spatialReference) { SpatialReference = spatialReference; }
+        public Part(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(points) { SpatialReference = spatialReference; }
+        public SpatialReference SpatialReference { get; }
+        public int PointCount => Count;
+        public IReadOnlyList<MapPoint> Points => this;
+        public void AddPoint(MapPoint point) => Add(point);
+        public void AddPoint(double x, double y) => Add(new MapPoint(x, y, SpatialReference));
+        public void RemovePoint(int index) => RemoveAt(index);
+    }
+
+    public class PartCollection : List<Part>
+    {
+    }
+
+    public abstract class GeometryBuilder<T> where T : Geometry
+    {
+        protected GeometryBuilder(SpatialReference spatialReference) { SpatialReference = spatialReference; }
+        public SpatialReference SpatialReference { get; }
+        public abstract T ToGeometry();
+    }
+
+    public abstract class MultipartBuilder<T> : GeometryBuilder<T> where T : Multipart
+    {
+        protected MultipartBuilder(SpatialReference spatialReference) : base(spatialReference) { }
+        protected MultipartBuilder(T geometry) : base(geometry.SpatialReference)
+        {
+            foreach (var part in geometry.Parts)
+                Parts.Add(new Part(part.Points, geometry.SpatialReference));
+        }
+        public PartCollection Parts { get; } = new PartCollection();
+        public bool IsEmpty => Parts.All(p => p.Count == 0);
+        public void AddPart(IEnumerable<MapPoint> points) => Parts.Add(new Part(points, SpatialReference));
+        public void AddPoint(MapPoint point)
+        {
+            if (Parts.Count == 0) Parts.Add(new Part(SpatialReference));
+            Parts[Parts.Count - 1].Add(point);
+        }
+        public void AddPoint(double x, double y) => AddPoint(new MapPoint(x, y, SpatialReference));
+        protected IEnumerable<IEnumerable<MapPoint>> PartPoints => Parts.Select(p => p.ToList()).ToList();
+    }
+
+    public class PolylineBuilder : MultipartBuilder<Polyline>
+    {
+        public PolylineBuilder(SpatialReference spatialReference) : base(spatialReference) { }
+        public PolylineBuilder(Polyline polyline) : base(polyline) { }
+        public override Polyline ToGeometry() => new Polyline(PartPoints, SpatialReference);
+    }
+
+    public class PolygonBuilder : MultipartBuilder<Polygon>
+    {
+        public PolygonBuilder(SpatialReference spatialReference) : base(spatialReference) { }
+        public PolygonBuilder(Polygon polygon) : base(polygon) { }
+        public override Polygon ToGeometry() => new Polygon(PartPoints, SpatialReference);
+    }
+
+    public class EnvelopeBuilder : GeometryBuilder<Envelope>
+    {
+        public EnvelopeBuilder(SpatialReference spatialReference) : base(spatialReference) { }
+        public EnvelopeBuilder(Envelope envelope) : base(envelope.SpatialReference)
+        {
+            SetXY(envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax);
+        }
+        public double XMin { get; set; } = double.NaN;
+        public double YMin { get; set; } = double.NaN;
+        public double XMax { get; set; } = double.NaN;
+        public double YMax { get; set; } = double.NaN;
+        public double Width => XMax - XMin;
+        public double Height => YMax - YMin;
+        public void SetXY(double xMin, double yMin, double xMax, double yMax)
+        {
+            XMin = xMin; YMin = yMin; XMax = xMax; YMax = yMax;
+        }
+        public void Expand(double factor)
+        {
+            double cx = (XMin + XMax) / 2, cy = (YMin + YMax) / 2;
+            double w = Width * factor / 2, h = Height * factor / 2;
+            SetXY(cx - w, cy - h, cx + w, cy + h);
+        }
+        public void UnionOf(Envelope envelope)
+        {
+            if (double.IsNaN(XMin)) { SetXY(envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax); return; }
+            SetXY(Math.Min(XMin, envelope.XMin), Math.Min(YMin, envelope.YMin), Math.Max(XMax, envelope.XMax), Math.Max(YMax, envelope.YMax));
+        }
+        public override Envelope ToGeometry() => new Envelope(XMin, YMin, XMax, YMax, SpatialReference);
+    }
+}

@@ -1,0 +1,91 @@
+// Stand-in for the mapping runtime's symbols (Esri.ArcGISRuntime.Symbology): plain property holders;
+// nothing is drawn.
+using System;
+using System.Drawing;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace Esri.ArcGISRuntime.Symbology
+{
+    public enum SimpleLineSymbolStyle { Dash, DashDot, DashDotDot, Dot, Null, Solid, LongDash, LongDashDot, ShortDash, ShortDashDot, ShortDashDotDot, ShortDot }
+    public enum SimpleFillSymbolStyle { BackwardDiagonal, Cross, DiagonalCross, ForwardDiagonal, Horizontal, Null, Solid, Vertical }
+    public enum SimpleMarkerSymbolStyle { Circle, Cross, Diamond, Square, Triangle, X }
+    public enum FontStyle { Normal, Italic, Oblique }
+    public enum FontWeight { Normal, Bold }
+    public enum FontDecoration { None, Underline, LineThrough }
+    public enum HorizontalAlignment { Left, Center, Right, Justify }
+    public enum VerticalAlignment { Top, Middle, Baseline, Bottom, Center = Middle, Stretch = Baseline }
+
+    public abstract class Symbol
+    {
+        public Symbol Clone() => (Symbol)MemberwiseClone();
+    }
+
+    public class SimpleLineSymbol : Symbol
+    {
+        public SimpleLineSymbol() { }
+        public SimpleLineSymbol(SimpleLineSymbolStyle style, Color color, double width) { Style = style; Color = color; Width = width; }
+        public SimpleLineSymbolStyle Style { get; set; } = SimpleLineSymbolStyle.Solid;
+        public Color Color { get; set; } = Color.Black;
+        public double Width { get; set; } = 1;
+    }
+
+    public class SimpleFillSymbol : Symbol
+    {
+        public SimpleFillSymbol() { }
+        public SimpleFillSymbol(SimpleFillSymbolStyle style, Color color, SimpleLineSymbol outline) { Style = style; Color = color; Outline = outline; }
+        public SimpleFillSymbolStyle Style { get; set; } = SimpleFillSymbolStyle.Solid;
+        public Color Color { get; set; } = Color.Gray;
+        public SimpleLineSymbol Outline { get; set; }
+    }
+
+    public class SimpleMarkerSymbol : Symbol
+    {
+        public SimpleMarkerSymbol() { }
+        public SimpleMarkerSymbol(SimpleMarkerSymbolStyle style, Color color, double size) { Style = style; Color = color; Size = size; }
+        public SimpleMarkerSymbolStyle Style { get; set; } = SimpleMarkerSymbolStyle.Circle;
+        public Color Color { get; set; } = Color.Gray;
+        public double Size { get; set; } = 8;
+        public SimpleLineSymbol Outline { get; set; }
+    }
+
+    public class TextSymbol : Symbol
+    {
+        public TextSymbol() { }
+        public TextSymbol(string text, Color color, double size, HorizontalAlignment horizontalAlignment, VerticalAlignment verticalAlignment)
+        {
+            Text = text; Color = color; Size = size; HorizontalAlignment = horizontalAlignment; VerticalAlignment = verticalAlignment;
+        }
+        public string Text { get; set; }
+        public Color Color { get; set; } = Color.Black;
+        public double Size { get; set; } = 8;
+        public string FontFamily { get; set; }
+        public FontStyle FontStyle { get; set; }
+        public FontWeight FontWeight { get; set; }
+        public FontDecoration FontDecoration { get; set; }
+        public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Center;
+        public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Middle;
+        public double Angle { get; set; }
+        public double OffsetX { get; set; }
+        public double OffsetY { get; set; }
+        public Color BackgroundColor { get; set; } = Color.Transparent;
+        public Color OutlineColor { get; set; } = Color.Transparent;
+        public double OutlineWidth { get; set; }
+    }
+
+    public class PictureMarkerSymbol : Symbol
+    {
+        private PictureMarkerSymbol(byte[] image) { Image = image; }
+        public byte[] Image { get; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+
+        /// <summary>Reads the picture from the stream; it is kept, not decoded.</summary>
+        public static async Task<PictureMarkerSymbol> CreateAsync(Stream stream)
+        {
+            var ms = new MemoryStream();
+            await stream.CopyToAsync(ms);
+            return new PictureMarkerSymbol(ms.ToArray());
+        }
+    }
+}
