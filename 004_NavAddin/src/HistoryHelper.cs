@@ -122,6 +122,10 @@ namespace NavAddin {
             _ExtentHistory.Clear();
             _iCurrentExtentIndex = -1;
             _envFullExtent = null;
+            _bCanZoomPrevious = false;
+            RaiseCanZoomPrevious();
+            _bCanZoomNext = false;
+            RaiseCanZoomNext();
         }
 
         public static bool Equals(Envelope env1, Envelope env2, double dMargin)

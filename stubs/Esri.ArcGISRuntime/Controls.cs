@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 
@@ -126,6 +127,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
         public SpatialReference SpatialReference { get; private set; }
         public SketchEditor SketchEditor { get; set; }
         public BackgroundGrid BackgroundGrid { get; set; } = new BackgroundGrid();
+        public LocationDisplay LocationDisplay { get; } = new LocationDisplay();
         public MapViewInteractionOptions InteractionOptions { get; set; } = new MapViewInteractionOptions();
         public double MapScale => _scale;
         public double MapRotation => 0;
@@ -159,9 +161,14 @@ namespace Esri.ArcGISRuntime.UI.Controls
             return new Viewpoint(_center, _scale);
         }
 
-        public Task<bool> SetViewpointAsync(Viewpoint viewpoint)
+        /// <summary>
+        /// Moves the view to the viewpoint. As in the runtime, navigation completes later, after the
+        /// dispatcher has laid out and rendered what is pending.
+        /// </summary>
+        public async Task<bool> SetViewpointAsync(Viewpoint viewpoint)
         {
-            if (viewpoint == null) return Task.FromResult(false);
+            if (viewpoint == null) return false;
+            await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Background);
             if (SpatialReference == null)
             {
                 SpatialReference = viewpoint.TargetGeometry.SpatialReference;
@@ -183,7 +190,14 @@ namespace Esri.ArcGISRuntime.UI.Controls
                 _scale = upp * MetersPerUnit * Dpi / MetersPerInch;
             }
             RaiseNavigation();
-            return Task.FromResult(true);
+            return true;
+        }
+
+        /// <summary>A new size keeps the centre and scale and shows a new visible area.</summary>
+        protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+        {
+            base.OnRenderSizeChanged(sizeInfo);
+            if (_center != null) RaiseNavigation();
         }
 
         public Task<bool> SetViewpointScaleAsync(double scale)

@@ -265,6 +265,11 @@ namespace Esri.ArcGISRuntime.Geometry
         {
             XMin = xMin; YMin = yMin; XMax = xMax; YMax = yMax;
         }
+        public void CenterAt(MapPoint center)
+        {
+            double w = Width / 2, h = Height / 2;
+            SetXY(center.X - w, center.Y - h, center.X + w, center.Y + h);
+        }
         public void Expand(double factor)
         {
             double cx = (XMin + XMax) / 2, cy = (YMin + YMax) / 2;

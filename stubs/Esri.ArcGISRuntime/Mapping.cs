@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 
 namespace Esri.ArcGISRuntime.Mapping
@@ -27,21 +28,219 @@ namespace Esri.ArcGISRuntime.Mapping
         public Map() { }
         public Map(SpatialReference spatialReference) { _sr = spatialReference; }
         public Map(Basemap basemap) { Basemap = basemap; }
+        /// <summary>A web map: the stand-in reads no portal, so it loads empty.</summary>
+        public Map(Uri webMapUri) { Uri = webMapUri; }
 
         private SpatialReference _sr;
 
-        public Basemap Basemap { get; set; }
+        public Uri Uri { get; }
+        public Basemap Basemap { get; set; } = new Basemap();
+        public LayerCollection OperationalLayers { get; } = new LayerCollection();
+        public IList<FeatureTable> Tables { get; } = new ObservableCollection<FeatureTable>();
+        public IEnumerable<Layer> AllLayers => Basemap.BaseLayers.Concat(OperationalLayers).Concat(Basemap.ReferenceLayers);
         public Viewpoint InitialViewpoint { get; set; }
+        public double MinScale { get; set; }
+        public double MaxScale { get; set; }
+        public double ReferenceScale { get; set; }
+        public Item Item { get; internal set; }
 
-        /// <summary>The map's own, else that of its initial viewpoint, else Web Mercator when it has a basemap.</summary>
+        /// <summary>The map's own, else that of its initial viewpoint, else that of its first layer that has one.</summary>
         public SpatialReference SpatialReference
         {
-            get { return _sr ?? InitialViewpoint?.TargetGeometry?.SpatialReference ?? (Basemap != null ? SpatialReferences.WebMercator : null); }
+            get { return _sr ?? InitialViewpoint?.TargetGeometry?.SpatialReference ?? AllLayers.Select(l => l.SpatialReference).FirstOrDefault(sr => sr != null); }
+        }
+
+        /// <summary>Loading loads the layers; without an initial viewpoint the map starts at its layers' full extent.</summary>
+        protected override async Task OnLoadAsync()
+        {
+            foreach (var layer in AllLayers.ToList())
+            {
+                try { await layer.LoadAsync(); }
+                catch (Exception) { }
+            }
+            if (InitialViewpoint == null)
+            {
+                var extent = AllLayers.Select(l => l.FullExtent).FirstOrDefault(e => e != null);
+                if (extent != null) InitialViewpoint = new Viewpoint(extent);
+            }
         }
     }
 
     public class Basemap : LoadableBase
     {
+        private static readonly Envelope WorldWebMercator = new Envelope(-20037508.3428, -19971868.8804, 20037508.3428, 19971868.8804, SpatialReferences.WebMercator);
+
         public Basemap() { }
+        public Basemap(Layer baseLayer) { BaseLayers.Add(baseLayer); }
+
+        public string Name { get; set; }
+        public LayerCollection BaseLayers { get; } = new LayerCollection();
+        public LayerCollection ReferenceLayers { get; } = new LayerCollection();
+
+        /// <summary>A world street basemap: one tiled layer in Web Mercator. No tiles are fetched.</summary>
+        public static Basemap CreateStreets()
+        {
+            var layer = new ArcGISTiledLayer((Uri)null) { Name = "World Street Map" };
+            layer.SetSource(SpatialReferences.WebMercator, WorldWebMercator);
+            return new Basemap(layer) { Name = "Streets" };
+        }
     }
+
+    public class Item
+    {
+        public string Title { get; set; }
+        public string Description { get; set; }
+    }
+
+    /// <summary>A mobile map package: the stand-in does not read the package format, so it opens with no maps.</summary>
+    public class MobileMapPackage : LoadableBase
+    {
+        private MobileMapPackage(string path)
+        {
+            Path = path;
+            Item = new Item { Title = System.IO.Path.GetFileNameWithoutExtension(path) };
+        }
+
+        public string Path { get; }
+        public Item Item { get; }
+        public IReadOnlyList<Map> Maps { get; } = new List<Map>();
+
+        public static async Task<MobileMapPackage> OpenAsync(string path)
+        {
+            if (!System.IO.File.Exists(path) && !System.IO.Directory.Exists(path))
+                throw new System.IO.FileNotFoundException("Mobile map package not found.", path);
+            var mmpk = new MobileMapPackage(path);
+            await mmpk.LoadAsync();
+            return mmpk;
+        }
+    }
+
+    #region Layers
+
+    public interface ILayerContent
+    {
+        string Name { get; }
+        bool IsVisible { get; set; }
+        bool CanChangeVisibility { get; }
+        bool ShowInLegend { get; }
+        IReadOnlyList<ILayerContent> SublayerContents { get; }
+        bool IsVisibleAtScale(double scale);
+    }
+
+    public class LayerCollection : ObservableCollection<Layer>
+    {
+    }
+
+    public abstract class Layer : LoadableBase, ILayerContent
+    {
+        private bool _bVisible = true;
+
+        public string Id { get; set; } = Guid.NewGuid().ToString();
+        public string Name { get; set; } = "";
+        public string Description { get; set; }
+        public double Opacity { get; set; } = 1;
+        public double MinScale { get; set; }
+        public double MaxScale { get; set; }
+        public bool ShowInLegend { get; set; } = true;
+        public bool CanChangeVisibility => true;
+        public Envelope FullExtent { get; private set; }
+        public SpatialReference SpatialReference { get; private set; }
+        public virtual IReadOnlyList<ILayerContent> SublayerContents => new List<ILayerContent>();
+
+        public bool IsVisible
+        {
+            get { return _bVisible; }
+            set { _bVisible = value; RaisePropertyChanged(nameof(IsVisible)); }
+        }
+
+        /// <summary>Visible at a scale between its minimum (the smallest scale, 0 for none) and maximum (0 for none).</summary>
+        public bool IsVisibleAtScale(double scale)
+        {
+            if (MinScale > 0 && scale > MinScale) return false;
+            if (MaxScale > 0 && scale < MaxScale) return false;
+            return true;
+        }
+
+        internal void SetSource(SpatialReference spatialReference, Envelope fullExtent)
+        {
+            SpatialReference = spatialReference;
+            FullExtent = fullExtent;
+        }
+
+        public Layer Clone()
+        {
+            var copy = (Layer)MemberwiseClone();
+            copy.Id = Guid.NewGuid().ToString();
+            return CloneParts(copy);
+        }
+
+        protected virtual Layer CloneParts(Layer copy) => copy;
+    }
+
+    public class GroupLayer : Layer
+    {
+        public LayerCollection Layers { get; private set; } = new LayerCollection();
+        public override IReadOnlyList<ILayerContent> SublayerContents => Layers.Cast<ILayerContent>().ToList();
+
+        protected override async Task OnLoadAsync()
+        {
+            foreach (var layer in Layers.ToList()) await layer.LoadAsync();
+        }
+
+        protected override Layer CloneParts(Layer copy)
+        {
+            var group = (GroupLayer)copy;
+            group.Layers = new LayerCollection();
+            foreach (var layer in Layers) group.Layers.Add(layer.Clone());
+            return group;
+        }
+    }
+
+    /// <summary>A tiled layer from a tile cache or a service; no tiles are read.</summary>
+    public class ArcGISTiledLayer : Layer
+    {
+        public ArcGISTiledLayer(Uri uri) { Source = uri; }
+        public ArcGISTiledLayer(TileCache tileCache) { TileCache = tileCache; Name = tileCache.Name; }
+        public Uri Source { get; }
+        public TileCache TileCache { get; }
+    }
+
+    public class ArcGISVectorTiledLayer : Layer
+    {
+        public ArcGISVectorTiledLayer(Uri uri) { Source = uri; }
+        public Uri Source { get; }
+    }
+
+    /// <summary>The basemap layer of a mobile map package.</summary>
+    public class MobileBasemapLayer : Layer
+    {
+    }
+
+    public class FeatureLayer : Layer
+    {
+        public FeatureLayer(FeatureTable featureTable)
+        {
+            FeatureTable = featureTable;
+            Name = featureTable.DisplayName ?? featureTable.TableName ?? "";
+            featureTable.Layer = this;
+        }
+
+        public FeatureTable FeatureTable { get; }
+        public string DefinitionExpression { get; set; } = "";
+
+        protected override async Task OnLoadAsync()
+        {
+            await FeatureTable.LoadAsync();
+            SetSource(FeatureTable.SpatialReference, FeatureTable.Extent);
+        }
+    }
+
+    /// <summary>A map service layer; the stand-in reads no service, so it loads with no sublayers.</summary>
+    public class ArcGISMapImageLayer : Layer
+    {
+        public ArcGISMapImageLayer(Uri uri) { Source = uri; }
+        public Uri Source { get; }
+    }
+
+    #endregion
 }

@@ -110,6 +110,17 @@ namespace Esri.ArcGISRuntime.UI
         public int Height { get; }
     }
 
+    public static class RuntimeImageExtensions
+    {
+        /// <summary>The image as a WPF bitmap.</summary>
+        public static Task<System.Windows.Media.ImageSource> ToImageSourceAsync(this RuntimeImage image)
+        {
+            var bmp = System.Windows.Media.Imaging.BitmapSource.Create(image.Width, image.Height, 96, 96,
+                System.Windows.Media.PixelFormats.Bgra32, null, image.Pixels, image.Width * 4);
+            return Task.FromResult<System.Windows.Media.ImageSource>(bmp);
+        }
+    }
+
     #region Sketch
 
     public enum SketchCreationMode { Point, Multipoint, Polyline, Polygon, FreehandLine, FreehandPolygon, Rectangle, Square, Circle, Ellipse, Arrow, Triangle }

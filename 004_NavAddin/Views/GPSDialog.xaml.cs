@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace NavAddinViews
+{
+    public partial class GPSDialog : UserControl
+    {
+        public GPSDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}
