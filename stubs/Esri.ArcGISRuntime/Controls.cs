@@ -72,13 +72,13 @@ namespace Esri.ArcGISRuntime.UI.Controls
 
         protected abstract MapPoint ScreenToMap(Point screenPoint);
 
-        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        /// <summary>Raises GeoViewTapped for a click at the position; returns whether a handler took it.</summary>
+        protected bool RaiseTapped(Point position)
         {
-            base.OnMouseLeftButtonUp(e);
-            var pos = e.GetPosition(this);
-            var args = new GeoViewInputEventArgs(pos, ScreenToMap(pos));
+            var args = new GeoViewInputEventArgs(position, ScreenToMap(position));
             GeoViewTapped?.Invoke(this, args);
             if (!args.Handled) OnTapped(args);
+            return args.Handled;
         }
 
         protected override void OnMouseDoubleClick(MouseButtonEventArgs e)
@@ -240,8 +240,82 @@ namespace Esri.ArcGISRuntime.UI.Controls
 
         protected override void OnTapped(GeoViewInputEventArgs e)
         {
-            if (SketchEditor.IsActive && e.Location != null) SketchEditor.AddPoint(e.Location);
+            if (SketchEditor.IsActive && !SketchEditor.IsDragMode && e.Location != null) SketchEditor.AddPoint(e.Location);
         }
+
+        #region Mouse: a click is a tap; a drag pans, or draws a box or a freehand sketch; the wheel zooms
+
+        private Point? _ptDown;
+        private MapPoint _centerDown;
+        private bool _bDragged;
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            _ptDown = e.GetPosition(this);
+            _centerDown = _center;
+            _bDragged = false;
+            CaptureMouse();
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            if (_ptDown == null || e.LeftButton != MouseButtonState.Pressed || _center == null) return;
+            var down = _ptDown.Value;
+            var pos = e.GetPosition(this);
+            if (!_bDragged && Math.Abs(pos.X - down.X) < 4 && Math.Abs(pos.Y - down.Y) < 4) return;
+            bool bFirst = !_bDragged;
+            _bDragged = true;
+            if (SketchEditor.IsActive && SketchEditor.IsDragMode)
+            {
+                if (SketchEditor.IsFreehand)
+                {
+                    if (bFirst) SketchEditor.AddPoint(ScreenToMap(down));
+                    SketchEditor.AddPoint(ScreenToMap(pos));
+                }
+                return;
+            }
+            if (!InteractionOptions.IsEnabled || !InteractionOptions.IsPanEnabled) return;
+            double upp = UnitsPerPixel;
+            _center = new MapPoint(_centerDown.X - (pos.X - down.X) * upp, _centerDown.Y + (pos.Y - down.Y) * upp, SpatialReference);
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            ReleaseMouseCapture();
+            var down = _ptDown;
+            _ptDown = null;
+            if (down == null) return;
+            var pos = e.GetPosition(this);
+            if (!_bDragged)
+            {
+                RaiseTapped(pos);
+                return;
+            }
+            if (SketchEditor.IsActive && SketchEditor.IsDragMode)
+            {
+                if (SketchEditor.IsFreehand)
+                    SketchEditor.CompleteCommand.Execute(null);
+                else
+                {
+                    SketchEditor.AddPoint(ScreenToMap(down.Value));
+                    SketchEditor.AddPoint(ScreenToMap(pos));
+                }
+                return;
+            }
+            if (_center != _centerDown) RaiseNavigation();
+        }
+
+        protected override void OnMouseWheel(MouseWheelEventArgs e)
+        {
+            base.OnMouseWheel(e);
+            if (_center == null || !InteractionOptions.IsEnabled || !InteractionOptions.IsZoomEnabled) return;
+            _ = SetViewpointScaleAsync(e.Delta > 0 ? _scale / 2 : _scale * 2);
+        }
+
+        #endregion
 
         protected override void OnDoubleTapped(GeoViewInputEventArgs e)
         {

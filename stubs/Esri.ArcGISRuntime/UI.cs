@@ -123,7 +123,7 @@ namespace Esri.ArcGISRuntime.UI
 
     #region Sketch
 
-    public enum SketchCreationMode { Point, Multipoint, Polyline, Polygon, FreehandLine, FreehandPolygon, Rectangle, Square, Circle, Ellipse, Arrow, Triangle }
+    public enum SketchCreationMode { Point, Multipoint, Polyline, Polygon, FreehandLine, FreehandPolygon, Rectangle, Square, Circle }
     public enum SketchResizeMode { None, Stretch, Uniform }
     public enum SketchVertexEditMode { InteractionEdit, SelectOnly }
 
@@ -188,6 +188,12 @@ namespace Esri.ArcGISRuntime.UI
         internal SpatialReference SpatialReference { get; set; }
         internal bool IsActive => _tcs != null;
 
+        /// <summary>Modes drawn by dragging: boxes and shapes from two corners, and freehand lines.</summary>
+        internal bool IsDragMode => IsFreehand || CreationMode == SketchCreationMode.Rectangle || CreationMode == SketchCreationMode.Square
+            || CreationMode == SketchCreationMode.Circle;
+
+        internal bool IsFreehand => CreationMode == SketchCreationMode.FreehandLine || CreationMode == SketchCreationMode.FreehandPolygon;
+
         public ICommand AddCommand { get; }
         public ICommand UndoCommand { get; }
         public ICommand CompleteCommand { get; }
@@ -221,8 +227,7 @@ namespace Esri.ArcGISRuntime.UI
             _points.Add(point);
             RaiseChanged();
             var mode = CreationMode;
-            bool twoCorner = mode == SketchCreationMode.Rectangle || mode == SketchCreationMode.Square
-                || mode == SketchCreationMode.Circle || mode == SketchCreationMode.Ellipse;
+            bool twoCorner = IsDragMode && !IsFreehand;
             if (mode == SketchCreationMode.Point || (twoCorner && _points.Count == 2))
                 Finish(false);
         }
@@ -256,21 +261,24 @@ namespace Esri.ArcGISRuntime.UI
                     return new Multipoint(_points.ToList(), sr);
                 case SketchCreationMode.Polyline:
                 case SketchCreationMode.FreehandLine:
-                case SketchCreationMode.Arrow:
                     return _points.Count < 2 ? null : new Polyline(_points.ToList(), sr);
                 case SketchCreationMode.Rectangle:
                 case SketchCreationMode.Square:
                 case SketchCreationMode.Circle:
-                case SketchCreationMode.Ellipse:
                     if (_points.Count < 2) return null;
                     var a = _points[0];
                     var b = _points[_points.Count - 1];
-                    if (CreationMode == SketchCreationMode.Square)
+                    if (CreationMode != SketchCreationMode.Rectangle)
                     {
                         double side = Math.Max(Math.Abs(b.X - a.X), Math.Abs(b.Y - a.Y));
-                        b = new MapPoint(a.X + Math.Sign(b.X - a.X) * side, a.Y + Math.Sign(b.Y - a.Y) * side, sr);
+                        b = new MapPoint(a.X + (b.X < a.X ? -side : side), a.Y + (b.Y < a.Y ? -side : side), sr);
                     }
-                    return new Polygon(new Envelope(a.X, a.Y, b.X, b.Y, sr).AllPoints.ToList(), sr);
+                    if (CreationMode != SketchCreationMode.Circle)
+                        return new Polygon(new Envelope(a.X, a.Y, b.X, b.Y, sr).AllPoints.ToList(), sr);
+                    // The circle inscribed in the dragged square, as a ring of 64 points.
+                    double cx = (a.X + b.X) / 2, cy = (a.Y + b.Y) / 2, r = Math.Abs(b.X - a.X) / 2;
+                    return new Polygon(Enumerable.Range(0, 64).Select(i => new MapPoint(
+                        cx + r * Math.Cos(i * Math.PI / 32), cy + r * Math.Sin(i * Math.PI / 32), sr)).ToList(), sr);
                 default:
                     return _points.Count < 3 ? null : new Polygon(_points.ToList(), sr);
             }
