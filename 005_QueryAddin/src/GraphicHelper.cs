@@ -223,6 +223,7 @@ namespace QueryAddin
             switch (e.Action)
             {
                 case MapTextAction.UpdateLayout:
+                    UpdateMapTextLayout(model);
                     break;
                 case MapTextAction.Move:
                     MoveMapText(model);

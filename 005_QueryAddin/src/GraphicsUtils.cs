@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Media;
 
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;

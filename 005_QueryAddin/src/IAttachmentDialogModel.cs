@@ -1,5 +1,4 @@
 using Esri.ArcGISRuntime.Data;
-using QueryAddin.Dialogs;
 
 namespace QueryAddin
 {

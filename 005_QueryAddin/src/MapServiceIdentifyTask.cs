@@ -6,15 +6,6 @@ using Esri.ArcGISRuntime.Geometry;
 namespace QueryAddin
 {
     /// <summary>
-    /// The set of identify options supported by ESRI
-    public enum WebIdentifyOption
-    {
-        Top = 0,
-        All,
-        Specified
-    }
-
-    /// <summary>
     /// Contains identify parameters for WebTableLayer features.
     /// </summary>
     public class WebIdentifyParameters
@@ -30,7 +21,7 @@ namespace QueryAddin
         public WebIdentifyOption Layers;
 
         /// <summary>
-        /// Identifies layers when identify option is specified.
+        /// The sublayers to identify; the Layers option says which of them answer.
         /// </summary>
         public List<long> LayerIds;
 

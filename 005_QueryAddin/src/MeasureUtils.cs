@@ -1,6 +1,5 @@
 using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.Geometry;
-using Esri.ArcGISRuntime.Tasks;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.ArcGISServices;
 

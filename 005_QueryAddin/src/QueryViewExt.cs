@@ -12,7 +12,6 @@ using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Data;
 namespace QueryAddin
 {
-    public enum IdentifyOption { Visible, Topmost, All };
     public class QueryViewExt : Behavior<MapView>
     {
         #region Stuff for Commanding

@@ -3,7 +3,6 @@ using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.UI.Controls;
 using Esri.ArcGISRuntime.Symbology;
-using Esri.ArcGISRuntime.Tasks.Query;
 using Esri.ArcGISRuntime.Mapping.Popups;
 using Esri.ArcGISRuntime.ArcGISServices;
 

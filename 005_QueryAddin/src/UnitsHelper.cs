@@ -416,9 +416,9 @@ namespace QueryAddin
                 return inArea;
             double outArea = _au.ConvertTo(outUnit._au, inArea);
             if (_bAres)
-                outArea /= 100.0;
-            if (outUnit._bAres)
                 outArea *= 100.0;
+            if (outUnit._bAres)
+                outArea /= 100.0;
             return outArea;
         }
 

@@ -3,6 +3,7 @@
 // positions from it; a click is a tap at the map position under the mouse, and taps feed the
 // sketch editor.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -22,6 +23,20 @@ namespace Esri.ArcGISRuntime.UI.Controls
         public bool Handled { get; set; }
     }
 
+    /// <summary>The elements shown over the view, each at its ViewOverlayAnchor.</summary>
+    public class OverlayItemsControl : ItemsControl
+    {
+    }
+
+    /// <summary>What an identify found in a layer (its features, and for a service its sublayers).</summary>
+    public class IdentifyLayerResult
+    {
+        internal IdentifyLayerResult(ILayerContent layerContent) { LayerContent = layerContent; }
+        public ILayerContent LayerContent { get; }
+        public IReadOnlyList<Data.Feature> GeoElements { get; } = new List<Data.Feature>();
+        public IReadOnlyList<IdentifyLayerResult> SublayerResults { get; } = new List<IdentifyLayerResult>();
+    }
+
     public abstract class GeoView : Control
     {
         private const double DefaultViewWidth = 800, DefaultViewHeight = 600;
@@ -33,7 +48,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
         public static MapPoint GetViewOverlayAnchor(UIElement element) => (MapPoint)element.GetValue(ViewOverlayAnchorProperty);
 
         public GraphicsOverlayCollection GraphicsOverlays { get; } = new GraphicsOverlayCollection();
-        public ItemsControl Overlays { get; } = new ItemsControl();
+        public OverlayItemsControl Overlays { get; } = new OverlayItemsControl();
         public SelectionProperties SelectionProperties { get; set; } = new SelectionProperties();
         public DrawStatus DrawStatus { get; private set; } = DrawStatus.Completed;
         public bool IsNavigating { get; private set; }
@@ -222,6 +237,12 @@ namespace Esri.ArcGISRuntime.UI.Controls
         }
 
         public MapPoint ScreenToLocation(Point screenPoint) => ScreenToMap(screenPoint);
+
+        /// <summary>The stand-in's layers hold no features, so an identify finds nothing.</summary>
+        public Task<IdentifyLayerResult> IdentifyLayerAsync(Layer layer, Point screenPoint, double tolerance, bool returnPopupsOnly, long maximumResults)
+        {
+            return Task.FromResult(new IdentifyLayerResult(layer));
+        }
 
         public Point LocationToScreen(MapPoint mapPoint)
         {

@@ -10,6 +10,8 @@ namespace Esri.ArcGISRuntime.Geometry
 {
     public enum GeometryType { Unknown = -1, Point = 1, Envelope = 2, Polyline = 3, Polygon = 4, Multipoint = 5 }
 
+    public enum GeometryDimension { Point = 0, Curve = 1, Area = 2, Unknown = -1 }
+
     public abstract class Geometry
     {
         protected Geometry(SpatialReference spatialReference)
@@ -21,6 +23,22 @@ namespace Esri.ArcGISRuntime.Geometry
         public abstract bool IsEmpty { get; }
         public abstract GeometryType GeometryType { get; }
         public abstract Envelope Extent { get; }
+        /// <summary>Only straight segments are built here.</summary>
+        public bool HasCurves => false;
+
+        public GeometryDimension Dimension
+        {
+            get
+            {
+                switch (GeometryType)
+                {
+                    case GeometryType.Polyline: return GeometryDimension.Curve;
+                    case GeometryType.Polygon:
+                    case GeometryType.Envelope: return GeometryDimension.Area;
+                    default: return GeometryDimension.Point;
+                }
+            }
+        }
 
         internal abstract IEnumerable<MapPoint> AllPoints { get; }
         internal abstract Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr);
@@ -225,6 +243,16 @@ namespace Esri.ArcGISRuntime.Geometry
         public PartCollection Parts { get; } = new PartCollection();
         public bool IsEmpty => Parts.All(p => p.Count == 0);
         public void AddPart(IEnumerable<MapPoint> points) => Parts.Add(new Part(points, SpatialReference));
+        public void AddPart(IEnumerable<Segment> segments)
+        {
+            var part = new Part(SpatialReference);
+            foreach (var seg in segments)
+            {
+                if (part.Count == 0) part.Add(seg.StartPoint);
+                part.Add(seg.EndPoint);
+            }
+            Parts.Add(part);
+        }
         public void AddPoint(MapPoint point)
         {
             if (Parts.Count == 0) Parts.Add(new Part(SpatialReference));
@@ -265,6 +293,8 @@ namespace Esri.ArcGISRuntime.Geometry
         {
             XMin = xMin; YMin = yMin; XMax = xMax; YMax = yMax;
         }
+        public void ReplaceGeometry(Envelope envelope) => SetXY(envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax);
+
         public void CenterAt(MapPoint center)
         {
             double w = Width / 2, h = Height / 2;

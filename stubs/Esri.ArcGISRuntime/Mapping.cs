@@ -216,8 +216,13 @@ namespace Esri.ArcGISRuntime.Mapping
     {
     }
 
-    public class FeatureLayer : Layer
+    public class FeatureLayer : Layer, Popups.IPopupSource
     {
+        public Popups.PopupDefinition PopupDefinition { get; set; }
+        public bool IsPopupEnabled { get; set; } = true;
+        public IList<LabelDefinition> LabelDefinitions { get; } = new List<LabelDefinition>();
+        public bool LabelsEnabled { get; set; }
+
         public FeatureLayer(FeatureTable featureTable)
         {
             FeatureTable = featureTable;
@@ -240,6 +245,43 @@ namespace Esri.ArcGISRuntime.Mapping
     {
         public ArcGISMapImageLayer(Uri uri) { Source = uri; }
         public Uri Source { get; }
+        public IList<ArcGISSublayer> Sublayers { get; } = new ObservableCollection<ArcGISSublayer>();
+        public override IReadOnlyList<ILayerContent> SublayerContents => Sublayers.Cast<ILayerContent>().ToList();
+    }
+
+    /// <summary>A layer of a map service, as the service lists it.</summary>
+    public abstract class ArcGISSublayer : LoadableBase, ILayerContent
+    {
+        public long Id { get; set; }
+        public string Name { get; set; } = "";
+        public bool IsVisible { get; set; } = true;
+        public double MinScale { get; set; }
+        public double MaxScale { get; set; }
+        public bool CanChangeVisibility => true;
+        public bool ShowInLegend => true;
+        public IList<ArcGISSublayer> Sublayers { get; } = new ObservableCollection<ArcGISSublayer>();
+        public IReadOnlyList<ILayerContent> SublayerContents => Sublayers.Cast<ILayerContent>().ToList();
+
+        public bool IsVisibleAtScale(double scale)
+        {
+            if (MinScale > 0 && scale > MinScale) return false;
+            if (MaxScale > 0 && scale < MaxScale) return false;
+            return true;
+        }
+    }
+
+    public class ArcGISMapImageSublayer : ArcGISSublayer
+    {
+        public ArcGISMapImageSublayer(long id) { Id = id; }
+    }
+
+    /// <summary>How a layer is labelled, kept as its JSON description.</summary>
+    public class LabelDefinition
+    {
+        private readonly string _json;
+        private LabelDefinition(string json) { _json = json; }
+        public static LabelDefinition FromJson(string json) => new LabelDefinition(json);
+        public string ToJson() => _json;
     }
 
     #endregion

@@ -37,7 +37,7 @@ namespace Esri.ArcGISRuntime.Geometry
     {
         protected Unit(int id, string name, string abbreviation, string pluralName)
         {
-            UnitId = id; Name = name; Abbreviation = abbreviation; PluralDisplayName = pluralName; DisplayName = name;
+            UnitId = id; Name = pluralName; Abbreviation = abbreviation; PluralDisplayName = pluralName; DisplayName = name;
         }
         public int WkId => UnitId;
         public int UnitId { get; }
@@ -51,7 +51,7 @@ namespace Esri.ArcGISRuntime.Geometry
     public enum LinearUnitId
     {
         Centimeters = 1033, Feet = 9002, Inches = 109008, Kilometers = 9036, Meters = 9001,
-        Miles = 9093, Millimeters = 1025, NauticalMiles = 9030, Yards = 9096, Other = 0
+        Miles = 9093, Millimeters = 1025, NauticalMiles = 9030, Yards = 9096, Other = -1
     }
 
     public class LinearUnit : Unit
@@ -63,7 +63,6 @@ namespace Esri.ArcGISRuntime.Geometry
             MetersPerUnit = metersPerUnit;
         }
         public LinearUnitId LinearUnitId { get; }
-        public new LinearUnitId UnitId => LinearUnitId;
         public double MetersPerUnit { get; }
         public double ToMeters(double value) => value * MetersPerUnit;
         public double FromMeters(double value) => value / MetersPerUnit;
@@ -87,7 +86,7 @@ namespace Esri.ArcGISRuntime.Geometry
     public enum AreaUnitId
     {
         Acres = 109402, Hectares = 109401, SquareCentimeters = 109451, SquareDecimeters = 109450, SquareFeet = 109405,
-        SquareKilometers = 109414, SquareMeters = 109404, SquareMillimeters = 109452, SquareMiles = 109413, SquareYards = 109442, Other = 0
+        SquareKilometers = 109414, SquareMeters = 109404, SquareMillimeters = 109452, SquareMiles = 109413, SquareYards = 109442, Other = -1
     }
 
     public class AreaUnit : Unit
@@ -99,16 +98,15 @@ namespace Esri.ArcGISRuntime.Geometry
             SquareMetersPerUnit = squareMetersPerUnit;
         }
         public AreaUnitId AreaUnitId { get; }
-        public new AreaUnitId UnitId => AreaUnitId;
         public double SquareMetersPerUnit { get; }
         public double ToSquareMeters(double value) => value * SquareMetersPerUnit;
         public double FromSquareMeters(double value) => value / SquareMetersPerUnit;
         public double ConvertTo(AreaUnit toUnit, double value) => toUnit.FromSquareMeters(ToSquareMeters(value));
 
-        /// <summary>The square of a linear unit.</summary>
+        /// <summary>The square of a linear unit; a unit of no standard (its UnitId is -1).</summary>
         public static AreaUnit CreateFromLinearUnit(LinearUnit unit)
         {
-            return new AreaUnit(AreaUnitId.Other, "Square " + unit.Name, "sq " + unit.Abbreviation, "Square " + unit.PluralDisplayName,
+            return new AreaUnit((AreaUnitId)(-1), "Square " + unit.Name, "sq " + unit.Abbreviation, "Square " + unit.PluralDisplayName,
                 unit.MetersPerUnit * unit.MetersPerUnit);
         }
     }

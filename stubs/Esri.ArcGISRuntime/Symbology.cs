@@ -3,6 +3,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace Esri.ArcGISRuntime.Symbology
@@ -71,6 +72,26 @@ namespace Esri.ArcGISRuntime.Symbology
         public Color BackgroundColor { get; set; } = Color.Transparent;
         public Color OutlineColor { get; set; } = Color.Transparent;
         public double OutlineWidth { get; set; }
+        public Color HaloColor { get; set; } = Color.Transparent;
+        public double HaloWidth { get; set; }
+
+        /// <summary>The symbol as a web map text symbol.</summary>
+        public string ToJson()
+        {
+            var ci = System.Globalization.CultureInfo.InvariantCulture;
+            string Rgba(Color c) => "[" + c.R + "," + c.G + "," + c.B + "," + c.A + "]";
+            return "{\"type\":\"esriTS\",\"color\":" + Rgba(Color) + ",\"haloColor\":" + Rgba(HaloColor)
+                + ",\"haloSize\":" + HaloWidth.ToString(ci) + ",\"angle\":" + Angle.ToString(ci)
+                + ",\"xoffset\":" + OffsetX.ToString(ci) + ",\"yoffset\":" + OffsetY.ToString(ci)
+                + ",\"font\":{\"family\":\"" + (FontFamily ?? "").Replace("\"", "\\\"") + "\",\"size\":" + Size.ToString(ci)
+                + ",\"style\":\"" + FontStyle.ToString().ToLowerInvariant() + "\",\"weight\":\"" + FontWeight.ToString().ToLowerInvariant()
+                + "\",\"decoration\":\"" + FontDecoration.ToString().ToLowerInvariant() + "\"}}";
+        }
+    }
+
+    public class CompositeSymbol : Symbol
+    {
+        public IList<Symbol> Symbols { get; } = new System.Collections.Generic.List<Symbol>();
     }
 
     public class PictureMarkerSymbol : Symbol

@@ -53,6 +53,8 @@ namespace Esri.ArcGISRuntime.UI
         public GraphicCollection Graphics { get; }
         public bool IsVisible { get; set; } = true;
         public double Opacity { get; set; } = 1;
+        public IList<Mapping.LabelDefinition> LabelDefinitions { get; } = new List<Mapping.LabelDefinition>();
+        public bool LabelsEnabled { get; set; }
         public IEnumerable<Graphic> SelectedGraphics => Graphics.Where(g => g.IsSelected);
         public void ClearSelection()
         {
