@@ -162,16 +162,16 @@ namespace LayoutAddin
         switch (sPageUnit)
         {
           case "Inch":
-            dDistance = luDist.ConvertTo(LinearUnits.Inches, dScreenScale);
+            dDistance = LinearUnits.Inches.ConvertTo(luDist, dScreenScale);
             break;
           case "Point":
-            dDistance = luDist.ConvertTo(LinearUnits.Inches, dScreenScale) * 72d;
+            dDistance = LinearUnits.Inches.ConvertTo(luDist, dScreenScale) / 72d;
             break;
           case "Millimeter":
-            dDistance = luDist.ConvertTo(LinearUnits.Millimeters, dScreenScale);
+            dDistance = LinearUnits.Millimeters.ConvertTo(luDist, dScreenScale);
             break;
           case "Centimeter":
-            dDistance = luDist.ConvertTo(LinearUnits.Millimeters, dScreenScale) / 10d;
+            dDistance = LinearUnits.Millimeters.ConvertTo(luDist, dScreenScale) * 10d;
             break;
           default:
             break;

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace LayoutAddinViews
+{
+    public partial class LayoutDialog : UserControl
+    {
+        public LayoutDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}

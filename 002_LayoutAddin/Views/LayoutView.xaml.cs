@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace LayoutAddinViews
+{
+    public partial class LayoutView : UserControl
+    {
+        public LayoutView()
+        {
+            InitializeComponent();
+        }
+    }
+}
