@@ -167,11 +167,11 @@ namespace RTReader.Tests
         }
 
         [Fact]
-        public void TocNodeWithoutLayerSwitchesItsSubitems()
+        public async Task TocNodeWithoutLayerSwitchesItsSubitems()
         {
             var roads = Tiles("Roads");
             var leaf = new TocDataItem(true);
-            leaf.SetLayer(roads, -1, 0).Wait();
+            await leaf.SetLayer(roads, -1, 0);
             var node = new TocDataItem(true) { DisplayName = "Package" };
             node.SetSubitems(new[] { leaf }, true);
             node.IsChecked = false;
