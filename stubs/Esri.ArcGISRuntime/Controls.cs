@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
@@ -26,6 +27,58 @@ namespace Esri.ArcGISRuntime.UI.Controls
     /// <summary>The elements shown over the view, each at its ViewOverlayAnchor.</summary>
     public class OverlayItemsControl : ItemsControl
     {
+        public OverlayItemsControl()
+        {
+            ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(OverlayPanel)));
+        }
+
+        internal GeoView Owner { get; set; }
+        internal OverlayPanel Panel { get; set; }
+    }
+
+    /// <summary>Places each element at the screen position of its anchor, by its alignment.</summary>
+    public class OverlayPanel : Panel
+    {
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            var owner = ItemsControl.GetItemsOwner(this) as OverlayItemsControl;
+            if (owner != null) owner.Panel = this;
+            foreach (UIElement child in InternalChildren)
+                child.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            return new Size();
+        }
+
+        protected override Size ArrangeOverride(Size finalSize)
+        {
+            var view = (ItemsControl.GetItemsOwner(this) as OverlayItemsControl)?.Owner as MapView;
+            foreach (UIElement child in InternalChildren)
+            {
+                var anchor = GeoView.GetViewOverlayAnchor(child);
+                Point pt = view == null || anchor == null ? new Point(double.NaN, double.NaN) : view.LocationToScreen(anchor);
+                Size size = child.DesiredSize;
+                if (double.IsNaN(pt.X) || double.IsNaN(pt.Y))
+                {
+                    child.Arrange(new Rect(new Point(-size.Width - 1, -size.Height - 1), size));
+                    continue;
+                }
+                var fe = child as FrameworkElement;
+                double left = pt.X, top = pt.Y;
+                switch (fe?.HorizontalAlignment ?? HorizontalAlignment.Center)
+                {
+                    case HorizontalAlignment.Left: left -= size.Width; break;
+                    case HorizontalAlignment.Center:
+                    case HorizontalAlignment.Stretch: left -= size.Width / 2; break;
+                }
+                switch (fe?.VerticalAlignment ?? VerticalAlignment.Center)
+                {
+                    case VerticalAlignment.Top: top -= size.Height; break;
+                    case VerticalAlignment.Center:
+                    case VerticalAlignment.Stretch: top -= size.Height / 2; break;
+                }
+                child.Arrange(new Rect(new Point(left, top), size));
+            }
+            return finalSize;
+        }
     }
 
     /// <summary>What an identify found in a layer (its features, and for a service its sublayers).</summary>
@@ -42,13 +95,52 @@ namespace Esri.ArcGISRuntime.UI.Controls
         private const double DefaultViewWidth = 800, DefaultViewHeight = 600;
 
         public static readonly DependencyProperty ViewOverlayAnchorProperty = DependencyProperty.RegisterAttached(
-            "ViewOverlayAnchor", typeof(MapPoint), typeof(GeoView), new PropertyMetadata(null));
+            "ViewOverlayAnchor", typeof(MapPoint), typeof(GeoView), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsParentArrange));
+
+        static GeoView()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(GeoView), new FrameworkPropertyMetadata(typeof(GeoView)));
+        }
+
+        /// <summary>The overlays are the view's one visual child, above its background.</summary>
+        protected GeoView()
+        {
+            Overlays.Owner = this;
+            AddVisualChild(Overlays);
+            AddLogicalChild(Overlays);
+        }
+
+        protected override int VisualChildrenCount => 1;
+        protected override Visual GetVisualChild(int index) => Overlays;
+
+        protected override Size MeasureOverride(Size constraint)
+        {
+            Overlays.Measure(constraint);
+            return new Size();
+        }
+
+        protected override Size ArrangeOverride(Size arrangeBounds)
+        {
+            Overlays.Arrange(new Rect(arrangeBounds));
+            return arrangeBounds;
+        }
+
+        /// <summary>No map is drawn: the view is its background colour, so that it takes the mouse.</summary>
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            var color = (this as MapView)?.BackgroundGrid?.Color ?? System.Drawing.Color.White;
+            var brush = new SolidColorBrush(Color.FromArgb(color.A, color.R, color.G, color.B));
+            drawingContext.DrawRectangle(brush, null, new Rect(RenderSize));
+        }
 
         public static void SetViewOverlayAnchor(UIElement element, MapPoint value) => element.SetValue(ViewOverlayAnchorProperty, value);
         public static MapPoint GetViewOverlayAnchor(UIElement element) => (MapPoint)element.GetValue(ViewOverlayAnchorProperty);
 
         public GraphicsOverlayCollection GraphicsOverlays { get; } = new GraphicsOverlayCollection();
         public OverlayItemsControl Overlays { get; } = new OverlayItemsControl();
+
+        /// <summary>Moves the overlays to the current positions of their anchors.</summary>
+        protected void UpdateOverlays() => Overlays.Panel?.InvalidateArrange();
         public SelectionProperties SelectionProperties { get; set; } = new SelectionProperties();
         public DrawStatus DrawStatus { get; private set; } = DrawStatus.Completed;
         public bool IsNavigating { get; private set; }
@@ -73,6 +165,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
 
         protected void RaiseNavigation()
         {
+            UpdateOverlays();
             IsNavigating = true;
             DrawStatus = DrawStatus.InProgress;
             DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.InProgress));
@@ -141,7 +234,13 @@ namespace Esri.ArcGISRuntime.UI.Controls
 
         public SpatialReference SpatialReference { get; private set; }
         public SketchEditor SketchEditor { get; set; }
-        public BackgroundGrid BackgroundGrid { get; set; } = new BackgroundGrid();
+        private BackgroundGrid _grid = new BackgroundGrid();
+
+        public BackgroundGrid BackgroundGrid
+        {
+            get { return _grid; }
+            set { _grid = value; InvalidateVisual(); }
+        }
         public LocationDisplay LocationDisplay { get; } = new LocationDisplay();
         public MapViewInteractionOptions InteractionOptions { get; set; } = new MapViewInteractionOptions();
         public double MapScale => _scale;
@@ -300,6 +399,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
             if (!InteractionOptions.IsEnabled || !InteractionOptions.IsPanEnabled) return;
             double upp = UnitsPerPixel;
             _center = new MapPoint(_centerDown.X - (pos.X - down.X) * upp, _centerDown.Y + (pos.Y - down.Y) * upp, SpatialReference);
+            UpdateOverlays();
         }
 
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
