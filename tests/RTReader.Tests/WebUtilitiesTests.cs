@@ -247,5 +247,5 @@ namespace RTReader.Tests
                 Assert.Equal("Smith", related.Single().RelatedFeatures.Single().Attributes["NAME"]);
             }
         }
-}
+    }
 }
