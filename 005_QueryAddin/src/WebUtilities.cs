@@ -111,13 +111,9 @@ namespace QueryAddin
 
             wsInfo.ServiceInfo = new ArcGISMapServiceSublayerInfo
             {
-                Id = iSublayerId,
                 ServiceLayerName = Text(answer, "name"),
-                Type = Text(answer, "type"),
                 DisplayFieldName = Text(answer, "displayField"),
                 HasAttachments = answer.ContainsKey("hasAttachments") && Convert.ToBoolean(answer["hasAttachments"]),
-                MinScale = Number(answer, "minScale"),
-                MaxScale = Number(answer, "maxScale"),
                 Fields = Fields,
                 SubtypeField = Text(answer, "typeIdField"),
                 FeatureSubtypes = List(answer, "types").Cast<Dictionary<string, object>>()

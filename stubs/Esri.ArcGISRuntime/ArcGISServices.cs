@@ -26,9 +26,5 @@ namespace Esri.ArcGISRuntime.ArcGISServices
     /// <summary>What a map service says about one of its layers.</summary>
     public class ArcGISMapServiceSublayerInfo : ArcGISFeatureLayerInfo
     {
-        public long Id { get; set; }
-        public string Type { get; set; }
-        public double MinScale { get; set; }
-        public double MaxScale { get; set; }
     }
 }

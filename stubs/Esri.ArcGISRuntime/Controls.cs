@@ -142,12 +142,9 @@ namespace Esri.ArcGISRuntime.UI.Controls
         /// <summary>Moves the overlays to the current positions of their anchors.</summary>
         protected void UpdateOverlays() => Overlays.Panel?.InvalidateArrange();
         public SelectionProperties SelectionProperties { get; set; } = new SelectionProperties();
-        public DrawStatus DrawStatus { get; private set; } = DrawStatus.Completed;
-        public bool IsNavigating { get; private set; }
 
         public event EventHandler<DrawStatusChangedEventArgs> DrawStatusChanged;
         public event EventHandler NavigationCompleted;
-        public event EventHandler ViewpointChanged;
         public event EventHandler SpatialReferenceChanged;
         public event EventHandler<GeoViewInputEventArgs> GeoViewTapped;
         public event EventHandler<GeoViewInputEventArgs> GeoViewDoubleTapped;
@@ -166,13 +163,8 @@ namespace Esri.ArcGISRuntime.UI.Controls
         protected void RaiseNavigation()
         {
             UpdateOverlays();
-            IsNavigating = true;
-            DrawStatus = DrawStatus.InProgress;
             DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.InProgress));
-            ViewpointChanged?.Invoke(this, EventArgs.Empty);
-            IsNavigating = false;
             NavigationCompleted?.Invoke(this, EventArgs.Empty);
-            DrawStatus = DrawStatus.Completed;
             DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.Completed));
         }
 
@@ -244,7 +236,6 @@ namespace Esri.ArcGISRuntime.UI.Controls
         public LocationDisplay LocationDisplay { get; } = new LocationDisplay();
         public MapViewInteractionOptions InteractionOptions { get; set; } = new MapViewInteractionOptions();
         public double MapScale => _scale;
-        public double MapRotation => 0;
 
         /// <summary>Map units covered by one device-independent pixel at the current scale.</summary>
         public double UnitsPerPixel
@@ -267,13 +258,6 @@ namespace Esri.ArcGISRuntime.UI.Controls
         }
 
         private double MetersPerUnit => SpatialReference != null && SpatialReference.IsGeographic ? MetersPerDegree : 1;
-
-        public Viewpoint GetCurrentViewpoint(ViewpointType viewpointType)
-        {
-            if (_center == null) return null;
-            if (viewpointType == ViewpointType.BoundingGeometry) return new Viewpoint(VisibleArea.Extent);
-            return new Viewpoint(_center, _scale);
-        }
 
         /// <summary>
         /// Moves the view to the viewpoint. As in the runtime, navigation completes later, after the
@@ -318,21 +302,6 @@ namespace Esri.ArcGISRuntime.UI.Controls
         {
             if (_center == null) return Task.FromResult(false);
             return SetViewpointAsync(new Viewpoint(_center, scale));
-        }
-
-        public Task<bool> SetViewpointCenterAsync(MapPoint center)
-        {
-            return SetViewpointAsync(new Viewpoint(center, _scale));
-        }
-
-        public Task<bool> SetViewpointCenterAsync(MapPoint center, double scale)
-        {
-            return SetViewpointAsync(new Viewpoint(center, scale));
-        }
-
-        public Task<bool> SetViewpointGeometryAsync(Geometry.Geometry boundingGeometry)
-        {
-            return SetViewpointAsync(new Viewpoint(boundingGeometry));
         }
 
         public MapPoint ScreenToLocation(Point screenPoint) => ScreenToMap(screenPoint);

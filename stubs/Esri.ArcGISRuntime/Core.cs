@@ -7,8 +7,6 @@ namespace Esri.ArcGISRuntime
 {
     public enum LicenseStatus { Invalid = 0, Expired = 1, LoginRequired = 2, Valid = 3 }
 
-    public enum LicenseLevel { Developer = 0, Lite = 1, Basic = 2, Standard = 3, Advanced = 4 }
-
     public sealed class LicenseResult
     {
         internal LicenseResult(LicenseStatus status) { LicenseStatus = status; }
@@ -17,8 +15,6 @@ namespace Esri.ArcGISRuntime
 
     public static class ArcGISRuntimeEnvironment
     {
-        public static bool IsInitialized { get; private set; }
-
         /// <summary>The stand-in accepts no licence key: every key is reported invalid.</summary>
         public static LicenseResult SetLicense(string licenseKey)
         {
@@ -27,7 +23,6 @@ namespace Esri.ArcGISRuntime
 
         public static void Initialize()
         {
-            IsInitialized = true;
         }
     }
 
@@ -36,24 +31,13 @@ namespace Esri.ArcGISRuntime
     public interface ILoadable
     {
         LoadStatus LoadStatus { get; }
-        Exception LoadError { get; }
         Task LoadAsync();
-        event EventHandler<LoadStatusEventArgs> LoadStatusChanged;
-    }
-
-    public sealed class LoadStatusEventArgs : EventArgs
-    {
-        internal LoadStatusEventArgs(LoadStatus status) { Status = status; }
-        public LoadStatus Status { get; }
     }
 
     /// <summary>Base of the stand-in's loadable objects: loading marks them loaded.</summary>
     public abstract class LoadableBase : ILoadable, System.ComponentModel.INotifyPropertyChanged
     {
         public LoadStatus LoadStatus { get; private set; } = LoadStatus.NotLoaded;
-        public Exception LoadError { get; protected set; }
-        public event EventHandler<LoadStatusEventArgs> LoadStatusChanged;
-        public event EventHandler Loaded;
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         public virtual async Task LoadAsync()
@@ -64,19 +48,13 @@ namespace Esri.ArcGISRuntime
             {
                 await OnLoadAsync();
                 SetStatus(LoadStatus.Loaded);
-                Loaded?.Invoke(this, EventArgs.Empty);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                LoadError = ex;
                 SetStatus(LoadStatus.FailedToLoad);
                 throw;
             }
         }
-
-        public Task RetryLoadAsync() => LoadAsync();
-
-        public void CancelLoad() { }
 
         protected virtual Task OnLoadAsync() => Task.FromResult(0);
 
@@ -88,7 +66,6 @@ namespace Esri.ArcGISRuntime
         private void SetStatus(LoadStatus status)
         {
             LoadStatus = status;
-            LoadStatusChanged?.Invoke(this, new LoadStatusEventArgs(status));
             RaisePropertyChanged(nameof(LoadStatus));
         }
     }

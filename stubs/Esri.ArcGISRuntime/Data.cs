@@ -16,22 +16,18 @@ namespace Esri.ArcGISRuntime.Data
             : this(fieldType, name, alias, length, null, true, true) { }
         public Field(FieldType fieldType, string name, string alias, int length, Domain domain, bool isEditable, bool isNullable)
         {
-            FieldType = fieldType; Name = name; Alias = alias; Length = length; Domain = domain; IsEditable = isEditable; IsNullable = isNullable;
+            FieldType = fieldType; Name = name; Alias = alias; Length = length; Domain = domain;
         }
         public FieldType FieldType { get; }
         public string Name { get; }
         public string Alias { get; }
         public int Length { get; }
         public Domain Domain { get; }
-        public bool IsEditable { get; }
-        public bool IsNullable { get; }
     }
 
     public abstract class Domain
     {
-        protected Domain(string name, FieldType fieldType) { Name = name; FieldType = fieldType; }
-        public string Name { get; }
-        public FieldType FieldType { get; }
+        protected Domain(string name, FieldType fieldType) { }
     }
 
     public class CodedValue
@@ -79,13 +75,10 @@ namespace Esri.ArcGISRuntime.Data
             : base(table, attributes, geometry) { }
 
         public LoadStatus LoadStatus { get; private set; } = LoadStatus.NotLoaded;
-        public Exception LoadError => null;
-        public event EventHandler<LoadStatusEventArgs> LoadStatusChanged;
 
         public Task LoadAsync()
         {
             LoadStatus = LoadStatus.Loaded;
-            LoadStatusChanged?.Invoke(this, null);
             return Task.FromResult(0);
         }
 
@@ -98,7 +91,6 @@ namespace Esri.ArcGISRuntime.Data
 
     public class Attachment
     {
-        public long Id { get; internal set; }
         public string Name { get; internal set; }
         public string ContentType { get; internal set; }
         public long Size { get; internal set; }
@@ -115,7 +107,6 @@ namespace Esri.ArcGISRuntime.Data
         public string WhereClause { get; set; } = "";
         public IList<long> ObjectIds { get; } = new List<long>();
         public bool ReturnGeometry { get; set; } = true;
-        public int MaxFeatures { get; set; }
     }
 
     public class FeatureQueryResult : IEnumerable<Feature>
@@ -146,10 +137,8 @@ namespace Esri.ArcGISRuntime.Data
     {
         public TileCache(string path)
         {
-            Path = path;
             Name = System.IO.Path.GetFileNameWithoutExtension(path.TrimEnd('\\', '/'));
         }
-        public string Path { get; }
         public string Name { get; }
     }
 
@@ -163,7 +152,6 @@ namespace Esri.ArcGISRuntime.Data
         public Envelope Extent { get; protected set; }
         public IReadOnlyList<Field> Fields { get; protected set; } = new List<Field>();
         public bool HasGeometry => GeometryType != GeometryType.Unknown;
-        public Mapping.FeatureLayer Layer { get; internal set; }
         public bool IsPopupEnabled { get; set; }
         public Mapping.Popups.PopupDefinition PopupDefinition { get; set; }
 
@@ -206,12 +194,10 @@ namespace Esri.ArcGISRuntime.Data
     {
         public ServiceFeatureTable(Uri uri)
         {
-            Source = uri;
             // A service layer's URL ends with its layer id.
             long id;
             if (uri != null && long.TryParse(uri.AbsolutePath.TrimEnd('/').Split('/').Last(), out id)) ServiceLayerId = id;
         }
-        public Uri Source { get; }
     }
 
     public class GeodatabaseFeatureTable : ArcGISFeatureTable

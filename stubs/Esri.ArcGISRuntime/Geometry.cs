@@ -54,17 +54,11 @@ namespace Esri.ArcGISRuntime.Geometry
         public MapPoint(double x, double y) : this(x, y, null) { }
         public MapPoint(double x, double y, SpatialReference spatialReference) : base(spatialReference)
         {
-            X = x; Y = y; Z = double.NaN;
-        }
-        public MapPoint(double x, double y, double z, SpatialReference spatialReference) : base(spatialReference)
-        {
-            X = x; Y = y; Z = z;
+            X = x; Y = y;
         }
 
         public double X { get; }
         public double Y { get; }
-        public double Z { get; }
-        public bool HasZ => !double.IsNaN(Z);
         public override bool IsEmpty => double.IsNaN(X) || double.IsNaN(Y);
         public override GeometryType GeometryType => GeometryType.Point;
         public override Envelope Extent => new Envelope(X, Y, X, Y, SpatialReference);
@@ -83,9 +77,6 @@ namespace Esri.ArcGISRuntime.Geometry
             XMin = Math.Min(x1, x2); XMax = Math.Max(x1, x2);
             YMin = Math.Min(y1, y2); YMax = Math.Max(y1, y2);
         }
-        public Envelope(MapPoint corner1, MapPoint corner2) : this(corner1.X, corner1.Y, corner2.X, corner2.Y, corner1.SpatialReference) { }
-        public Envelope(MapPoint center, double width, double height)
-            : this(center.X - width / 2, center.Y - height / 2, center.X + width / 2, center.Y + height / 2, center.SpatialReference) { }
 
         public double XMin { get; }
         public double YMin { get; }
@@ -134,7 +125,7 @@ namespace Esri.ArcGISRuntime.Geometry
     }
 
     /// <summary>A part of a polyline or polygon: a path or ring of points.</summary>
-    public class ReadOnlyPart : IEnumerable<Segment>
+    public class ReadOnlyPart
     {
         public ReadOnlyPart(IEnumerable<MapPoint> points, SpatialReference spatialReference)
         {
@@ -144,15 +135,7 @@ namespace Esri.ArcGISRuntime.Geometry
         public IReadOnlyList<MapPoint> Points { get; }
         public SpatialReference SpatialReference { get; }
         public int PointCount => Points.Count;
-        public int SegmentCount => Math.Max(0, Points.Count - 1);
-        public MapPoint StartPoint => Points.FirstOrDefault();
         public MapPoint EndPoint => Points.LastOrDefault();
-        public Segment GetSegment(int index) => new LineSegment(Points[index], Points[index + 1]);
-        public IEnumerator<Segment> GetEnumerator()
-        {
-            for (int i = 0; i < SegmentCount; i++) yield return GetSegment(i);
-        }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ReadOnlyPartCollection : List<ReadOnlyPart>
@@ -215,9 +198,7 @@ namespace Esri.ArcGISRuntime.Geometry
         public Part(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(points) { SpatialReference = spatialReference; }
         public SpatialReference SpatialReference { get; }
         public int PointCount => Count;
-        public IReadOnlyList<MapPoint> Points => this;
         public void AddPoint(MapPoint point) => Add(point);
-        public void AddPoint(double x, double y) => Add(new MapPoint(x, y, SpatialReference));
         public void RemovePoint(int index) => RemoveAt(index);
     }
 
@@ -241,7 +222,6 @@ namespace Esri.ArcGISRuntime.Geometry
                 Parts.Add(new Part(part.Points, geometry.SpatialReference));
         }
         public PartCollection Parts { get; } = new PartCollection();
-        public bool IsEmpty => Parts.All(p => p.Count == 0);
         public void AddPart(IEnumerable<MapPoint> points) => Parts.Add(new Part(points, SpatialReference));
         public void AddPart(IEnumerable<Segment> segments)
         {
@@ -305,11 +285,6 @@ namespace Esri.ArcGISRuntime.Geometry
             double cx = (XMin + XMax) / 2, cy = (YMin + YMax) / 2;
             double w = Width * factor / 2, h = Height * factor / 2;
             SetXY(cx - w, cy - h, cx + w, cy + h);
-        }
-        public void UnionOf(Envelope envelope)
-        {
-            if (double.IsNaN(XMin)) { SetXY(envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax); return; }
-            SetXY(Math.Min(XMin, envelope.XMin), Math.Min(YMin, envelope.YMin), Math.Max(XMax, envelope.XMax), Math.Max(YMax, envelope.YMax));
         }
         public override Envelope ToGeometry() => new Envelope(XMin, YMin, XMax, YMax, SpatialReference);
     }

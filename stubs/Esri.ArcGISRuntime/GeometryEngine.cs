@@ -103,7 +103,7 @@ namespace Esri.ArcGISRuntime.Geometry
                 area += sum * EarthRadius * EarthRadius / 2;
             }
             area = Math.Abs(area);
-            return areaUnit == null ? area : areaUnit.FromSquareMeters(area);
+            return areaUnit == null ? area : area / areaUnit.SquareMetersPerUnit;
         }
 
         private static double ToRad(double d) => d * Math.PI / 180;
@@ -172,11 +172,7 @@ namespace Esri.ArcGISRuntime.Geometry
 
         public static Geometry Buffer(Geometry geometry, double distance) => FromNts(ToNts(geometry).Buffer(distance), geometry.SpatialReference);
         public static Geometry Difference(Geometry geometry1, Geometry geometry2) => FromNts(ToNts(geometry1).Difference(ToNts(geometry2)), geometry1.SpatialReference);
-        public static Geometry Intersection(Geometry geometry1, Geometry geometry2) => FromNts(ToNts(geometry1).Intersection(ToNts(geometry2)), geometry1.SpatialReference);
-        public static Geometry Union(Geometry geometry1, Geometry geometry2) => FromNts(ToNts(geometry1).Union(ToNts(geometry2)), geometry1.SpatialReference);
         public static bool Disjoint(Geometry geometry1, Geometry geometry2) => ToNts(geometry1).Disjoint(ToNts(geometry2));
-        public static bool Intersects(Geometry geometry1, Geometry geometry2) => ToNts(geometry1).Intersects(ToNts(geometry2));
-        public static bool Contains(Geometry container, Geometry within) => ToNts(container).Contains(ToNts(within));
         public static MapPoint LabelPoint(Polygon polygon) => (MapPoint)FromNts(ToNts(polygon).InteriorPoint, polygon.SpatialReference);
         public static Geometry Generalize(Geometry geometry, double maxDeviation, bool removeDegenerateParts)
         {

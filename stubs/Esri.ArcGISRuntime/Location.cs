@@ -12,20 +12,17 @@ namespace Esri.ArcGISRuntime.Location
         public Location(MapPoint position, double horizontalAccuracy, double velocity, double course, bool isLastKnown)
         {
             Position = position; HorizontalAccuracy = horizontalAccuracy; Velocity = velocity; Course = course; IsLastKnown = isLastKnown;
-            Timestamp = DateTimeOffset.Now;
         }
         public MapPoint Position { get; }
         public double HorizontalAccuracy { get; }
         public double Velocity { get; }
         public double Course { get; }
         public bool IsLastKnown { get; }
-        public DateTimeOffset Timestamp { get; }
     }
 
     public abstract class LocationDataSource
     {
         public bool IsStarted { get; private set; }
-        public Location LastLocation { get; private set; }
         public event EventHandler<Location> LocationChanged;
 
         public async Task StartAsync()
@@ -47,7 +44,6 @@ namespace Esri.ArcGISRuntime.Location
 
         protected void UpdateLocation(Location location)
         {
-            LastLocation = location;
             LocationChanged?.Invoke(this, location);
         }
     }
@@ -56,8 +52,6 @@ namespace Esri.ArcGISRuntime.Location
 namespace Esri.ArcGISRuntime.UI
 {
     using Esri.ArcGISRuntime.Location;
-
-    public enum LocationDisplayAutoPanMode { Off = 0, Recenter = 1, Navigation = 2, CompassNavigation = 3 }
 
     /// <summary>Shows the locations of its data source on the view (the stand-in keeps the last one).</summary>
     public class LocationDisplay
@@ -76,10 +70,7 @@ namespace Esri.ArcGISRuntime.UI
             }
         }
 
-        public LocationDisplayAutoPanMode AutoPanMode { get; set; }
         public Esri.ArcGISRuntime.Location.Location Location { get; private set; }
-        public bool ShowLocation { get; set; } = true;
-        public event EventHandler<Esri.ArcGISRuntime.Location.Location> LocationChanged;
 
         /// <summary>Enabling starts the data source; disabling stops it.</summary>
         public bool IsEnabled
@@ -97,7 +88,6 @@ namespace Esri.ArcGISRuntime.UI
         private void Source_LocationChanged(object sender, Esri.ArcGISRuntime.Location.Location e)
         {
             Location = e;
-            LocationChanged?.Invoke(this, e);
         }
     }
 }

@@ -10,44 +10,35 @@ using Esri.ArcGISRuntime.Geometry;
 
 namespace Esri.ArcGISRuntime.Mapping
 {
-    public enum ViewpointType { CenterAndScale = 0, BoundingGeometry = 1 }
-
     public class Viewpoint
     {
         public Viewpoint(Geometry.Geometry targetExtent) { TargetGeometry = targetExtent; TargetScale = double.NaN; }
         public Viewpoint(MapPoint center, double scale) { TargetGeometry = center; TargetScale = scale; }
-        public Viewpoint(double latitude, double longitude, double scale)
-            : this(new MapPoint(longitude, latitude, SpatialReferences.Wgs84), scale) { }
         public Geometry.Geometry TargetGeometry { get; }
         public double TargetScale { get; }
-        public double Rotation => 0;
     }
 
     public class Map : LoadableBase
     {
         public Map() { }
-        public Map(SpatialReference spatialReference) { _sr = spatialReference; }
         public Map(Basemap basemap) { Basemap = basemap; }
         /// <summary>A web map: the stand-in reads no portal, so it loads empty.</summary>
-        public Map(Uri webMapUri) { Uri = webMapUri; }
+        public Map(Uri webMapUri) { }
 
-        private SpatialReference _sr;
-
-        public Uri Uri { get; }
         public Basemap Basemap { get; set; } = new Basemap();
         public LayerCollection OperationalLayers { get; } = new LayerCollection();
         public IList<FeatureTable> Tables { get; } = new ObservableCollection<FeatureTable>();
-        public IEnumerable<Layer> AllLayers => Basemap.BaseLayers.Concat(OperationalLayers).Concat(Basemap.ReferenceLayers);
+        public IEnumerable<Layer> AllLayers => Basemap.BaseLayers.Concat(OperationalLayers);
         public Viewpoint InitialViewpoint { get; set; }
         public double MinScale { get; set; }
         public double MaxScale { get; set; }
         public double ReferenceScale { get; set; }
         public Item Item { get; internal set; }
 
-        /// <summary>The map's own, else that of its initial viewpoint, else that of its first layer that has one.</summary>
+        /// <summary>That of its initial viewpoint, else that of its first layer that has one.</summary>
         public SpatialReference SpatialReference
         {
-            get { return _sr ?? InitialViewpoint?.TargetGeometry?.SpatialReference ?? AllLayers.Select(l => l.SpatialReference).FirstOrDefault(sr => sr != null); }
+            get { return InitialViewpoint?.TargetGeometry?.SpatialReference ?? AllLayers.Select(l => l.SpatialReference).FirstOrDefault(sr => sr != null); }
         }
 
         /// <summary>Loading loads the layers; without an initial viewpoint the map starts at its layers' full extent.</summary>
@@ -73,23 +64,20 @@ namespace Esri.ArcGISRuntime.Mapping
         public Basemap() { }
         public Basemap(Layer baseLayer) { BaseLayers.Add(baseLayer); }
 
-        public string Name { get; set; }
         public LayerCollection BaseLayers { get; } = new LayerCollection();
-        public LayerCollection ReferenceLayers { get; } = new LayerCollection();
 
         /// <summary>A world street basemap: one tiled layer in Web Mercator. No tiles are fetched.</summary>
         public static Basemap CreateStreets()
         {
             var layer = new ArcGISTiledLayer((Uri)null) { Name = "World Street Map" };
             layer.SetSource(SpatialReferences.WebMercator, WorldWebMercator);
-            return new Basemap(layer) { Name = "Streets" };
+            return new Basemap(layer);
         }
     }
 
     public class Item
     {
         public string Title { get; set; }
-        public string Description { get; set; }
     }
 
     /// <summary>A mobile map package: the stand-in does not read the package format, so it opens with no maps.</summary>
@@ -97,11 +85,9 @@ namespace Esri.ArcGISRuntime.Mapping
     {
         private MobileMapPackage(string path)
         {
-            Path = path;
             Item = new Item { Title = System.IO.Path.GetFileNameWithoutExtension(path) };
         }
 
-        public string Path { get; }
         public Item Item { get; }
         public IReadOnlyList<Map> Maps { get; } = new List<Map>();
 
@@ -122,7 +108,6 @@ namespace Esri.ArcGISRuntime.Mapping
         string Name { get; }
         bool IsVisible { get; set; }
         bool CanChangeVisibility { get; }
-        bool ShowInLegend { get; }
         IReadOnlyList<ILayerContent> SublayerContents { get; }
         bool IsVisibleAtScale(double scale);
     }
@@ -137,11 +122,8 @@ namespace Esri.ArcGISRuntime.Mapping
 
         public string Id { get; set; } = Guid.NewGuid().ToString();
         public string Name { get; set; } = "";
-        public string Description { get; set; }
-        public double Opacity { get; set; } = 1;
         public double MinScale { get; set; }
         public double MaxScale { get; set; }
-        public bool ShowInLegend { get; set; } = true;
         public bool CanChangeVisibility => true;
         public Envelope FullExtent { get; private set; }
         public SpatialReference SpatialReference { get; private set; }
@@ -199,16 +181,8 @@ namespace Esri.ArcGISRuntime.Mapping
     /// <summary>A tiled layer from a tile cache or a service; no tiles are read.</summary>
     public class ArcGISTiledLayer : Layer
     {
-        public ArcGISTiledLayer(Uri uri) { Source = uri; }
-        public ArcGISTiledLayer(TileCache tileCache) { TileCache = tileCache; Name = tileCache.Name; }
-        public Uri Source { get; }
-        public TileCache TileCache { get; }
-    }
-
-    public class ArcGISVectorTiledLayer : Layer
-    {
-        public ArcGISVectorTiledLayer(Uri uri) { Source = uri; }
-        public Uri Source { get; }
+        public ArcGISTiledLayer(Uri uri) { }
+        public ArcGISTiledLayer(TileCache tileCache) { Name = tileCache.Name; }
     }
 
     /// <summary>The basemap layer of a mobile map package.</summary>
@@ -227,7 +201,6 @@ namespace Esri.ArcGISRuntime.Mapping
         {
             FeatureTable = featureTable;
             Name = featureTable.DisplayName ?? featureTable.TableName ?? "";
-            featureTable.Layer = this;
         }
 
         public FeatureTable FeatureTable { get; }
@@ -258,7 +231,6 @@ namespace Esri.ArcGISRuntime.Mapping
         public double MinScale { get; set; }
         public double MaxScale { get; set; }
         public bool CanChangeVisibility => true;
-        public bool ShowInLegend => true;
         public IList<ArcGISSublayer> Sublayers { get; } = new ObservableCollection<ArcGISSublayer>();
         public IReadOnlyList<ILayerContent> SublayerContents => Sublayers.Cast<ILayerContent>().ToList();
 

@@ -52,11 +52,6 @@ namespace Esri.ArcGISRuntime.Symbology
 
     public class TextSymbol : Symbol
     {
-        public TextSymbol() { }
-        public TextSymbol(string text, Color color, double size, HorizontalAlignment horizontalAlignment, VerticalAlignment verticalAlignment)
-        {
-            Text = text; Color = color; Size = size; HorizontalAlignment = horizontalAlignment; VerticalAlignment = verticalAlignment;
-        }
         public string Text { get; set; }
         public Color Color { get; set; } = Color.Black;
         public double Size { get; set; } = 8;
@@ -69,9 +64,6 @@ namespace Esri.ArcGISRuntime.Symbology
         public double Angle { get; set; }
         public double OffsetX { get; set; }
         public double OffsetY { get; set; }
-        public Color BackgroundColor { get; set; } = Color.Transparent;
-        public Color OutlineColor { get; set; } = Color.Transparent;
-        public double OutlineWidth { get; set; }
         public Color HaloColor { get; set; } = Color.Transparent;
         public double HaloWidth { get; set; }
 
@@ -98,8 +90,6 @@ namespace Esri.ArcGISRuntime.Symbology
     {
         private PictureMarkerSymbol(byte[] image) { Image = image; }
         public byte[] Image { get; }
-        public double Width { get; set; }
-        public double Height { get; set; }
 
         /// <summary>Reads the picture from the stream; it is kept, not decoded.</summary>
         public static async Task<PictureMarkerSymbol> CreateAsync(Stream stream)

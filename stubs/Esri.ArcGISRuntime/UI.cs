@@ -15,51 +15,22 @@ namespace Esri.ArcGISRuntime.UI
     public class Graphic
     {
         public Graphic() { }
-        public Graphic(Geometry.Geometry geometry) { Geometry = geometry; }
         public Graphic(Geometry.Geometry geometry, Symbol symbol) { Geometry = geometry; Symbol = symbol; }
-        public Graphic(Geometry.Geometry geometry, IEnumerable<KeyValuePair<string, object>> attributes, Symbol symbol = null)
-        {
-            Geometry = geometry; Symbol = symbol;
-            foreach (var kv in attributes) Attributes[kv.Key] = kv.Value;
-        }
         public Geometry.Geometry Geometry { get; set; }
         public Symbol Symbol { get; set; }
         public IDictionary<string, object> Attributes { get; } = new Dictionary<string, object>();
-        public bool IsVisible { get; set; } = true;
-        public bool IsSelected { get; set; }
-        public int ZIndex { get; set; }
-        public GraphicsOverlay GraphicsOverlay { get; internal set; }
     }
 
     public class GraphicCollection : ObservableCollection<Graphic>
     {
-        private readonly GraphicsOverlay _owner;
-        internal GraphicCollection(GraphicsOverlay owner) { _owner = owner; }
-        protected override void InsertItem(int index, Graphic item)
-        {
-            item.GraphicsOverlay = _owner;
-            base.InsertItem(index, item);
-        }
-        public void AddRange(IEnumerable<Graphic> graphics)
-        {
-            foreach (var g in graphics) Add(g);
-        }
     }
 
     public class GraphicsOverlay
     {
-        public GraphicsOverlay() { Graphics = new GraphicCollection(this); }
         public string Id { get; set; }
-        public GraphicCollection Graphics { get; }
-        public bool IsVisible { get; set; } = true;
-        public double Opacity { get; set; } = 1;
+        public GraphicCollection Graphics { get; } = new GraphicCollection();
         public IList<Mapping.LabelDefinition> LabelDefinitions { get; } = new List<Mapping.LabelDefinition>();
         public bool LabelsEnabled { get; set; }
-        public IEnumerable<Graphic> SelectedGraphics => Graphics.Where(g => g.IsSelected);
-        public void ClearSelection()
-        {
-            foreach (var g in Graphics) g.IsSelected = false;
-        }
     }
 
     public class GraphicsOverlayCollection : ObservableCollection<GraphicsOverlay>
@@ -73,16 +44,8 @@ namespace Esri.ArcGISRuntime.UI
 
     public class BackgroundGrid
     {
-        public BackgroundGrid() { }
-        public BackgroundGrid(Color color, Color gridLineColor, double gridLineWidth, double gridSize)
-        {
-            Color = color; GridLineColor = gridLineColor; GridLineWidth = gridLineWidth; GridSize = gridSize;
-        }
         public Color Color { get; set; } = Color.White;
         public Color GridLineColor { get; set; } = Color.LightGray;
-        public double GridLineWidth { get; set; } = 0.1;
-        public double GridSize { get; set; } = 10;
-        public bool IsVisible { get; set; } = true;
     }
 
     public class MapViewInteractionOptions
@@ -91,8 +54,6 @@ namespace Esri.ArcGISRuntime.UI
         public bool IsPanEnabled { get; set; } = true;
         public bool IsZoomEnabled { get; set; } = true;
         public bool IsRotateEnabled { get; set; } = true;
-        public bool IsMagnifierEnabled { get; set; }
-        public bool IsFlickEnabled { get; set; } = true;
     }
 
     public enum DrawStatus { InProgress = 0, Completed = 1 }
@@ -216,12 +177,6 @@ namespace Esri.ArcGISRuntime.UI
             Geometry = null;
             _tcs = new TaskCompletionSource<Geometry.Geometry>();
             return _tcs.Task;
-        }
-
-        public void ClearGeometry()
-        {
-            _points.Clear();
-            RaiseChanged();
         }
 
         internal void AddPoint(MapPoint point)
