@@ -108,7 +108,6 @@ namespace Esri.ArcGISRuntime.Geometry
 
     public class Multipoint : Geometry
     {
-        public Multipoint(IEnumerable<MapPoint> points) : this(points, points.FirstOrDefault()?.SpatialReference) { }
         public Multipoint(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(spatialReference)
         {
             Points = points.ToList();
@@ -169,7 +168,6 @@ namespace Esri.ArcGISRuntime.Geometry
 
     public class Polyline : Multipart
     {
-        public Polyline(IEnumerable<MapPoint> points) : this(points, points.FirstOrDefault()?.SpatialReference) { }
         public Polyline(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(new[] { points }, spatialReference) { }
         public Polyline(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference) { }
         public override GeometryType GeometryType => GeometryType.Polyline;
@@ -181,7 +179,6 @@ namespace Esri.ArcGISRuntime.Geometry
 
     public class Polygon : Multipart
     {
-        public Polygon(IEnumerable<MapPoint> points) : this(points, points.FirstOrDefault()?.SpatialReference) { }
         public Polygon(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(new[] { points }, spatialReference) { }
         public Polygon(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(parts, spatialReference) { }
         public override GeometryType GeometryType => GeometryType.Polygon;
