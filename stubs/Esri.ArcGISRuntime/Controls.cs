@@ -1,7 +1,7 @@
 // Stand-in for the mapping runtime's map control (Esri.ArcGISRuntime.UI.Controls): a WPF Control
 // that draws nothing. It keeps a viewpoint (centre and scale) and converts between screen and map
 // positions from it; a click is a tap at the map position under the mouse, and taps feed the
-// sketch editor.
+// sketch editor while it is enabled.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -160,12 +160,17 @@ namespace Esri.ArcGISRuntime.UI.Controls
             return Task.FromResult(new RuntimeImage(new byte[w * h * 4], w, h));
         }
 
+        /// <summary>
+        /// Navigation completes at once; drawing completes later on the dispatcher, after a caller
+        /// awaiting the navigation has gone on.
+        /// </summary>
         protected void RaiseNavigation()
         {
             UpdateOverlays();
             DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.InProgress));
             NavigationCompleted?.Invoke(this, EventArgs.Empty);
-            DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.Completed));
+            Dispatcher.BeginInvoke(new Action(() => DrawStatusChanged?.Invoke(this, new DrawStatusChangedEventArgs(DrawStatus.Completed))),
+                DispatcherPriority.Background);
         }
 
         protected void RaiseSpatialReferenceChanged() => SpatialReferenceChanged?.Invoke(this, EventArgs.Empty);
@@ -260,8 +265,8 @@ namespace Esri.ArcGISRuntime.UI.Controls
         private double MetersPerUnit => SpatialReference != null && SpatialReference.IsGeographic ? MetersPerDegree : 1;
 
         /// <summary>
-        /// Moves the view to the viewpoint. As in the runtime, navigation completes later, after the
-        /// dispatcher has laid out and rendered what is pending.
+        /// Moves the view to the viewpoint once the dispatcher has laid out and rendered what is
+        /// pending. As in the runtime, drawing completes after the viewpoint is set.
         /// </summary>
         public async Task<bool> SetViewpointAsync(Viewpoint viewpoint)
         {
@@ -329,7 +334,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
 
         protected override void OnTapped(GeoViewInputEventArgs e)
         {
-            if (SketchEditor.IsActive && !SketchEditor.IsDragMode && e.Location != null) SketchEditor.AddPoint(e.Location);
+            if (SketchEditor.TakesInput && !SketchEditor.IsDragMode && e.Location != null) SketchEditor.AddPoint(e.Location);
         }
 
         #region Mouse: a click is a tap; a drag pans, or draws a box or a freehand sketch; the wheel zooms
@@ -337,11 +342,13 @@ namespace Esri.ArcGISRuntime.UI.Controls
         private Point? _ptDown;
         private MapPoint _centerDown;
         private bool _bDragged;
+        private int _iClickCount;
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
             _ptDown = e.GetPosition(this);
+            _iClickCount = e.ClickCount;
             _centerDown = _center;
             _bDragged = false;
             CaptureMouse();
@@ -356,7 +363,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
             if (!_bDragged && Math.Abs(pos.X - down.X) < 4 && Math.Abs(pos.Y - down.Y) < 4) return;
             bool bFirst = !_bDragged;
             _bDragged = true;
-            if (SketchEditor.IsActive && SketchEditor.IsDragMode)
+            if (SketchEditor.TakesInput && SketchEditor.IsDragMode)
             {
                 if (SketchEditor.IsFreehand)
                 {
@@ -381,10 +388,11 @@ namespace Esri.ArcGISRuntime.UI.Controls
             var pos = e.GetPosition(this);
             if (!_bDragged)
             {
-                RaiseTapped(pos);
+                // The second click of a double-click is the double tap, not another tap.
+                if (_iClickCount < 2) RaiseTapped(pos);
                 return;
             }
-            if (SketchEditor.IsActive && SketchEditor.IsDragMode)
+            if (SketchEditor.TakesInput && SketchEditor.IsDragMode)
             {
                 if (SketchEditor.IsFreehand)
                     SketchEditor.CompleteCommand.Execute(null);
@@ -409,7 +417,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
 
         protected override void OnDoubleTapped(GeoViewInputEventArgs e)
         {
-            if (SketchEditor.CompleteCommand.CanExecute(null)) SketchEditor.CompleteCommand.Execute(null);
+            if (SketchEditor.IsEnabled && SketchEditor.CompleteCommand.CanExecute(null)) SketchEditor.CompleteCommand.Execute(null);
         }
     }
 }

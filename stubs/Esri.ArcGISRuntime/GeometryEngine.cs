@@ -194,10 +194,32 @@ namespace Esri.ArcGISRuntime.Geometry
                     return Factory.CreateMultiLineString(l.Parts.Where(p => p.PointCount > 1)
                         .Select(p => Factory.CreateLineString(p.Points.Select(Coord).ToArray())).ToArray());
                 case Polygon g:
-                    var rings = g.Parts.Where(p => p.PointCount > 2).Select(p => Factory.CreatePolygon(Ring(p.Points))).ToArray();
-                    return rings.Length == 1 ? (Nts.Geometry)rings[0] : Factory.CreateMultiPolygon(rings).Buffer(0);
+                    return PolygonToNts(g);
             }
             throw new ArgumentException("Unsupported geometry");
+        }
+
+        /// <summary>
+        /// Each outer ring with its holes: a ring inside another ring is its hole, and a ring inside a
+        /// hole is an outer ring again.
+        /// </summary>
+        private static Nts.Geometry PolygonToNts(Polygon g)
+        {
+            // Largest first, so that the last earlier ring that covers a ring is the one it lies in.
+            var rings = g.Parts.Where(p => p.PointCount > 2).Select(p => Factory.CreatePolygon(Ring(p.Points)))
+                .OrderByDescending(r => r.Area).ToList();
+            var holes = rings.Select(r => (List<Nts.LinearRing>)null).ToList();
+            for (int i = 0; i < rings.Count; i++)
+            {
+                int parent = -1;
+                for (int j = 0; j < i; j++)
+                    if (rings[j].Covers(rings[i])) parent = j;
+                if (parent >= 0 && holes[parent] != null) holes[parent].Add(rings[i].Shell);
+                else holes[i] = new List<Nts.LinearRing>();
+            }
+            var polygons = Enumerable.Range(0, rings.Count).Where(i => holes[i] != null)
+                .Select(i => Factory.CreatePolygon(rings[i].Shell, holes[i].ToArray())).ToArray();
+            return polygons.Length == 1 ? (Nts.Geometry)polygons[0] : Factory.CreateMultiPolygon(polygons).Buffer(0);
         }
 
         private static Nts.Coordinate Coord(MapPoint p) => new Nts.Coordinate(p.X, p.Y);

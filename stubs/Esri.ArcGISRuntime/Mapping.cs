@@ -1,10 +1,14 @@
 // Stand-in for the mapping runtime's maps and layers (Esri.ArcGISRuntime.Mapping): maps, basemaps
-// and layers hold their properties and collections; data sources load empty.
+// and layers hold their properties and collections; data sources load empty, but for a map image
+// layer, which reads its service's description.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 
@@ -213,13 +217,69 @@ namespace Esri.ArcGISRuntime.Mapping
         }
     }
 
-    /// <summary>A map service layer; the stand-in reads no service, so it loads with no sublayers.</summary>
+    /// <summary>
+    /// A map service layer. Loading reads the service's description (its URL with ?f=json): its spatial
+    /// reference, full extent and sublayers; a failed request fails the load. Nothing is drawn.
+    /// </summary>
     public class ArcGISMapImageLayer : Layer
     {
         public ArcGISMapImageLayer(Uri uri) { Source = uri; }
         public Uri Source { get; }
         public IList<ArcGISSublayer> Sublayers { get; } = new ObservableCollection<ArcGISSublayer>();
         public override IReadOnlyList<ILayerContent> SublayerContents => Sublayers.Cast<ILayerContent>().ToList();
+
+        protected override async Task OnLoadAsync()
+        {
+            string json;
+            using (var client = new WebClient())
+                json = await client.DownloadStringTaskAsync(Source.ToString().TrimEnd('/') + "?f=json");
+            var service = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(json) as Dictionary<string, object>;
+            if (service == null || service.ContainsKey("error"))
+                throw new WebException("The map service gave no description: " + Source);
+
+            var sr = ReadSpatialReference(service.TryGetValue("spatialReference", out object o) ? o : null);
+            if (service.TryGetValue("fullExtent", out o) && o is Dictionary<string, object> ext)
+            {
+                var extSr = ReadSpatialReference(ext.TryGetValue("spatialReference", out o) ? o : null) ?? sr;
+                SetSource(sr ?? extSr, new Envelope(Number(ext, "xmin"), Number(ext, "ymin"), Number(ext, "xmax"), Number(ext, "ymax"), extSr));
+            }
+            else SetSource(sr, null);
+
+            // Each sublayer goes under its parent (parentLayerId), or at the top for -1.
+            var layers = (service.TryGetValue("layers", out o) ? o as object[] : null) ?? new object[0];
+            var byId = new Dictionary<long, ArcGISMapImageSublayer>();
+            foreach (Dictionary<string, object> l in layers)
+            {
+                byId[(long)Number(l, "id")] = new ArcGISMapImageSublayer((long)Number(l, "id"))
+                {
+                    Name = l.TryGetValue("name", out o) ? Convert.ToString(o, CultureInfo.InvariantCulture) : "",
+                    IsVisible = !l.TryGetValue("defaultVisibility", out o) || Convert.ToBoolean(o, CultureInfo.InvariantCulture),
+                    MinScale = Number(l, "minScale"),
+                    MaxScale = Number(l, "maxScale")
+                };
+            }
+            foreach (Dictionary<string, object> l in layers)
+            {
+                var sub = byId[(long)Number(l, "id")];
+                if (l.TryGetValue("parentLayerId", out o) && o != null && byId.TryGetValue(Convert.ToInt64(o, CultureInfo.InvariantCulture), out var parent))
+                    parent.Sublayers.Add(sub);
+                else Sublayers.Add(sub);
+            }
+        }
+
+        private static double Number(Dictionary<string, object> d, string key)
+        {
+            return d.TryGetValue(key, out object o) && o != null ? Convert.ToDouble(o, CultureInfo.InvariantCulture) : 0;
+        }
+
+        private static SpatialReference ReadSpatialReference(object o)
+        {
+            var d = o as Dictionary<string, object>;
+            if (d == null) return null;
+            if (d.TryGetValue("latestWkid", out o) || d.TryGetValue("wkid", out o))
+                return new SpatialReference(Convert.ToInt32(o, CultureInfo.InvariantCulture));
+            return null;
+        }
     }
 
     /// <summary>A layer of a map service, as the service lists it.</summary>
@@ -244,7 +304,7 @@ namespace Esri.ArcGISRuntime.Mapping
 
     public class ArcGISMapImageSublayer : ArcGISSublayer
     {
-        public ArcGISMapImageSublayer(long id) { Id = id; }
+        internal ArcGISMapImageSublayer(long id) { Id = id; }
     }
 
     /// <summary>How a layer is labelled, kept as its JSON description.</summary>

@@ -151,6 +151,9 @@ namespace Esri.ArcGISRuntime.UI
         internal SpatialReference SpatialReference { get; set; }
         internal bool IsActive => _tcs != null;
 
+        /// <summary>Whether the view's taps and drags go to the sketch: only while it is started and enabled.</summary>
+        internal bool TakesInput => IsActive && IsEnabled;
+
         /// <summary>Modes drawn by dragging: boxes and shapes from two corners, and freehand lines.</summary>
         internal bool IsDragMode => IsFreehand || CreationMode == SketchCreationMode.Rectangle || CreationMode == SketchCreationMode.Square
             || CreationMode == SketchCreationMode.Circle;

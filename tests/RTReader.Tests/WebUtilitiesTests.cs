@@ -216,6 +216,8 @@ namespace RTReader.Tests
         {
             var answers = new Dictionary<string, string>
             {
+                [""] = "{\"spatialReference\":{\"wkid\":102100,\"latestWkid\":3857}," +
+                    "\"layers\":[{\"id\":8,\"name\":\"Land\",\"parentLayerId\":-1,\"defaultVisibility\":true},{\"id\":1,\"name\":\"Parcels\",\"parentLayerId\":8,\"defaultVisibility\":true}]}",
                 ["/1"] = ParcelsLayer,
                 ["/1/query"] = "{\"features\":[{\"attributes\":{\"OBJECTID\":7,\"OWNER\":\"Smith\"}}]}",
                 ["/1/queryRelatedRecords"] = "{\"relatedRecordGroups\":[{\"objectId\":7,\"relatedRecords\":[{\"attributes\":{\"NAME\":\"Smith\"}}]}]}"
@@ -223,9 +225,6 @@ namespace RTReader.Tests
             using (var service = new LocalMapService(answers))
             {
                 var mapLayer = new Esri.ArcGISRuntime.Mapping.ArcGISMapImageLayer(new Uri(service.Url));
-                var group = new Esri.ArcGISRuntime.Mapping.ArcGISMapImageSublayer(8);
-                group.Sublayers.Add(new Esri.ArcGISRuntime.Mapping.ArcGISMapImageSublayer(1));
-                mapLayer.Sublayers.Add(group);
                 var map = new Esri.ArcGISRuntime.Mapping.Map();
                 map.OperationalLayers.Add(mapLayer);
                 map.OperationalLayers.Add(new Esri.ArcGISRuntime.Mapping.GroupLayer());
@@ -237,7 +236,7 @@ namespace RTReader.Tests
                 Assert.Equal("OWNER", parcels.DisplayField);
                 Assert.True(parcels.HasAttachments);
                 Assert.True(parcels.IsVisible(5000));
-                group.IsVisible = false;
+                mapLayer.Sublayers.Single().IsVisible = false;
                 Assert.False(parcels.IsVisible(5000));
 
                 Feature f = (await parcels.Query("OWNER = 'Smith'")).Single();
