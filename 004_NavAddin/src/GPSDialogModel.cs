@@ -29,25 +29,28 @@ namespace NavAddin
         private int _iNumSat = 0;
 
         /// <summary>
-        /// Opens the window once and starts the receiver; later calls show the window again.
+        /// Opens the window once and starts the receiver; later calls show the window again, and
+        /// search again when no receiver was found.
         /// </summary>
         public static async void Open()
         {
-            if (_current != null)
+            GPSDialogModel model = _current;
+            if (model == null)
             {
-                _current.ShowWindow?.Invoke(_current, new EventArgs());
-                return;
+                model = new GPSDialogModel();
+                _current = model;
+                MapApplication.Current.CreateChildWindow("NavAddin", "GPSDialog", model);
             }
-            GPSDialogModel model = new GPSDialogModel();
-            _current = model;
-            MapApplication.Current.CreateChildWindow("NavAddin", "GPSDialog", model);
             model.ShowWindow?.Invoke(model, new EventArgs());
+            if (model._gps != null) return;
 
             model.Status = "Searching for a GPS receiver...";
             model._gps = new GPSLocationProvider();
             bool bFound = await model._gps.InitializeAsync();
             if (!bFound)
             {
+                model._gps.Dispose();
+                model._gps = null;
                 model.Status = "No GPS receiver found.";
                 MapApplication.Current.Message("No GPS receiver found.");
                 return;

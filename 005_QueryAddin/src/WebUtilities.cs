@@ -1,12 +1,13 @@
 /*
  * The map service's REST operations that the query code needs: identify, find, a layer's
  * description, query and related records. Each is an HTTP GET to the service URL with f=json, and
- * the answer is read with JavaScriptSerializer. Features are made on a service feature table of
- * their layer, so that they are ArcGISFeatures of that layer.
+ * the answer is read with JavaScriptSerializer. Each feature is made on a new service feature table
+ * for its layer's URL, so that it is an ArcGISFeature with that layer's id.
  */
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -29,7 +30,7 @@ namespace QueryAddin
 
         /// <summary>
         /// Identifies the features at the geometry in the service's layers, keyed by layer id. An
-        /// empty answer is an empty dictionary.
+        /// empty answer or a failed request is an empty dictionary.
         /// </summary>
         public static async Task<Dictionary<long, List<Feature>>> Identify(string sServiceUrl, WebIdentifyParameters param)
         {
@@ -48,9 +49,18 @@ namespace QueryAddin
                 ["imageDisplay"] = Num(param.DisplayWidth) + "," + Num(param.DisplayHeight) + "," + Num(param.DPI),
                 ["returnGeometry"] = param.ReturnGeometry ? "true" : "false"
             };
-            Dictionary<string, object> answer = await Request(sServiceUrl.TrimEnd('/') + "/identify", args);
-
             var results = new Dictionary<long, List<Feature>>();
+            Dictionary<string, object> answer;
+            try
+            {
+                answer = await Request(sServiceUrl.TrimEnd('/') + "/identify", args);
+            }
+            catch (Exception excep)
+            {
+                Debug.WriteLine("WebUtilities.Identify: " + excep.Message);
+                return results;
+            }
+
             foreach (Dictionary<string, object> item in List(answer, "results"))
             {
                 long iLayer = Convert.ToInt64(item["layerId"], CultureInfo.InvariantCulture);
@@ -62,7 +72,7 @@ namespace QueryAddin
 
         /// <summary>
         /// Finds the search text in the service's layers, keyed by layer id. An empty answer is an
-        /// empty dictionary.
+        /// empty dictionary, a failed request null.
         /// </summary>
         public static async Task<Dictionary<long, List<WebFindResult>>> Find(string sServiceUrl, WebFindParameters param)
         {
@@ -75,7 +85,16 @@ namespace QueryAddin
             };
             if (param.Fields != null && param.Fields.Count > 0)
                 args["searchFields"] = string.Join(",", param.Fields);
-            Dictionary<string, object> answer = await Request(sServiceUrl.TrimEnd('/') + "/find", args);
+            Dictionary<string, object> answer;
+            try
+            {
+                answer = await Request(sServiceUrl.TrimEnd('/') + "/find", args);
+            }
+            catch (Exception excep)
+            {
+                Debug.WriteLine("WebUtilities.Find: " + excep.Message);
+                return null;
+            }
 
             var results = new Dictionary<long, List<WebFindResult>>();
             foreach (Dictionary<string, object> item in List(answer, "results"))
