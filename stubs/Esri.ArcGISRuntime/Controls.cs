@@ -18,8 +18,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
 {
     public sealed class GeoViewInputEventArgs : EventArgs
     {
-        internal GeoViewInputEventArgs(Point position, MapPoint location) { Position = position; Location = location; }
-        public Point Position { get; }
+        internal GeoViewInputEventArgs(MapPoint location) { Location = location; }
         public MapPoint Location { get; }
         public bool Handled { get; set; }
     }
@@ -27,7 +26,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
     /// <summary>The elements shown over the view, each at its ViewOverlayAnchor.</summary>
     public class OverlayItemsControl : ItemsControl
     {
-        public OverlayItemsControl()
+        internal OverlayItemsControl()
         {
             ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(OverlayPanel)));
         }
@@ -37,7 +36,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
     }
 
     /// <summary>Places each element at the screen position of its anchor, by its alignment.</summary>
-    public class OverlayPanel : Panel
+    internal class OverlayPanel : Panel
     {
         protected override Size MeasureOverride(Size availableSize)
         {
@@ -84,8 +83,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
     /// <summary>What an identify found in a layer (its features, and for a service its sublayers).</summary>
     public class IdentifyLayerResult
     {
-        internal IdentifyLayerResult(ILayerContent layerContent) { LayerContent = layerContent; }
-        public ILayerContent LayerContent { get; }
+        internal IdentifyLayerResult() { }
         public IReadOnlyList<Data.Feature> GeoElements { get; } = new List<Data.Feature>();
         public IReadOnlyList<IdentifyLayerResult> SublayerResults { get; } = new List<IdentifyLayerResult>();
     }
@@ -94,7 +92,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
     {
         private const double DefaultViewWidth = 800, DefaultViewHeight = 600;
 
-        public static readonly DependencyProperty ViewOverlayAnchorProperty = DependencyProperty.RegisterAttached(
+        private static readonly DependencyProperty ViewOverlayAnchorProperty = DependencyProperty.RegisterAttached(
             "ViewOverlayAnchor", typeof(MapPoint), typeof(GeoView), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsParentArrange));
 
         static GeoView()
@@ -180,7 +178,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
         /// <summary>Raises GeoViewTapped for a click at the position; returns whether a handler took it.</summary>
         protected bool RaiseTapped(Point position)
         {
-            var args = new GeoViewInputEventArgs(position, ScreenToMap(position));
+            var args = new GeoViewInputEventArgs(ScreenToMap(position));
             GeoViewTapped?.Invoke(this, args);
             if (!args.Handled) OnTapped(args);
             return args.Handled;
@@ -190,7 +188,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
         {
             base.OnMouseDoubleClick(e);
             var pos = e.GetPosition(this);
-            var args = new GeoViewInputEventArgs(pos, ScreenToMap(pos));
+            var args = new GeoViewInputEventArgs(ScreenToMap(pos));
             GeoViewDoubleTapped?.Invoke(this, args);
             if (!args.Handled) OnDoubleTapped(args);
         }
@@ -314,7 +312,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
         /// <summary>The stand-in's layers hold no features, so an identify finds nothing.</summary>
         public Task<IdentifyLayerResult> IdentifyLayerAsync(Layer layer, Point screenPoint, double tolerance, bool returnPopupsOnly, long maximumResults)
         {
-            return Task.FromResult(new IdentifyLayerResult(layer));
+            return Task.FromResult(new IdentifyLayerResult());
         }
 
         public Point LocationToScreen(MapPoint mapPoint)
@@ -337,7 +335,7 @@ namespace Esri.ArcGISRuntime.UI.Controls
             if (SketchEditor.TakesInput && !SketchEditor.IsDragMode && e.Location != null) SketchEditor.AddPoint(e.Location);
         }
 
-        #region Mouse: a click is a tap; a drag pans, or draws a box or a freehand sketch; the wheel zooms
+        #region Mouse: a click is a tap; a drag pans, or draws a box or a freehand sketch
 
         private Point? _ptDown;
         private MapPoint _centerDown;
@@ -372,7 +370,6 @@ namespace Esri.ArcGISRuntime.UI.Controls
                 }
                 return;
             }
-            if (!InteractionOptions.IsEnabled || !InteractionOptions.IsPanEnabled) return;
             double upp = UnitsPerPixel;
             _center = new MapPoint(_centerDown.X - (pos.X - down.X) * upp, _centerDown.Y + (pos.Y - down.Y) * upp, SpatialReference);
             UpdateOverlays();
@@ -404,13 +401,6 @@ namespace Esri.ArcGISRuntime.UI.Controls
                 return;
             }
             if (_center != _centerDown) RaiseNavigation();
-        }
-
-        protected override void OnMouseWheel(MouseWheelEventArgs e)
-        {
-            base.OnMouseWheel(e);
-            if (_center == null || !InteractionOptions.IsEnabled || !InteractionOptions.IsZoomEnabled) return;
-            _ = SetViewpointScaleAsync(e.Delta > 0 ? _scale / 2 : _scale * 2);
         }
 
         #endregion

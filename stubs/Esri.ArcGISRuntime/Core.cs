@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Esri.ArcGISRuntime
 {
-    public enum LicenseStatus { Invalid = 0, Expired = 1, LoginRequired = 2, Valid = 3 }
+    public enum LicenseStatus { Invalid = 0 }
 
     public sealed class LicenseResult
     {
@@ -35,38 +35,26 @@ namespace Esri.ArcGISRuntime
     }
 
     /// <summary>Base of the stand-in's loadable objects: loading marks them loaded.</summary>
-    public abstract class LoadableBase : ILoadable, System.ComponentModel.INotifyPropertyChanged
+    public abstract class LoadableBase : ILoadable
     {
         public LoadStatus LoadStatus { get; private set; } = LoadStatus.NotLoaded;
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         public virtual async Task LoadAsync()
         {
             if (LoadStatus == LoadStatus.Loaded) return;
-            SetStatus(LoadStatus.Loading);
+            LoadStatus = LoadStatus.Loading;
             try
             {
                 await OnLoadAsync();
-                SetStatus(LoadStatus.Loaded);
+                LoadStatus = LoadStatus.Loaded;
             }
             catch (Exception)
             {
-                SetStatus(LoadStatus.FailedToLoad);
+                LoadStatus = LoadStatus.FailedToLoad;
                 throw;
             }
         }
 
         protected virtual Task OnLoadAsync() => Task.FromResult(0);
-
-        protected void RaisePropertyChanged(string name)
-        {
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
-        }
-
-        private void SetStatus(LoadStatus status)
-        {
-            LoadStatus = status;
-            RaisePropertyChanged(nameof(LoadStatus));
-        }
     }
 }

@@ -16,12 +16,11 @@ namespace Esri.ArcGISRuntime.Data
             : this(fieldType, name, alias, length, null, true, true) { }
         public Field(FieldType fieldType, string name, string alias, int length, Domain domain, bool isEditable, bool isNullable)
         {
-            FieldType = fieldType; Name = name; Alias = alias; Length = length; Domain = domain;
+            FieldType = fieldType; Name = name; Alias = alias; Domain = domain;
         }
         public FieldType FieldType { get; }
         public string Name { get; }
         public string Alias { get; }
-        public int Length { get; }
         public Domain Domain { get; }
     }
 
@@ -97,8 +96,8 @@ namespace Esri.ArcGISRuntime.Data
         public Task<System.IO.Stream> FetchDataAsync() => Task.FromResult<System.IO.Stream>(new System.IO.MemoryStream());
     }
 
-    public enum SpatialRelationship { Unknown = -1, Relate, Equals, Disjoint, Intersects, Touches, Crosses, Within, Contains, Overlaps, EnvelopeIntersects, IndexIntersects }
-    public enum QueryFeatureFields { IdsOnly, Minimum, LoadAll }
+    public enum SpatialRelationship { Intersects }
+    public enum QueryFeatureFields { LoadAll }
 
     public class QueryParameters
     {
@@ -119,8 +118,7 @@ namespace Esri.ArcGISRuntime.Data
 
     public class RelatedQueryParameters
     {
-        public RelatedQueryParameters(ArcGISServices.RelationshipInfo relationshipInfo) { RelationshipInfo = relationshipInfo; }
-        public ArcGISServices.RelationshipInfo RelationshipInfo { get; }
+        public RelatedQueryParameters(ArcGISServices.RelationshipInfo relationshipInfo) { }
     }
 
     public class RelatedFeatureQueryResult : FeatureQueryResult
@@ -139,7 +137,7 @@ namespace Esri.ArcGISRuntime.Data
         {
             Name = System.IO.Path.GetFileNameWithoutExtension(path.TrimEnd('\\', '/'));
         }
-        public string Name { get; }
+        internal string Name { get; }
     }
 
     /// <summary>A table of features; the stand-in reads no data source, so a query finds no rows.</summary>
@@ -148,10 +146,7 @@ namespace Esri.ArcGISRuntime.Data
         public string TableName { get; set; }
         public string DisplayName { get; set; }
         public GeometryType GeometryType { get; protected set; } = GeometryType.Unknown;
-        public SpatialReference SpatialReference { get; protected set; }
-        public Envelope Extent { get; protected set; }
-        public IReadOnlyList<Field> Fields { get; protected set; } = new List<Field>();
-        public bool HasGeometry => GeometryType != GeometryType.Unknown;
+        internal IReadOnlyList<Field> Fields { get; } = new List<Field>();
         public bool IsPopupEnabled { get; set; }
         public Mapping.Popups.PopupDefinition PopupDefinition { get; set; }
 

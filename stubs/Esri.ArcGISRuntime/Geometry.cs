@@ -10,7 +10,7 @@ namespace Esri.ArcGISRuntime.Geometry
 {
     public enum GeometryType { Unknown = -1, Point = 1, Envelope = 2, Polyline = 3, Polygon = 4, Multipoint = 5 }
 
-    public enum GeometryDimension { Point = 0, Curve = 1, Area = 2, Unknown = -1 }
+    public enum GeometryDimension { Point = 0, Curve = 1, Area = 2 }
 
     public abstract class Geometry
     {
@@ -42,16 +42,11 @@ namespace Esri.ArcGISRuntime.Geometry
 
         internal abstract IEnumerable<MapPoint> AllPoints { get; }
         internal abstract Geometry MapPoints(Func<MapPoint, MapPoint> map, SpatialReference sr);
-
-        public override string ToString()
-        {
-            return GeometryType + " " + string.Join(" ", AllPoints.Select(p => p.X + "," + p.Y));
-        }
     }
 
     public class MapPoint : Geometry
     {
-        public MapPoint(double x, double y) : this(x, y, null) { }
+        internal MapPoint(double x, double y) : this(x, y, null) { }
         public MapPoint(double x, double y, SpatialReference spatialReference) : base(spatialReference)
         {
             X = x; Y = y;
@@ -126,15 +121,13 @@ namespace Esri.ArcGISRuntime.Geometry
     /// <summary>A part of a polyline or polygon: a path or ring of points.</summary>
     public class ReadOnlyPart
     {
-        public ReadOnlyPart(IEnumerable<MapPoint> points, SpatialReference spatialReference)
+        internal ReadOnlyPart(IEnumerable<MapPoint> points)
         {
             Points = points.ToList();
-            SpatialReference = spatialReference;
         }
         public IReadOnlyList<MapPoint> Points { get; }
-        public SpatialReference SpatialReference { get; }
         public int PointCount => Points.Count;
-        public MapPoint EndPoint => Points.LastOrDefault();
+        internal MapPoint EndPoint => Points.LastOrDefault();
     }
 
     public class ReadOnlyPartCollection : List<ReadOnlyPart>
@@ -149,16 +142,17 @@ namespace Esri.ArcGISRuntime.Geometry
         public MapPoint EndPoint { get; }
     }
 
+    /// <summary>The stand-in builds no segments.</summary>
     public class LineSegment : Segment
     {
-        public LineSegment(MapPoint start, MapPoint end) : base(start, end) { }
+        private LineSegment() : base(null, null) { }
     }
 
     public abstract class Multipart : Geometry
     {
         protected Multipart(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference spatialReference) : base(spatialReference)
         {
-            Parts = new ReadOnlyPartCollection(parts.Select(p => new ReadOnlyPart(p, spatialReference)));
+            Parts = new ReadOnlyPartCollection(parts.Select(p => new ReadOnlyPart(p)));
         }
         public ReadOnlyPartCollection Parts { get; }
         public override bool IsEmpty => Parts.All(p => p.PointCount == 0);
@@ -191,9 +185,7 @@ namespace Esri.ArcGISRuntime.Geometry
     /// <summary>A part that a builder edits.</summary>
     public class Part : List<MapPoint>
     {
-        public Part(SpatialReference spatialReference) { SpatialReference = spatialReference; }
-        public Part(IEnumerable<MapPoint> points, SpatialReference spatialReference) : base(points) { SpatialReference = spatialReference; }
-        public SpatialReference SpatialReference { get; }
+        internal Part() { }
         public int PointCount => Count;
         public void AddPoint(MapPoint point) => Add(point);
         public void RemovePoint(int index) => RemoveAt(index);
@@ -206,23 +198,17 @@ namespace Esri.ArcGISRuntime.Geometry
     public abstract class GeometryBuilder<T> where T : Geometry
     {
         protected GeometryBuilder(SpatialReference spatialReference) { SpatialReference = spatialReference; }
-        public SpatialReference SpatialReference { get; }
+        internal SpatialReference SpatialReference { get; }
         public abstract T ToGeometry();
     }
 
     public abstract class MultipartBuilder<T> : GeometryBuilder<T> where T : Multipart
     {
         protected MultipartBuilder(SpatialReference spatialReference) : base(spatialReference) { }
-        protected MultipartBuilder(T geometry) : base(geometry.SpatialReference)
-        {
-            foreach (var part in geometry.Parts)
-                Parts.Add(new Part(part.Points, geometry.SpatialReference));
-        }
         public PartCollection Parts { get; } = new PartCollection();
-        public void AddPart(IEnumerable<MapPoint> points) => Parts.Add(new Part(points, SpatialReference));
         public void AddPart(IEnumerable<Segment> segments)
         {
-            var part = new Part(SpatialReference);
+            var part = new Part();
             foreach (var seg in segments)
             {
                 if (part.Count == 0) part.Add(seg.StartPoint);
@@ -232,7 +218,7 @@ namespace Esri.ArcGISRuntime.Geometry
         }
         public void AddPoint(MapPoint point)
         {
-            if (Parts.Count == 0) Parts.Add(new Part(SpatialReference));
+            if (Parts.Count == 0) Parts.Add(new Part());
             Parts[Parts.Count - 1].Add(point);
         }
         public void AddPoint(double x, double y) => AddPoint(new MapPoint(x, y, SpatialReference));
@@ -242,14 +228,12 @@ namespace Esri.ArcGISRuntime.Geometry
     public class PolylineBuilder : MultipartBuilder<Polyline>
     {
         public PolylineBuilder(SpatialReference spatialReference) : base(spatialReference) { }
-        public PolylineBuilder(Polyline polyline) : base(polyline) { }
         public override Polyline ToGeometry() => new Polyline(PartPoints, SpatialReference);
     }
 
     public class PolygonBuilder : MultipartBuilder<Polygon>
     {
         public PolygonBuilder(SpatialReference spatialReference) : base(spatialReference) { }
-        public PolygonBuilder(Polygon polygon) : base(polygon) { }
         public override Polygon ToGeometry() => new Polygon(PartPoints, SpatialReference);
     }
 
@@ -260,13 +244,13 @@ namespace Esri.ArcGISRuntime.Geometry
         {
             SetXY(envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax);
         }
-        public double XMin { get; set; } = double.NaN;
-        public double YMin { get; set; } = double.NaN;
-        public double XMax { get; set; } = double.NaN;
-        public double YMax { get; set; } = double.NaN;
+        private double XMin { get; set; } = double.NaN;
+        private double YMin { get; set; } = double.NaN;
+        private double XMax { get; set; } = double.NaN;
+        private double YMax { get; set; } = double.NaN;
         public double Width => XMax - XMin;
         public double Height => YMax - YMin;
-        public void SetXY(double xMin, double yMin, double xMax, double yMax)
+        private void SetXY(double xMin, double yMin, double xMax, double yMax)
         {
             XMin = xMin; YMin = yMin; XMax = xMax; YMax = yMax;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the mapping runtime's location types (Esri.ArcGISRuntime.Location and the view's
-// LocationDisplay): a data source that is started and stopped and reports locations, and a display
-// that follows the data source it is given.
+// LocationDisplay): a data source that is started and stopped, and a display that starts and stops
+// the data source it is given. Nothing is drawn, so the locations a source reports are not kept.
 using System;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Geometry;
@@ -11,40 +11,33 @@ namespace Esri.ArcGISRuntime.Location
     {
         public Location(MapPoint position, double horizontalAccuracy, double velocity, double course, bool isLastKnown)
         {
-            Position = position; HorizontalAccuracy = horizontalAccuracy; Velocity = velocity; Course = course; IsLastKnown = isLastKnown;
         }
-        public MapPoint Position { get; }
-        public double HorizontalAccuracy { get; }
-        public double Velocity { get; }
-        public double Course { get; }
-        public bool IsLastKnown { get; }
     }
 
     public abstract class LocationDataSource
     {
-        public bool IsStarted { get; private set; }
-        public event EventHandler<Location> LocationChanged;
+        private bool _bStarted;
 
-        public async Task StartAsync()
+        internal async Task StartAsync()
         {
-            if (IsStarted) return;
+            if (_bStarted) return;
             await OnStartAsync();
-            IsStarted = true;
+            _bStarted = true;
         }
 
         public async Task StopAsync()
         {
-            if (!IsStarted) return;
+            if (!_bStarted) return;
             await OnStopAsync();
-            IsStarted = false;
+            _bStarted = false;
         }
 
         protected abstract Task OnStartAsync();
         protected abstract Task OnStopAsync();
 
+        /// <summary>The display draws nothing, so a new location goes nowhere.</summary>
         protected void UpdateLocation(Location location)
         {
-            LocationChanged?.Invoke(this, location);
         }
     }
 }
@@ -53,24 +46,12 @@ namespace Esri.ArcGISRuntime.UI
 {
     using Esri.ArcGISRuntime.Location;
 
-    /// <summary>Shows the locations of its data source on the view (the stand-in keeps the last one).</summary>
+    /// <summary>Shows the locations of its data source on the view (the stand-in draws nothing).</summary>
     public class LocationDisplay
     {
-        private LocationDataSource _source;
         private bool _bEnabled;
 
-        public LocationDataSource DataSource
-        {
-            get { return _source; }
-            set
-            {
-                if (_source != null) _source.LocationChanged -= Source_LocationChanged;
-                _source = value;
-                if (_source != null) _source.LocationChanged += Source_LocationChanged;
-            }
-        }
-
-        public Esri.ArcGISRuntime.Location.Location Location { get; private set; }
+        public LocationDataSource DataSource { get; set; }
 
         /// <summary>Enabling starts the data source; disabling stops it.</summary>
         public bool IsEnabled
@@ -79,15 +60,10 @@ namespace Esri.ArcGISRuntime.UI
             set
             {
                 _bEnabled = value;
-                if (_source == null) return;
-                if (value) _ = _source.StartAsync();
-                else _ = _source.StopAsync();
+                if (DataSource == null) return;
+                if (value) _ = DataSource.StartAsync();
+                else _ = DataSource.StopAsync();
             }
-        }
-
-        private void Source_LocationChanged(object sender, Esri.ArcGISRuntime.Location.Location e)
-        {
-            Location = e;
         }
     }
 }

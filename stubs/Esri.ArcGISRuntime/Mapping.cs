@@ -18,8 +18,8 @@ namespace Esri.ArcGISRuntime.Mapping
     {
         public Viewpoint(Geometry.Geometry targetExtent) { TargetGeometry = targetExtent; TargetScale = double.NaN; }
         public Viewpoint(MapPoint center, double scale) { TargetGeometry = center; TargetScale = scale; }
-        public Geometry.Geometry TargetGeometry { get; }
-        public double TargetScale { get; }
+        internal Geometry.Geometry TargetGeometry { get; }
+        internal double TargetScale { get; }
     }
 
     public class Map : LoadableBase
@@ -32,12 +32,11 @@ namespace Esri.ArcGISRuntime.Mapping
         public Basemap Basemap { get; set; } = new Basemap();
         public LayerCollection OperationalLayers { get; } = new LayerCollection();
         public IList<FeatureTable> Tables { get; } = new ObservableCollection<FeatureTable>();
-        public IEnumerable<Layer> AllLayers => Basemap.BaseLayers.Concat(OperationalLayers);
+        internal IEnumerable<Layer> AllLayers => Basemap.BaseLayers.Concat(OperationalLayers);
         public Viewpoint InitialViewpoint { get; set; }
         public double MinScale { get; set; }
         public double MaxScale { get; set; }
         public double ReferenceScale { get; set; }
-        public Item Item { get; internal set; }
 
         /// <summary>That of its initial viewpoint, else that of its first layer that has one.</summary>
         public SpatialReference SpatialReference
@@ -65,8 +64,8 @@ namespace Esri.ArcGISRuntime.Mapping
     {
         private static readonly Envelope WorldWebMercator = new Envelope(-20037508.3428, -19971868.8804, 20037508.3428, 19971868.8804, SpatialReferences.WebMercator);
 
-        public Basemap() { }
-        public Basemap(Layer baseLayer) { BaseLayers.Add(baseLayer); }
+        internal Basemap() { }
+        internal Basemap(Layer baseLayer) { BaseLayers.Add(baseLayer); }
 
         public LayerCollection BaseLayers { get; } = new LayerCollection();
 
@@ -122,22 +121,16 @@ namespace Esri.ArcGISRuntime.Mapping
 
     public abstract class Layer : LoadableBase, ILayerContent
     {
-        private bool _bVisible = true;
-
         public string Id { get; set; } = Guid.NewGuid().ToString();
         public string Name { get; set; } = "";
         public double MinScale { get; set; }
         public double MaxScale { get; set; }
         public bool CanChangeVisibility => true;
-        public Envelope FullExtent { get; private set; }
+        internal Envelope FullExtent { get; private set; }
         public SpatialReference SpatialReference { get; private set; }
         public virtual IReadOnlyList<ILayerContent> SublayerContents => new List<ILayerContent>();
 
-        public bool IsVisible
-        {
-            get { return _bVisible; }
-            set { _bVisible = value; RaisePropertyChanged(nameof(IsVisible)); }
-        }
+        public bool IsVisible { get; set; } = true;
 
         /// <summary>Visible at a scale between its minimum (the smallest scale, 0 for none) and maximum (0 for none).</summary>
         public bool IsVisibleAtScale(double scale)
@@ -198,8 +191,6 @@ namespace Esri.ArcGISRuntime.Mapping
     {
         public Popups.PopupDefinition PopupDefinition { get; set; }
         public bool IsPopupEnabled { get; set; } = true;
-        public IList<LabelDefinition> LabelDefinitions { get; } = new List<LabelDefinition>();
-        public bool LabelsEnabled { get; set; }
 
         public FeatureLayer(FeatureTable featureTable)
         {
@@ -210,11 +201,7 @@ namespace Esri.ArcGISRuntime.Mapping
         public FeatureTable FeatureTable { get; }
         public string DefinitionExpression { get; set; } = "";
 
-        protected override async Task OnLoadAsync()
-        {
-            await FeatureTable.LoadAsync();
-            SetSource(FeatureTable.SpatialReference, FeatureTable.Extent);
-        }
+        protected override Task OnLoadAsync() => FeatureTable.LoadAsync();
     }
 
     /// <summary>
@@ -288,8 +275,8 @@ namespace Esri.ArcGISRuntime.Mapping
         public long Id { get; set; }
         public string Name { get; set; } = "";
         public bool IsVisible { get; set; } = true;
-        public double MinScale { get; set; }
-        public double MaxScale { get; set; }
+        internal double MinScale { get; set; }
+        internal double MaxScale { get; set; }
         public bool CanChangeVisibility => true;
         public IList<ArcGISSublayer> Sublayers { get; } = new ObservableCollection<ArcGISSublayer>();
         public IReadOnlyList<ILayerContent> SublayerContents => Sublayers.Cast<ILayerContent>().ToList();
@@ -307,13 +294,11 @@ namespace Esri.ArcGISRuntime.Mapping
         internal ArcGISMapImageSublayer(long id) { Id = id; }
     }
 
-    /// <summary>How a layer is labelled, kept as its JSON description.</summary>
+    /// <summary>How a layer is labelled; the stand-in draws no labels.</summary>
     public class LabelDefinition
     {
-        private readonly string _json;
-        private LabelDefinition(string json) { _json = json; }
-        public static LabelDefinition FromJson(string json) => new LabelDefinition(json);
-        public string ToJson() => _json;
+        private LabelDefinition() { }
+        public static LabelDefinition FromJson(string json) => new LabelDefinition();
     }
 
     #endregion

@@ -18,12 +18,11 @@ namespace Esri.ArcGISRuntime.Mapping.Popups
     {
         public string FieldName { get; set; }
         public string Label { get; set; }
-        public bool IsVisible { get; set; } = true;
     }
 
     public class PopupDefinition
     {
-        public string Title { get; set; }
+        internal string Title { get; set; }
         public IList<PopupField> Fields { get; } = new List<PopupField>();
     }
 
@@ -34,8 +33,8 @@ namespace Esri.ArcGISRuntime.Mapping.Popups
             GeoElement = geoElement;
             PopupDefinition = popupDefinition;
         }
-        public Feature GeoElement { get; }
-        public PopupDefinition PopupDefinition { get; }
+        internal Feature GeoElement { get; }
+        internal PopupDefinition PopupDefinition { get; }
     }
 
     public class PopupFieldValue
@@ -50,7 +49,7 @@ namespace Esri.ArcGISRuntime.Mapping.Popups
     {
         public PopupManager(Popup popup) { Popup = popup; }
 
-        public Popup Popup { get; }
+        internal Popup Popup { get; }
 
         /// <summary>The definition's title with each {field} replaced by the feature's value.</summary>
         public string Title
@@ -69,7 +68,7 @@ namespace Esri.ArcGISRuntime.Mapping.Popups
             get
             {
                 var attributes = Popup.GeoElement.Attributes;
-                return (Popup.PopupDefinition?.Fields ?? new List<PopupField>()).Where(f => f.IsVisible)
+                return (Popup.PopupDefinition?.Fields ?? new List<PopupField>())
                     .Select(f => new PopupFieldValue(f, attributes.TryGetValue(f.FieldName, out object v) ? v : null)).ToList();
             }
         }

@@ -26,7 +26,7 @@ namespace Esri.ArcGISRuntime.Geometry
     public static class SpatialReferences
     {
         public static SpatialReference Wgs84 { get; } = new SpatialReference(4326);
-        public static SpatialReference WebMercator { get; } = new SpatialReference(3857);
+        internal static SpatialReference WebMercator { get; } = new SpatialReference(3857);
     }
 
     /// <summary>A unit: its id (-1 for one of no standard) and its plural name.</summary>
@@ -43,7 +43,7 @@ namespace Esri.ArcGISRuntime.Geometry
 
     public class LinearUnit : Unit
     {
-        public LinearUnit(int id, string name, double metersPerUnit) : base(id, name)
+        internal LinearUnit(int id, string name, double metersPerUnit) : base(id, name)
         {
             MetersPerUnit = metersPerUnit;
         }
@@ -68,7 +68,7 @@ namespace Esri.ArcGISRuntime.Geometry
 
     public class AreaUnit : Unit
     {
-        public AreaUnit(int id, string name, double squareMetersPerUnit) : base(id, name)
+        internal AreaUnit(int id, string name, double squareMetersPerUnit) : base(id, name)
         {
             SquareMetersPerUnit = squareMetersPerUnit;
         }
@@ -95,7 +95,7 @@ namespace Esri.ArcGISRuntime.Geometry
 
     public class AngularUnit : Unit
     {
-        public AngularUnit(int id, string name, double radiansPerUnit) : base(id, name)
+        internal AngularUnit(int id, string name, double radiansPerUnit) : base(id, name)
         {
             RadiansPerUnit = radiansPerUnit;
         }
@@ -108,5 +108,5 @@ namespace Esri.ArcGISRuntime.Geometry
         public static AngularUnit Degrees { get; } = new AngularUnit(9102, "Degrees", Math.PI / 180);
     }
 
-    public enum GeodeticCurveType { Geodesic = 0, Loxodrome = 1, GreatElliptic = 2, NormalSection = 3, ShapePreserving = 4 }
+    public enum GeodeticCurveType { Geodesic = 0 }
 }

@@ -8,14 +8,14 @@ using System.Threading.Tasks;
 
 namespace Esri.ArcGISRuntime.Symbology
 {
-    public enum SimpleLineSymbolStyle { Dash, DashDot, DashDotDot, Dot, Null, Solid, LongDash, LongDashDot, ShortDash, ShortDashDot, ShortDashDotDot, ShortDot }
-    public enum SimpleFillSymbolStyle { BackwardDiagonal, Cross, DiagonalCross, ForwardDiagonal, Horizontal, Null, Solid, Vertical }
-    public enum SimpleMarkerSymbolStyle { Circle, Cross, Diamond, Square, Triangle, X }
+    public enum SimpleLineSymbolStyle { Dash, Solid, LongDashDot }
+    public enum SimpleFillSymbolStyle { Null, Solid }
+    public enum SimpleMarkerSymbolStyle { Circle, Square }
     public enum FontStyle { Normal, Italic, Oblique }
     public enum FontWeight { Normal, Bold }
     public enum FontDecoration { None, Underline, LineThrough }
-    public enum HorizontalAlignment { Left, Center, Right, Justify }
-    public enum VerticalAlignment { Top, Middle, Baseline, Bottom, Center = Middle, Stretch = Baseline }
+    public enum HorizontalAlignment { Center }
+    public enum VerticalAlignment { Top, Middle }
 
     public abstract class Symbol
     {
@@ -25,7 +25,7 @@ namespace Esri.ArcGISRuntime.Symbology
     public class SimpleLineSymbol : Symbol
     {
         public SimpleLineSymbol() { }
-        public SimpleLineSymbol(SimpleLineSymbolStyle style, Color color, double width) { Style = style; Color = color; Width = width; }
+        internal SimpleLineSymbol(SimpleLineSymbolStyle style, Color color, double width) { Style = style; Color = color; Width = width; }
         public SimpleLineSymbolStyle Style { get; set; } = SimpleLineSymbolStyle.Solid;
         public Color Color { get; set; } = Color.Black;
         public double Width { get; set; } = 1;
@@ -34,7 +34,7 @@ namespace Esri.ArcGISRuntime.Symbology
     public class SimpleFillSymbol : Symbol
     {
         public SimpleFillSymbol() { }
-        public SimpleFillSymbol(SimpleFillSymbolStyle style, Color color, SimpleLineSymbol outline) { Style = style; Color = color; Outline = outline; }
+        internal SimpleFillSymbol(SimpleFillSymbolStyle style, Color color, SimpleLineSymbol outline) { Style = style; Color = color; Outline = outline; }
         public SimpleFillSymbolStyle Style { get; set; } = SimpleFillSymbolStyle.Solid;
         public Color Color { get; set; } = Color.Gray;
         public SimpleLineSymbol Outline { get; set; }
@@ -43,11 +43,10 @@ namespace Esri.ArcGISRuntime.Symbology
     public class SimpleMarkerSymbol : Symbol
     {
         public SimpleMarkerSymbol() { }
-        public SimpleMarkerSymbol(SimpleMarkerSymbolStyle style, Color color, double size) { Style = style; Color = color; Size = size; }
+        internal SimpleMarkerSymbol(SimpleMarkerSymbolStyle style, Color color, double size) { Style = style; Color = color; Size = size; }
         public SimpleMarkerSymbolStyle Style { get; set; } = SimpleMarkerSymbolStyle.Circle;
         public Color Color { get; set; } = Color.Gray;
         public double Size { get; set; } = 8;
-        public SimpleLineSymbol Outline { get; set; }
     }
 
     public class TextSymbol : Symbol
@@ -61,8 +60,6 @@ namespace Esri.ArcGISRuntime.Symbology
         public FontDecoration FontDecoration { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Center;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Middle;
-        public double Angle { get; set; }
-        public double OffsetX { get; set; }
         public double OffsetY { get; set; }
         public Color HaloColor { get; set; } = Color.Transparent;
         public double HaloWidth { get; set; }
@@ -73,8 +70,7 @@ namespace Esri.ArcGISRuntime.Symbology
             var ci = System.Globalization.CultureInfo.InvariantCulture;
             string Rgba(Color c) => "[" + c.R + "," + c.G + "," + c.B + "," + c.A + "]";
             return "{\"type\":\"esriTS\",\"color\":" + Rgba(Color) + ",\"haloColor\":" + Rgba(HaloColor)
-                + ",\"haloSize\":" + HaloWidth.ToString(ci) + ",\"angle\":" + Angle.ToString(ci)
-                + ",\"xoffset\":" + OffsetX.ToString(ci) + ",\"yoffset\":" + OffsetY.ToString(ci)
+                + ",\"haloSize\":" + HaloWidth.ToString(ci) + ",\"yoffset\":" + OffsetY.ToString(ci)
                 + ",\"font\":{\"family\":\"" + (FontFamily ?? "").Replace("\"", "\\\"") + "\",\"size\":" + Size.ToString(ci)
                 + ",\"style\":\"" + FontStyle.ToString().ToLowerInvariant() + "\",\"weight\":\"" + FontWeight.ToString().ToLowerInvariant()
                 + "\",\"decoration\":\"" + FontDecoration.ToString().ToLowerInvariant() + "\"}}";
@@ -88,15 +84,12 @@ namespace Esri.ArcGISRuntime.Symbology
 
     public class PictureMarkerSymbol : Symbol
     {
-        private PictureMarkerSymbol(byte[] image) { Image = image; }
-        public byte[] Image { get; }
+        private PictureMarkerSymbol() { }
 
-        /// <summary>Reads the picture from the stream; it is kept, not decoded.</summary>
-        public static async Task<PictureMarkerSymbol> CreateAsync(Stream stream)
+        /// <summary>Nothing is drawn, so the picture in the stream is not read.</summary>
+        public static Task<PictureMarkerSymbol> CreateAsync(Stream stream)
         {
-            var ms = new MemoryStream();
-            await stream.CopyToAsync(ms);
-            return new PictureMarkerSymbol(ms.ToArray());
+            return Task.FromResult(new PictureMarkerSymbol());
         }
     }
 }

@@ -50,9 +50,6 @@ namespace Esri.ArcGISRuntime.UI
 
     public class MapViewInteractionOptions
     {
-        public bool IsEnabled { get; set; } = true;
-        public bool IsPanEnabled { get; set; } = true;
-        public bool IsZoomEnabled { get; set; } = true;
         public bool IsRotateEnabled { get; set; } = true;
     }
 
@@ -67,10 +64,10 @@ namespace Esri.ArcGISRuntime.UI
     /// <summary>An image the view exports: its pixels in 32-bit BGRA rows.</summary>
     public sealed class RuntimeImage
     {
-        public RuntimeImage(byte[] pixels, int width, int height) { Pixels = pixels; Width = width; Height = height; }
-        public byte[] Pixels { get; }
-        public int Width { get; }
-        public int Height { get; }
+        internal RuntimeImage(byte[] pixels, int width, int height) { Pixels = pixels; Width = width; Height = height; }
+        internal byte[] Pixels { get; }
+        internal int Width { get; }
+        internal int Height { get; }
     }
 
     public static class RuntimeImageExtensions
@@ -86,9 +83,9 @@ namespace Esri.ArcGISRuntime.UI
 
     #region Sketch
 
-    public enum SketchCreationMode { Point, Multipoint, Polyline, Polygon, FreehandLine, FreehandPolygon, Rectangle, Square, Circle }
-    public enum SketchResizeMode { None, Stretch, Uniform }
-    public enum SketchVertexEditMode { InteractionEdit, SelectOnly }
+    public enum SketchCreationMode { Point, Polyline, FreehandLine, FreehandPolygon, Rectangle, Square, Circle }
+    public enum SketchResizeMode { None, Stretch }
+    public enum SketchVertexEditMode { InteractionEdit }
 
     public class SketchEditConfiguration
     {
@@ -120,8 +117,7 @@ namespace Esri.ArcGISRuntime.UI
 
     public sealed class GeometryChangedEventArgs : EventArgs
     {
-        internal GeometryChangedEventArgs(Geometry.Geometry oldGeometry, Geometry.Geometry newGeometry) { OldGeometry = oldGeometry; NewGeometry = newGeometry; }
-        public Geometry.Geometry OldGeometry { get; }
+        internal GeometryChangedEventArgs(Geometry.Geometry newGeometry) { NewGeometry = newGeometry; }
         public Geometry.Geometry NewGeometry { get; }
     }
 
@@ -134,7 +130,7 @@ namespace Esri.ArcGISRuntime.UI
         private readonly List<MapPoint> _points = new List<MapPoint>();
         private TaskCompletionSource<Geometry.Geometry> _tcs;
 
-        public SketchEditor()
+        internal SketchEditor()
         {
             AddCommand = new SketchCommand(p => IsActive && p is MapPoint, p => AddPoint((MapPoint)p));
             UndoCommand = new SketchCommand(p => IsActive && _points.Count > 0, p => { _points.RemoveAt(_points.Count - 1); RaiseChanged(); });
@@ -144,7 +140,7 @@ namespace Esri.ArcGISRuntime.UI
 
         public SketchStyle Style { get; set; } = new SketchStyle();
         public SketchEditConfiguration EditConfiguration { get; set; } = new SketchEditConfiguration();
-        public SketchCreationMode? CreationMode { get; private set; }
+        internal SketchCreationMode? CreationMode { get; private set; }
         public bool IsEnabled { get; set; } = true;
         public bool IsVisible { get; set; } = true;
         public Geometry.Geometry Geometry { get; private set; }
@@ -204,9 +200,8 @@ namespace Esri.ArcGISRuntime.UI
 
         private void RaiseChanged()
         {
-            var old = Geometry;
             Geometry = Build();
-            GeometryChanged?.Invoke(this, new GeometryChangedEventArgs(old, Geometry));
+            GeometryChanged?.Invoke(this, new GeometryChangedEventArgs(Geometry));
         }
 
         private Geometry.Geometry Build()
@@ -217,8 +212,6 @@ namespace Esri.ArcGISRuntime.UI
             {
                 case SketchCreationMode.Point:
                     return _points[_points.Count - 1];
-                case SketchCreationMode.Multipoint:
-                    return new Multipoint(_points.ToList(), sr);
                 case SketchCreationMode.Polyline:
                 case SketchCreationMode.FreehandLine:
                     return _points.Count < 2 ? null : new Polyline(_points.ToList(), sr);

@@ -1,5 +1,5 @@
 // Stand-in for System.Windows.Interactivity (the package is not served here): a behaviour is a
-// DependencyObject attached to one owner, told when it is attached and detached.
+// DependencyObject attached to one owner, told when it is attached.
 using System;
 
 namespace System.Windows.Interactivity
@@ -9,12 +9,10 @@ namespace System.Windows.Interactivity
     /// </summary>
     public abstract class Behavior : DependencyObject
     {
-        private readonly Type _associatedType;
         private DependencyObject _associatedObject;
 
-        internal Behavior(Type associatedType)
+        internal Behavior()
         {
-            _associatedType = associatedType;
         }
 
         protected DependencyObject AssociatedObject
@@ -22,28 +20,16 @@ namespace System.Windows.Interactivity
             get { return _associatedObject; }
         }
 
-        public void Attach(DependencyObject dependencyObject)
+        internal void Attach(DependencyObject dependencyObject)
         {
             if (dependencyObject == _associatedObject) return;
             if (_associatedObject != null)
                 throw new InvalidOperationException("The behaviour is attached already.");
-            if (dependencyObject != null && !_associatedType.IsInstanceOfType(dependencyObject))
-                throw new InvalidOperationException("The behaviour cannot be attached to " + dependencyObject.GetType().Name + ".");
             _associatedObject = dependencyObject;
             OnAttached();
         }
 
-        public void Detach()
-        {
-            OnDetaching();
-            _associatedObject = null;
-        }
-
         protected virtual void OnAttached()
-        {
-        }
-
-        protected virtual void OnDetaching()
         {
         }
     }
@@ -53,7 +39,7 @@ namespace System.Windows.Interactivity
     /// </summary>
     public abstract class Behavior<T> : Behavior where T : DependencyObject
     {
-        protected Behavior() : base(typeof(T))
+        protected Behavior()
         {
         }
 

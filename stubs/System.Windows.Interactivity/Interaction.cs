@@ -22,7 +22,7 @@ namespace System.Windows.Interactivity
     }
 
     /// <summary>
-    /// The behaviours of one owner; adding attaches, removing detaches.
+    /// The behaviours of one owner; adding attaches.
     /// </summary>
     public class BehaviorCollection : Collection<Behavior>
     {
@@ -37,26 +37,6 @@ namespace System.Windows.Interactivity
         {
             base.InsertItem(index, item);
             item.Attach(_owner);
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            this[index].Detach();
-            base.RemoveItem(index);
-        }
-
-        protected override void SetItem(int index, Behavior item)
-        {
-            this[index].Detach();
-            base.SetItem(index, item);
-            item.Attach(_owner);
-        }
-
-        protected override void ClearItems()
-        {
-            foreach (var item in this)
-                item.Detach();
-            base.ClearItems();
         }
     }
 }
