@@ -22,7 +22,6 @@ namespace NavAddin
         public List<MobileLayerTree> Sublayers { get; private set; } = new List<MobileLayerTree>();
 
         public bool CanChangeVisibility { get { return false; } }
-        public bool ShowInLegend { get { return true; } }
         public IReadOnlyList<ILayerContent> SublayerContents { get { return Sublayers; } }
         public bool IsVisibleAtScale(double scale) { return true; }
     }

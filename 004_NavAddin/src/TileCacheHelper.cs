@@ -8,8 +8,9 @@ namespace NavAddin
     public static class TileCacheHelper
     {
         /// <summary>
-        /// Whether the tile cache at the path can be opened: a tile package file, or a folder that
-        /// holds a cache (its conf.xml, at the top or under Layers). Reports an error when not.
+        /// Whether the tile cache at the path, which exists, can be opened: a tile package file, or a
+        /// folder that holds a cache (its conf.xml, at the top or under Layers). Reports an error when
+        /// not.
         /// </summary>
         public static bool CheckTileCache(string sPath)
         {
@@ -22,15 +23,9 @@ namespace NavAddin
                 return false;
             }
 
-            if (Directory.Exists(sPath))
-            {
-                if (File.Exists(Path.Combine(sPath, "conf.xml")) || File.Exists(Path.Combine(sPath, "Layers", "conf.xml")))
-                    return true;
-                MapApplication.Current.Error("No tile cache found in folder:\n" + sPath);
-                return false;
-            }
-
-            MapApplication.Current.Error("Not found:" + sPath);
+            if (File.Exists(Path.Combine(sPath, "conf.xml")) || File.Exists(Path.Combine(sPath, "Layers", "conf.xml")))
+                return true;
+            MapApplication.Current.Error("No tile cache found in folder:\n" + sPath);
             return false;
         }
     }

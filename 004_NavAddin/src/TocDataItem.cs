@@ -38,8 +38,6 @@ namespace NavAddin
 
         #region Public Properties
 
-        public ILayerContent Layer { get { return _Layer; } }
-        public TocDataItem Parent { get; private set; }
         public ObservableCollection<TocDataItem> Subitems { get; private set; }
 
         public string DisplayName
@@ -137,7 +135,6 @@ namespace NavAddin
             {
                 TocDataItem item = new TocDataItem(_bFlattenGroups);
                 await item.SetLayer(sub, iExpansionLevel, iLevel + 1);
-                item.Parent = this;
                 Subitems.Add(item);
             }
         }
@@ -149,10 +146,7 @@ namespace NavAddin
         {
             if (bReplace) Subitems.Clear();
             foreach (TocDataItem item in items)
-            {
-                item.Parent = this;
                 Subitems.Add(item);
-            }
         }
 
         /// <summary>

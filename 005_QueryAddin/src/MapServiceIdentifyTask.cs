@@ -21,7 +21,7 @@ namespace QueryAddin
         public WebIdentifyOption Layers;
 
         /// <summary>
-        /// The sublayers to identify; the Layers option says which of them answer.
+        /// Identifies layers when identify option is specified.
         /// </summary>
         public List<long> LayerIds;
 

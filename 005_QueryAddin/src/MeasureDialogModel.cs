@@ -104,7 +104,7 @@ namespace QueryAddin
 
         /// <summary>
         /// Shows the final measure and labels it on the map; in feature mode the measured shape
-        /// is the feature found at the tapped point.
+        /// is the first visible feature that the sketched geometry identifies.
         /// </summary>
         public async void MeasureComplete(Geometry geom)
         {
