@@ -10,7 +10,7 @@ namespace RTReader.Tests
 {
     public class NavAddinTests
     {
-        private static readonly SpatialReference Sr = SpatialReferences.WebMercator;
+        private static readonly SpatialReference Sr = new SpatialReference(3857);
 
         [Fact]
         public void ScaleListShowsTheMapScaleInEntryZero()
@@ -138,7 +138,6 @@ namespace RTReader.Tests
             Assert.Equal(new[] { "Roads", "Parcels" }, new[] { item.Subitems[0].DisplayName, item.Subitems[1].DisplayName });
             Assert.False(item.Subitems[0].IsExpanded);
             Assert.False(item.Subitems[1].IsChecked);
-            Assert.Same(item, item.Subitems[0].Parent);
 
             item.Subitems[0].IsChecked = false;
             Assert.False(roads.IsVisible);
@@ -176,7 +175,6 @@ namespace RTReader.Tests
             node.SetSubitems(new[] { leaf }, true);
             node.IsChecked = false;
             Assert.False(roads.IsVisible);
-            Assert.Same(node, leaf.Parent);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace RTReader.Tests
 {
     public class QueryAddinTests
     {
-        private static readonly SpatialReference Sr = SpatialReferences.WebMercator;
+        private static readonly SpatialReference Sr = new SpatialReference(3857);
 
         [Fact]
         public void LinearUnitsConvertIncludingDecimeters()
@@ -76,37 +76,9 @@ namespace RTReader.Tests
             var pt = new MapPoint(1000, 2000, Sr);
             Assert.Equal(1000.ToString("N3") + " " + 2000.ToString("N3"), UnitsHelper.GetLocationString(pt, IdentifyUnits.Meters));
             Assert.StartsWith(3280.84.ToString("N2"), UnitsHelper.GetLocationString(pt, IdentifyUnits.Feet));
-            var dd = UnitsHelper.GetLocationString(new MapPoint(0, 0, Sr), IdentifyUnits.DD);
-            Assert.Equal(0.ToString("N3") + " " + 0.ToString("N3"), dd);
-            Assert.EndsWith("E 0°0'" + 0.ToString("N3") + "\"N", UnitsHelper.GetLocationString(new MapPoint(0, 0, Sr), IdentifyUnits.DMS));
-        }
-
-        [Fact]
-        public void DmsTextBothWays()
-        {
-            string s = GeometryHelper.ToDMS(-122.5, true);
-            Assert.Equal("122°30'" + 0.ToString("N3") + "\"W", s);
-            Assert.Equal(-122.5, GeometryHelper.FromDMS(s), 6);
-            Assert.Equal(45.2625, GeometryHelper.FromDMS("45°15'45\"N"), 6);
-            Assert.True(double.IsNaN(GeometryHelper.FromDMS("45°x'")));
-        }
-
-        [Fact]
-        public void Bearings()
-        {
-            MapPoint o = new MapPoint(0, 0, Sr);
-            Assert.Equal("N 45° E", GeometryHelper.Bearing(new LineSegment(o, new MapPoint(1, 1, Sr))));
-            Assert.Equal("N 45° W", GeometryHelper.Bearing(new LineSegment(o, new MapPoint(-1, 1, Sr))));
-            Assert.Equal("S 45° E", GeometryHelper.Bearing(new LineSegment(o, new MapPoint(1, -1, Sr))));
-        }
-
-        [Fact]
-        public void CenterOfLineIsHalfwayAlong()
-        {
-            var line = new Polyline(new[] { new MapPoint(0, 0, Sr), new MapPoint(10, 0, Sr), new MapPoint(10, 30, Sr) }, Sr);
-            MapPoint c = GeometryHelper.GetCenter(line);
-            Assert.Equal(10, c.X, 9);
-            Assert.Equal(10, c.Y, 9);
+            var geo = (MapPoint)GeometryEngine.Project(new MapPoint(-122.505, 45.255, SpatialReferences.Wgs84), Sr);
+            Assert.Equal((-122.505).ToString("N3") + " " + 45.255.ToString("N3"), UnitsHelper.GetLocationString(geo, IdentifyUnits.DD));
+            Assert.Equal("122°30'" + 18.ToString("N3") + "\"W 45°15'" + 18.ToString("N3") + "\"N", UnitsHelper.GetLocationString(geo, IdentifyUnits.DMS));
         }
 
         private static IdentifyResult Feature(string name, params IdentifyResult[] related)

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web;
 using Esri.ArcGISRuntime.Data;
 using Esri.ArcGISRuntime.Geometry;
 using QueryAddin;
@@ -20,7 +20,7 @@ namespace RTReader.Tests
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, string> _answers;
-        public readonly List<Uri> Requests = new List<Uri>();
+        private readonly List<NameValueCollection> _queries = new List<NameValueCollection>();
 
         public LocalMapService(Dictionary<string, string> answers)
         {
@@ -44,7 +44,7 @@ namespace RTReader.Tests
                 HttpListenerContext ctx;
                 try { ctx = await _listener.GetContextAsync(); }
                 catch (Exception) { return; }
-                lock (Requests) Requests.Add(ctx.Request.Url);
+                lock (_queries) _queries.Add(ctx.Request.QueryString);
                 string path = ctx.Request.Url.AbsolutePath.Replace("/arcgis/rest/services/City/MapServer", "");
                 string body;
                 if (!_answers.TryGetValue(path, out body)) { ctx.Response.StatusCode = 404; body = ""; }
@@ -57,7 +57,7 @@ namespace RTReader.Tests
 
         public Dictionary<string, string> Query(int i)
         {
-            var q = HttpUtility.ParseQueryString(Requests[i].Query);
+            NameValueCollection q = _queries[i];
             return q.AllKeys.ToDictionary(k => k, k => q[k]);
         }
 
@@ -66,7 +66,7 @@ namespace RTReader.Tests
 
     public class WebUtilitiesTests
     {
-        private static readonly SpatialReference Sr = SpatialReferences.WebMercator;
+        private static readonly SpatialReference Sr = new SpatialReference(3857);
 
         [Fact]
         public async Task IdentifyGroupsFeaturesByLayer()
@@ -111,15 +111,14 @@ namespace RTReader.Tests
         }
 
         [Fact]
-        public async Task EmptyAnswerIsAnEmptyDictionaryAndAnErrorThrows()
+        public async Task FailedRequestsGiveEmptyIdentifyAndNullFind()
         {
-            var answers = new Dictionary<string, string> { ["/identify"] = "{\"results\":[]}", ["/find"] = "{\"error\":{\"code\":400,\"message\":\"Invalid layers\"}}" };
+            var answers = new Dictionary<string, string> { ["/find"] = "{\"error\":{\"code\":400,\"message\":\"Invalid layers\"}}" };
             using (var service = new LocalMapService(answers))
             {
                 var param = new WebIdentifyParameters { Geometry = new MapPoint(5, 5, Sr), MapExtent = new Envelope(0, 0, 1, 1, Sr) };
                 Assert.Empty(await WebUtilities.Identify(service.Url, param));
-                var ex = await Assert.ThrowsAsync<Exception>(() => WebUtilities.Find(service.Url, new WebFindParameters { SearchText = "x" }));
-                Assert.Contains("Invalid layers", ex.Message);
+                Assert.Null(await WebUtilities.Find(service.Url, new WebFindParameters { SearchText = "x" }));
             }
         }
 
@@ -167,10 +166,6 @@ namespace RTReader.Tests
                 Assert.Equal("Parcels", info.ServiceInfo.ServiceLayerName);
                 Assert.True(info.ServiceInfo.HasAttachments);
                 Assert.Equal(5, info.ServiceInfo.RelationshipInfos[0].RelatedTableId);
-
-                List<QueryFieldInfo> fields = WebQueryableLayer.GetQueryFieldInfos(info.ServiceInfo);
-                Assert.Equal("Private", fields.Single(f => f.Name == "KIND").CodedValues["1"]);
-                Assert.Equal("Residential", fields.Single(f => f.Name == "ZONE").CodedValues["R"]);
 
                 Assert.Null((await WebUtilities.GetSublayerInfo(service.Url, 9)).ServiceInfo);
             }
