@@ -50,16 +50,8 @@ namespace QueryAddin
                 ["returnGeometry"] = param.ReturnGeometry ? "true" : "false"
             };
             var results = new Dictionary<long, List<Feature>>();
-            Dictionary<string, object> answer;
-            try
-            {
-                answer = await Request(sServiceUrl.TrimEnd('/') + "/identify", args);
-            }
-            catch (Exception excep)
-            {
-                Debug.WriteLine("WebUtilities.Identify: " + excep.Message);
-                return results;
-            }
+            Dictionary<string, object> answer = await TryRequest(sServiceUrl.TrimEnd('/') + "/identify", args, "Identify");
+            if (answer == null) return results;
 
             foreach (Dictionary<string, object> item in List(answer, "results"))
             {
@@ -85,16 +77,8 @@ namespace QueryAddin
             };
             if (param.Fields != null && param.Fields.Count > 0)
                 args["searchFields"] = string.Join(",", param.Fields);
-            Dictionary<string, object> answer;
-            try
-            {
-                answer = await Request(sServiceUrl.TrimEnd('/') + "/find", args);
-            }
-            catch (Exception excep)
-            {
-                Debug.WriteLine("WebUtilities.Find: " + excep.Message);
-                return null;
-            }
+            Dictionary<string, object> answer = await TryRequest(sServiceUrl.TrimEnd('/') + "/find", args, "Find");
+            if (answer == null) return null;
 
             var results = new Dictionary<long, List<WebFindResult>>();
             foreach (Dictionary<string, object> item in List(answer, "results"))
@@ -207,6 +191,22 @@ namespace QueryAddin
         #endregion
 
         #region Requests
+
+        /// <summary>
+        /// The answer of the request, or null when it failed (logged with the calling method's name).
+        /// </summary>
+        private static async Task<Dictionary<string, object>> TryRequest(string sUrl, Dictionary<string, string> args, string sMethod)
+        {
+            try
+            {
+                return await Request(sUrl, args);
+            }
+            catch (Exception excep)
+            {
+                Debug.WriteLine("WebUtilities." + sMethod + ": " + excep.Message);
+                return null;
+            }
+        }
 
         private static async Task<Dictionary<string, object>> Request(string sUrl, Dictionary<string, string> args)
         {
