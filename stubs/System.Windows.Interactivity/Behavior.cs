@@ -39,10 +39,6 @@ namespace System.Windows.Interactivity
     /// </summary>
     public abstract class Behavior<T> : Behavior where T : DependencyObject
     {
-        protected Behavior()
-        {
-        }
-
         protected new T AssociatedObject
         {
             get { return (T)base.AssociatedObject; }
