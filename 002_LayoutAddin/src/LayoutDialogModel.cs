@@ -12,7 +12,7 @@ namespace LayoutAddin
   {
     #region Members
 
-      private Dictionary<string, Layout> _Layouts = new Dictionary<string, Layout>();
+      private List<Layout> _Layouts = new List<Layout>();
 
       private int _iLayoutIndex = 0;
 
@@ -89,7 +89,7 @@ namespace LayoutAddin
         {
           string sName = layout.DisplayName;
           sNames.Add(sName);
-          _Layouts[sName] = layout;
+          _Layouts.Add(layout);
         }
 
         foreach (string sText in sNames) LayoutItemsSource.Add(sText);
@@ -111,8 +111,7 @@ namespace LayoutAddin
       {
         PropertyItemsSource.Clear();
         if (LayoutSelectedIndex < 0 || LayoutSelectedIndex >= LayoutItemsSource.Count) return;
-        string sName = LayoutItemsSource[LayoutSelectedIndex];
-        List<LayoutProperty> Properties = _Layouts[sName].Properties;
+        List<LayoutProperty> Properties = _Layouts[LayoutSelectedIndex].Properties;
 
         if (Properties == null) return;
 
@@ -126,8 +125,7 @@ namespace LayoutAddin
       private void OK()
       {
         if (LayoutSelectedIndex < 0 || LayoutSelectedIndex >= LayoutItemsSource.Count) return;
-        string sName = LayoutItemsSource[LayoutSelectedIndex];
-        Layout layout = _Layouts[sName];
+        Layout layout = _Layouts[LayoutSelectedIndex];
         LayoutViewExt.Current.OpenLayout(layout);
         if (DialogOK == null) return;
         DialogOK(this, new EventArgs());

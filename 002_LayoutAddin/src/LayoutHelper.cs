@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Packaging;
 using System.Printing;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -183,19 +184,28 @@ namespace LayoutAddin
         return sText;
       }
 
-      public void ExportLayout()
+      public async void ExportLayout()
       {
-        GenerateImage();
+        await GenerateImage();
 
         if (bExportPDF)
         {
           try
           {
-            LocalPrintServer ps = new LocalPrintServer();
-            PrintQueue pq = new PrintQueue(ps, "Microsoft Print to PDF");
-            System.Windows.Controls.PrintDialog PDialog = new System.Windows.Controls.PrintDialog();
-            PDialog.PrintQueue = pq;
-            PDialog.PrintVisual(_LayoutControl, _Layout.DisplayName);
+            using (LocalPrintServer ps = new LocalPrintServer())
+            using (PrintQueue pq = new PrintQueue(ps, "Microsoft Print to PDF"))
+            {
+              System.Windows.Controls.PrintDialog PDialog = new System.Windows.Controls.PrintDialog();
+              PDialog.PrintQueue = pq;
+              // Print the page at its own size, as the XPS export does, not at the view's zoom.
+              Transform trView = _LayoutControl.LayoutTransform;
+              _LayoutControl.LayoutTransform = null;
+              Size sizePage = new Size(_Layout.PageWidth, _Layout.PageHeight);
+              _LayoutControl.Measure(sizePage);
+              _LayoutControl.Arrange(new Rect(sizePage));
+              PDialog.PrintVisual(_LayoutControl, _Layout.DisplayName);
+              _LayoutControl.LayoutTransform = trView;
+            }
           }
           catch (Exception ex)
           {
@@ -227,12 +237,18 @@ namespace LayoutAddin
         MapApplication.Current.Message("File created.");
       }
 
-      public void PrintLayout()
+      public async void PrintLayout()
       {
-        GenerateImage();
+        await GenerateImage();
         System.Windows.Controls.PrintDialog PDialog = new System.Windows.Controls.PrintDialog();
         if (PDialog.ShowDialog() != true) return;
+        Transform tr = _LayoutControl.LayoutTransform;
+        _LayoutControl.LayoutTransform = null;
+        Size size = new Size(_Layout.PageWidth, _Layout.PageHeight);
+        _LayoutControl.Measure(size);
+        _LayoutControl.Arrange(new Rect(size));
         PDialog.PrintVisual(_LayoutControl, _Layout.DisplayName);
+        _LayoutControl.LayoutTransform = tr;
       }
 
     #endregion
@@ -334,7 +350,7 @@ namespace LayoutAddin
         }
       }
 
-      private async void GenerateImage()
+      private async Task GenerateImage()
       {
         if (_Image != null) return;
         double dWidth = _MapView.ActualWidth;

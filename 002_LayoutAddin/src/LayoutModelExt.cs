@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Xml.Linq;
@@ -65,8 +66,8 @@ namespace LayoutAddin
           Layout l = new Layout();
           l.Name = layout.Attribute("Name").Value;
           l.DisplayName = layout.Attribute("DisplayName").Value;
-          l.PageWidth = Convert.ToDouble(layout.Attribute("PageWidth").Value);
-          l.PageHeight = Convert.ToDouble(layout.Attribute("PageHeight").Value);
+          l.PageWidth = Convert.ToDouble(layout.Attribute("PageWidth").Value, CultureInfo.InvariantCulture);
+          l.PageHeight = Convert.ToDouble(layout.Attribute("PageHeight").Value, CultureInfo.InvariantCulture);
           _Layouts.Add(l);
 
           XElement properties = layout.Element("Properties");
