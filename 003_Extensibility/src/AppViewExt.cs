@@ -134,9 +134,18 @@ namespace Extensibility
 
             Map = MyMap;
             _mv.Map = MyMap;
-            await Map.LoadAsync();
-            await _mv.SetViewpointAsync(MyMap.InitialViewpoint);
-            RaiseMapChanged();
+            try
+            {
+                await Map.LoadAsync();
+                // Without an initial viewpoint the map view shows the map's full extent.
+                if (MyMap.InitialViewpoint != null)
+                    await _mv.SetViewpointAsync(MyMap.InitialViewpoint);
+                RaiseMapChanged();
+            }
+            catch (Exception ex)
+            {
+                MapApplication.Current.Error("AppViewExt SetMap:\n" + ex.Message);
+            }
 
             MapApplication.Current.Status("OK", false);
         }
@@ -306,6 +315,12 @@ namespace Extensibility
                     // This typically means the user has pressed the ESC key
                     // Here, we know we want to quit because it's escaped
                     // Once-only calls will set a null configuration
+                    bInterrupted = true;
+                }
+                else
+                {
+                    // Any other failure stops the tool too, so a repeating tool does not restart on it.
+                    System.Diagnostics.Debug.Print("SketchEditor ERROR: " + ex.Message);
                     bInterrupted = true;
                 }
             }

@@ -97,6 +97,7 @@ namespace Extensibility
         {
             if (_bShutDown) return;
             if (_pWC != null) _pWC.ShutDown();
+            if (_Timer != null) _Timer.Stop();
 
             this.ChildLayout = null;
             _pWC = null;
@@ -234,7 +235,8 @@ namespace Extensibility
 
             if (RefreshTimer)
             {
-                // Timer ensures that content is rendered.
+                // Timer ensures that content is rendered; content set again replaces the old timer.
+                if (_Timer != null) _Timer.Stop();
                 _Timer = new DispatcherTimer();
                 _Timer.Interval = TimeSpan.FromSeconds(TimerIntervalSeconds);
                 _Timer.Tick += Timer_Tick;

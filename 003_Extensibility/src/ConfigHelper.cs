@@ -222,6 +222,11 @@ namespace Extensibility
 
             // Create an instance of the main layout container
             XElement xLayoutName = xLayout.Element("MainLayoutName");
+            if (xLayoutName == null)
+            {
+                MapApplication.Current.Error("MainLayoutName is not defined in the configuration");
+                return null;
+            }
             string sLayoutName = xLayoutName.Value;
             UserControl ucLayout = CreateInstance(sAssemblyName, sLayoutName, "") as UserControl;
             if (ucLayout == null)
@@ -322,7 +327,7 @@ namespace Extensibility
             catch (Exception ex)
             {
                 string sErr = "ConfigHelper ProcessExtension:\n" + ex.Message;
-                System.Diagnostics.Debug.Print(sErr);
+                MapApplication.Current.Error(sErr);
                 return;
             }
 
@@ -573,6 +578,8 @@ namespace Extensibility
                     assmView = System.Reflection.Assembly.LoadFrom(sViewAssemblyPath);
                     Assemblies[sViewAssemblyName] = assmView;
                 }
+                else
+                    assmView = Assemblies[sViewAssemblyName];
 
                 // Key each view assembly to its source.
                 ResourceHelper.ViewAssemblies[sAssemblyKey] = sViewAssemblyName;

@@ -76,6 +76,7 @@ namespace Extensibility
     public void Clear()
     {
       _dict.Clear();
+      RaisePropertyChanged(string.Empty);
     }
 
     public void Add(KeyValuePair<string, object> item)

@@ -117,7 +117,7 @@ namespace Extensibility
         _pStatus.Message(sMsg);
       }
       else
-        MessageBox.Show(sMsg, _pMainWindow.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
+        MessageBox.Show(sMsg, _pMainWindow?.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ namespace Extensibility
         _pStatus.Error(sErr);
       }
       else
-        MessageBox.Show("ERROR: " + sErr, _pMainWindow.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
+        MessageBox.Show("ERROR: " + sErr, _pMainWindow?.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
     #endregion IState members

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -160,7 +161,8 @@ namespace Extensibility
                 string sPath = "pack://application:,,,/" + sAssemblyName + ";component/" + sCursorPath;
                 System.Uri uri = new System.Uri(sPath);
                 StreamResourceInfo sr = Application.GetResourceStream(uri);
-                c = new Cursor(sr.Stream);
+                using (Stream s = sr.Stream)
+                    c = new Cursor(s);
             }
             catch (Exception ex)
             {
@@ -190,7 +192,8 @@ namespace Extensibility
                 string sPath = "pack://application:,,,/" + sAssemblyName + ";component/" + sMarkerPath;
                 
                 StreamResourceInfo pSRI = Application.GetResourceStream(new Uri(sPath));
-                pmSym = await Esri.ArcGISRuntime.Symbology.PictureMarkerSymbol.CreateAsync(pSRI.Stream);
+                using (Stream s = pSRI.Stream)
+                    pmSym = await Esri.ArcGISRuntime.Symbology.PictureMarkerSymbol.CreateAsync(s);
             }
             catch (Exception ex)
             {
@@ -320,9 +323,9 @@ namespace Extensibility
 
                     case "TextDecorations":
                         var td = (System.Windows.TextDecorationCollection)val;
-                        if (td == System.Windows.TextDecorations.Underline)
+                        if (td.Any(d => d.Location == System.Windows.TextDecorationLocation.Underline))
                             tSym.FontDecoration = Esri.ArcGISRuntime.Symbology.FontDecoration.Underline;
-                        if (td == System.Windows.TextDecorations.Strikethrough)
+                        if (td.Any(d => d.Location == System.Windows.TextDecorationLocation.Strikethrough))
                             tSym.FontDecoration = Esri.ArcGISRuntime.Symbology.FontDecoration.LineThrough;
                         break;
 

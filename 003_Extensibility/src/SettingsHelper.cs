@@ -20,9 +20,8 @@ namespace Extensibility
       }
       else
       {
-        StreamReader sr = new StreamReader(sFilePath);
-        xDoc = XDocument.Load(sr);
-        sr.Close();
+        using (StreamReader sr = new StreamReader(sFilePath))
+          xDoc = XDocument.Load(sr);
       }
 
       return xDoc;
@@ -32,9 +31,8 @@ namespace Extensibility
     {
       string sPath = GetUserSettingsPath();
       string sFilePath = sPath + @"\" + sFileName;
-      StreamWriter sw = new StreamWriter(sFilePath);
-      xSettings.Save(sw);
-      sw.Close();
+      using (StreamWriter sw = new StreamWriter(sFilePath))
+        xSettings.Save(sw);
     }
 
 
