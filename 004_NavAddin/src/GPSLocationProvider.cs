@@ -10,6 +10,7 @@
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Location;
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Threading.Tasks;
 using System.Windows.Threading;
@@ -124,12 +125,13 @@ namespace NavAddin
     }
 
     /// <summary>
-    /// Closes the port before disposing it; the timer is not touched here.
+    /// Stops the timer, then closes the port before disposing it.
     /// </summary>
     protected virtual void Dispose(bool disposing)
     {
       if (disposing)
       {
+        _Timer.Stop();
         if(_SerialPort != null)
         {
           if (_SerialPort.IsOpen)
@@ -271,11 +273,15 @@ namespace NavAddin
 
     // TIMER _____________________________________________________
 
+    private Task _Poll;
+
     private void _Timer_Tick(object sender, EventArgs e)
     {
       // Serial reads block, so each tick hands the work to a pool thread; UpdateLocation and
-      // LocationChanged therefore run off the dispatcher thread.
-      Task t = Task.Factory.StartNew(() =>
+      // LocationChanged therefore run off the dispatcher thread. A tick that comes while the last
+      // poll still reads is skipped, so only one thread reads the port.
+      if (_Poll != null && !_Poll.IsCompleted) return;
+      _Poll = Task.Factory.StartNew(() =>
       {
       this.ReadAndProcess();
       }
@@ -346,13 +352,15 @@ namespace NavAddin
       Velocity = double.NaN;
       Course = double.NaN;
 
-      // Expects at least nine fields and a time field of six or more characters; an empty string
-      // has one field and indexing it throws.
+      // Expects at least nine fields; an empty string has one field and indexing it throws. The
+      // time field is empty until the receiver has a fix.
       string[] asStr = sGPRMC.Split(',');
 
       // ----- Time
       string sT = asStr[1];
-      string sTime = sT.Substring(0, 2) + ":" + sT.Substring(2, 2) + ":" + sT.Substring(4, 2);
+      string sTime = "";
+      if (sT.Length >= 6)
+        sTime = sT.Substring(0, 2) + ":" + sT.Substring(2, 2) + ":" + sT.Substring(4, 2);
       // ----- Validity
       sT = asStr[2];
       // Validity:
@@ -371,7 +379,7 @@ namespace NavAddin
       double nM = 0;
       // ----- Latitude
       sT = asStr[3];
-      if (double.TryParse(sT, out nVal))
+      if (double.TryParse(sT, NumberStyles.Float, CultureInfo.InvariantCulture, out nVal))
       {
         // ddmm.mmm becomes degrees: 4807.038 gives floor(48.07038) = 48 degrees and 7.038 minutes,
         // so 48 + 7.038/60 = 48.1173.
@@ -387,7 +395,7 @@ namespace NavAddin
 
       // ----- Longitude
       sT = asStr[5];
-      if (double.TryParse(sT, out nVal))
+      if (double.TryParse(sT, NumberStyles.Float, CultureInfo.InvariantCulture, out nVal))
       {
         nD = Math.Floor(nVal / 100.0);
         nM = nVal - 100 * nD;
@@ -402,14 +410,14 @@ namespace NavAddin
       // ----- Velocity
       sT = asStr[7];
       // Knots become metres per second: 22.4 knots is 22.4 × 1852 m / 3600 s ≈ 11.52 m/s.
-      if (double.TryParse(sT, out nVal))
+      if (double.TryParse(sT, NumberStyles.Float, CultureInfo.InvariantCulture, out nVal))
         Velocity = LinearUnits.NauticalMiles.ToMeters(nVal) / 3600.0;
 
       // ----- Course Angle
       sT = asStr[8];
       // The track angle is stored unchanged in degrees; when it is missing the value stays NaN and
       // UpdateLocation sends 0 instead.
-      if (double.TryParse(sT, out nVal))
+      if (double.TryParse(sT, NumberStyles.Float, CultureInfo.InvariantCulture, out nVal))
         Course = nVal;
 
 
@@ -441,20 +449,21 @@ namespace NavAddin
     
       // Initialize (to None and Zero), which will not be updated, if data is invalid
       PDOP = double.NaN;
-      // Expects at least seventeen fields; for an empty sentence Split yields one element and the
-      // index 15 access throws.
+      // A sentence with fewer than seventeen fields, such as the empty one of a read that timed
+      // out, leaves these values unset.
       HDOP = double.NaN;
       NumSat = 0;
 
       // $GPGSA,A,3,07,20,13,11,22,08,15,24,26,,,,2.0,1.0,1.8*3C<CR><LF>
       string[] asStr = sGPGSA.Split(',');
+      if (asStr.Length < 17) return;
 
       // Fix - field 15 - PDOP
-      if (double.TryParse(asStr[15], out double PDOpFix))
+      if (double.TryParse(asStr[15], NumberStyles.Float, CultureInfo.InvariantCulture, out double PDOpFix))
         PDOP = PDOpFix;
 
       // Fix - field 16 - HDOP
-      if (double.TryParse(asStr[16], out double HDOpFix))
+      if (double.TryParse(asStr[16], NumberStyles.Float, CultureInfo.InvariantCulture, out double HDOpFix))
         HDOP = HDOpFix;
 
       // Sattelites - fileds 3 - 14 - NumSat

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -168,13 +169,13 @@ namespace NavAddin
             AppViewExt.Current.MapBackground = bg;
 
             XAttribute xMaxScale = xMap.Attribute("MaxScale");
-            if (xMaxScale != null) MyMap.MaxScale = Convert.ToDouble(xMaxScale.Value);
+            if (xMaxScale != null) MyMap.MaxScale = Convert.ToDouble(xMaxScale.Value, CultureInfo.InvariantCulture);
 
             XAttribute xMinScale = xMap.Attribute("MinScale");
-            if (xMinScale != null) MyMap.MinScale = Convert.ToDouble(xMinScale.Value);
+            if (xMinScale != null) MyMap.MinScale = Convert.ToDouble(xMinScale.Value, CultureInfo.InvariantCulture);
 
             XAttribute xRefScale = xMap.Attribute("RefScale");
-            if (xRefScale != null) MyMap.ReferenceScale = Convert.ToDouble(xRefScale.Value);
+            if (xRefScale != null) MyMap.ReferenceScale = Convert.ToDouble(xRefScale.Value, CultureInfo.InvariantCulture);
 
             bool bRotationEnabled = false;
             XAttribute xRotation = xMap.Attribute("RotationEnabled");
@@ -232,7 +233,7 @@ namespace NavAddin
             if (xExtent != null)
             {
                 string[] Tok = xExtent.Value.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                Envelope envExtent = new Envelope(Convert.ToDouble(Tok[0]), Convert.ToDouble(Tok[1]), Convert.ToDouble(Tok[2]), Convert.ToDouble(Tok[3]), srExtent);
+                Envelope envExtent = new Envelope(Convert.ToDouble(Tok[0], CultureInfo.InvariantCulture), Convert.ToDouble(Tok[1], CultureInfo.InvariantCulture), Convert.ToDouble(Tok[2], CultureInfo.InvariantCulture), Convert.ToDouble(Tok[3], CultureInfo.InvariantCulture), srExtent);
                 MyMap.InitialViewpoint = new Viewpoint(envExtent);
             }
 
@@ -356,6 +357,7 @@ namespace NavAddin
                 }
 
                 FeatureLayer fLyr = new FeatureLayer(sfTab) { Id = "WEB_" + Guid.NewGuid().ToString() };
+                await fLyr.LoadAsync();
                 MyMap.OperationalLayers.Add(fLyr);
 
                 TocEntry entry = GetTOC(xLayer, fLyr);
@@ -551,11 +553,11 @@ namespace NavAddin
             double? dMinScale = null;
             XAttribute xMinScale = xLayer.Attribute("MinScale");
             if (xMinScale != null)
-                dMinScale = Convert.ToDouble(xMinScale.Value);
+                dMinScale = Convert.ToDouble(xMinScale.Value, CultureInfo.InvariantCulture);
             double? dMaxScale = null;
             XAttribute xMaxScale = xLayer.Attribute("MaxScale");
             if (xMaxScale != null)
-                dMaxScale = Convert.ToDouble(xMaxScale.Value);
+                dMaxScale = Convert.ToDouble(xMaxScale.Value, CultureInfo.InvariantCulture);
             bool bExpanded = false;
             XAttribute xExpanded = xLayer.Attribute("IsExpanded");
             if (xExpanded != null)

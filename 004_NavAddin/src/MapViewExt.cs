@@ -86,16 +86,30 @@ namespace NavAddin {
         public async Task<bool> CopyMap()
         {
             if (!_bMapReady) return false;
-            ImageSource src = await MapExportHelper.GetMapImage(AssociatedObject);
-            Clipboard.SetImage(src as BitmapSource);
-            MapApplication.Current.Message("Map copied.");
-            return true;
+            try
+            {
+                ImageSource src = await MapExportHelper.GetMapImage(AssociatedObject);
+                Clipboard.SetImage(src as BitmapSource);
+                MapApplication.Current.Message("Map copied.");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MapApplication.Current.Error("Could not copy map:\n" + ex.Message);
+                return false;
+            }
         }
         #endregion
         #region Event handlers
         private void AssociatedObject_DrawStatusChanged(object sender, DrawStatusChangedEventArgs e)
         {
             if (e.Status != DrawStatus.Completed) return;
+            // The map view may report this off the UI thread; the dependency properties are set on it.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => AssociatedObject_DrawStatusChanged(sender, e)));
+                return;
+            }
             CheckScale();
         }
 

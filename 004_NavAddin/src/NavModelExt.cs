@@ -167,6 +167,9 @@ namespace NavAddin
         {
             bool b = this.History.AddExtent(this.ViewExtent, this.ViewUnitsPerPixel);
             b = _sh.SetScale(this.ViewScale);
+            // This assignment broadcasts CanExecuteNavCommand with true, which enables the
+            // commands bound to that event.
+            if (!this.MapReady) this.MapReady = true;
 
             //reset List index on previous 
             if (this.ScaleSelectedIndex == 0) return;
@@ -174,9 +177,6 @@ namespace NavAddin
             // scale to the map.
             _bOverride = true;
             this.ScaleSelectedIndex = 0;
-            // This assignment broadcasts CanExecuteNavCommand with true, which enables the
-            // commands bound to that event.
-            if (!this.MapReady) this.MapReady = true;
         }
 
         private bool _bOverride = false;

@@ -54,6 +54,7 @@ namespace NavAddin {
         {
             NavViewExt nav = (NavViewExt)obj;
             MapView mv = nav.AssociatedObject;
+            if (mv == null) return;
             double d = (double)eventArgs.NewValue;
             // If NaN, nothing has been loaded.
             if (double.IsNaN(d)) return;
@@ -80,6 +81,7 @@ namespace NavAddin {
             MapView mv = nav.AssociatedObject;
             Envelope env = (Envelope)eventArgs.NewValue;
             if (env == null) return;
+            if (mv == null || mv.VisibleArea == null) return;
             Envelope envCurrent = mv.VisibleArea.Extent;
             double dMargin = mv.UnitsPerPixel;
             if (HistoryHelper.Equals(env, envCurrent, dMargin)) return;
@@ -104,6 +106,12 @@ namespace NavAddin {
         private void AssociatedObject_DrawStatusChanged(object sender, DrawStatusChangedEventArgs e)
         {
             if (e.Status != DrawStatus.Completed) return;
+            // The map view may report this off the UI thread; the dependency properties are set on it.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => AssociatedObject_DrawStatusChanged(sender, e)));
+                return;
+            }
             double dMapScale = AssociatedObject.MapScale;
             if (double.IsNaN(dMapScale)) return;
             if (dMapScale <= 0) return;

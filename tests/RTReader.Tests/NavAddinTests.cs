@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
@@ -175,6 +178,34 @@ namespace RTReader.Tests
             node.SetSubitems(new[] { leaf }, true);
             node.IsChecked = false;
             Assert.False(roads.IsVisible);
+        }
+
+        [Fact]
+        public void GpsReadsNmeaSentencesInAnyCulture()
+        {
+            // GPSLocationProvider is internal; each poll parses the receiver's RMC and GSA sentences.
+            Type t = typeof(HistoryHelper).Assembly.GetType("NavAddin.GPSLocationProvider");
+            object gps = Activator.CreateInstance(t, true);
+            Action<string, string> parse = (method, sentence) =>
+                t.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(gps, new object[] { sentence });
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                parse("ParseGPRMC", "$GPRMC,123519,A,4807.038,N,01131.000,W,022.4,084.4,230394,003.1,W*6A");
+                parse("ParseGPGSA", "$GPGSA,A,3,07,20,13,11,22,08,15,24,26,,,,2.0,1.0,1.8*3C");
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(48.1173, (double)t.GetProperty("Latitude").GetValue(gps), 4);
+            Assert.Equal(-11.5167, (double)t.GetProperty("Longitude").GetValue(gps), 4);
+            Assert.Equal(11.52, (double)t.GetProperty("Velocity").GetValue(gps), 2);
+            Assert.Equal("12:35:19; Valid", t.GetProperty("Status").GetValue(gps));
+            Assert.Equal(1.0, (double)t.GetProperty("HDOP").GetValue(gps));
+            Assert.Equal(9, t.GetProperty("NumSat").GetValue(gps));
+
+            // A GSA read that timed out gives an empty sentence, which leaves the precision unset.
+            parse("ParseGPGSA", "");
+            Assert.True(double.IsNaN((double)t.GetProperty("HDOP").GetValue(gps)));
         }
     }
 }
