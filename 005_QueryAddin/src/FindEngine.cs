@@ -71,6 +71,7 @@ namespace QueryAddin
             }
 
             _iLayerIndex = 0;
+            _findOpt = FindOption.Visible;
             UpdateFieldList();
         }
 
@@ -116,44 +117,50 @@ namespace QueryAddin
         {
             if (_bBusy) return null;
             _bBusy = true;
-            _sSearchText = SearchText;
-            _bContains = Contains;
-            _QueriedServices.Clear();
-
-            List<FindResult> ResultList = new List<FindResult>();
-
-            IQueryLayerHelper pLayerHelper = QueryModelExt.Current.LayerHelper;
-            List<IQueryableLayer> LayerList = GetSearchLayers();
-
-            bool bWeb = false;
-
-            foreach (IQueryableLayer pLyr in LayerList)
+            try
             {
+                _sSearchText = SearchText;
+                _bContains = Contains;
+                _QueriedServices.Clear();
 
-                string sMsg = "Querying " + pLyr.DisplayName + "...";
-                callback?.Invoke(sMsg);
-                Debug.Print(sMsg);
-                List<FindResult> LayerResults = null;
+                List<FindResult> ResultList = new List<FindResult>();
 
-                if (bWeb && pLyr is WebQueryableLayer && _findOpt != FindOption.Layer)
+                IQueryLayerHelper pLayerHelper = QueryModelExt.Current.LayerHelper;
+                List<IQueryableLayer> LayerList = GetSearchLayers();
+
+                bool bWeb = false;
+
+                foreach (IQueryableLayer pLyr in LayerList)
                 {
-                    WebQueryableLayer wqLyr = (WebQueryableLayer)pLyr;
 
-                    if (_QueriedServices.Contains(wqLyr.MapImageLayerId)) continue;
-                    _QueriedServices.Add(wqLyr.MapImageLayerId);
+                    string sMsg = "Querying " + pLyr.DisplayName + "...";
+                    callback?.Invoke(sMsg);
+                    Debug.Print(sMsg);
+                    List<FindResult> LayerResults = null;
 
-                    LayerResults = await FindFromWebLayerAsync(wqLyr.MapImageLayerId, LayerList);
+                    if (bWeb && pLyr is WebQueryableLayer && _findOpt != FindOption.Layer)
+                    {
+                        WebQueryableLayer wqLyr = (WebQueryableLayer)pLyr;
+
+                        if (_QueriedServices.Contains(wqLyr.MapImageLayerId)) continue;
+                        _QueriedServices.Add(wqLyr.MapImageLayerId);
+
+                        LayerResults = await FindFromWebLayerAsync(wqLyr.MapImageLayerId, LayerList);
+                    }
+                    else
+                        LayerResults = await FindFromLayerAsync(pLyr);
+
+                    if (LayerResults == null) continue;
+                    foreach (FindResult result in LayerResults)
+                        ResultList.Add(result);
                 }
-                else
-                    LayerResults = await FindFromLayerAsync(pLyr);
 
-                if (LayerResults == null) continue;
-                foreach (FindResult result in LayerResults)
-                    ResultList.Add(result);
+                return ResultList;
             }
-
-            _bBusy = false;
-            return ResultList;
+            finally
+            {
+                _bBusy = false;
+            }
         }
 
         public void ScaleChanged()

@@ -192,7 +192,7 @@ namespace QueryAddin
             double dExpand = 1.0;
             double dX = extent.Width * 1.1 / eb.Width;
             double dY = extent.Height * 1.1 / eb.Height;
-            if (dY > dExpand) dExpand = dY;
+            if (dY > dX) dExpand = dY;
             else dExpand = dX;
             if (dExpand == 0) dExpand = _dPointScale / _mv.MapScale;
             eb.Expand(dExpand);

@@ -152,7 +152,9 @@ namespace QueryAddin
                 switch (iDenom)
                 {
                     case 0:
-                        dRet += d;
+                        // A leading minus makes the whole value negative, like W or S.
+                        if (s.StartsWith("-")) bNeg = true;
+                        dRet += Math.Abs(d);
                         break;
                     case 1:
                         dRet += (d / 60);

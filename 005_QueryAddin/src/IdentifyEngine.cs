@@ -58,6 +58,7 @@ namespace QueryAddin
       foreach (IQueryableLayer ql in _Layers)
         _LayerItems.Add(ql.DisplayName);
       _iLayerIndex = 0;
+      _idOption = IdentifyOption.Topmost;
     }
 
     /// <summary>Gets list of layers for queryable layers combobox</summary>
@@ -96,75 +97,81 @@ namespace QueryAddin
 
       _bBusy = true;
 
-      _geomQuery = Geom;
-      _QueriedServices.Clear();
-      if (_rcType == ResultCollectionType.Tree)
-        _bQueryRelated = QueryRelated;
-      else
-        _bQueryRelated = false;
-
-      bool bOverride = OverrideRelatedQuery;
-      if (bOverride)
-        _bQueryRelated = false;
-      List<IdentifyResult> ResultList = new List<IdentifyResult>();
-
-      List<IQueryableLayer> LayerList = GetSearchLayers();
-      bool bWeb = UseWebQuery;
-      foreach (IQueryableLayer pLyr in LayerList)
+      try
       {
-        string sMsg = "Querying " + pLyr.DisplayName + "...";
-        callback?.Invoke(sMsg);
-        Debug.Print(sMsg);
-
-        List<IdentifyResult> LayerResults = new List<IdentifyResult>();
-        if (bWeb && (pLyr is WebQueryableLayer) && (_idOption != IdentifyOption.Layer))
-        {
-          // use web identify
-          WebQueryableLayer wqLyr = (WebQueryableLayer)pLyr;
-          if (_QueriedServices.Contains(wqLyr.MapImageLayerId))
-          {
-            // skip - already queried this service using Web Service Identify
-            continue;
-          }
-          _QueriedServices.Add(wqLyr.MapImageLayerId);
-          LayerResults = await IdentifyFromWebLayerAsync(wqLyr.MapImageLayerId, LayerList);
-        }
+        _geomQuery = Geom;
+        _QueriedServices.Clear();
+        if (_rcType == ResultCollectionType.Tree)
+          _bQueryRelated = QueryRelated;
         else
+          _bQueryRelated = false;
+
+        bool bOverride = OverrideRelatedQuery;
+        if (bOverride)
+          _bQueryRelated = false;
+        List<IdentifyResult> ResultList = new List<IdentifyResult>();
+
+        List<IQueryableLayer> LayerList = GetSearchLayers();
+        bool bWeb = UseWebQuery;
+        foreach (IQueryableLayer pLyr in LayerList)
         {
-          // use REST query
-          IdentifyResult idResult = await IdentifyFromLayerAsync(pLyr);
-          if (idResult == null)
+          string sMsg = "Querying " + pLyr.DisplayName + "...";
+          callback?.Invoke(sMsg);
+          Debug.Print(sMsg);
+
+          List<IdentifyResult> LayerResults = new List<IdentifyResult>();
+          if (bWeb && (pLyr is WebQueryableLayer) && (_idOption != IdentifyOption.Layer))
           {
-            continue;
+            // use web identify
+            WebQueryableLayer wqLyr = (WebQueryableLayer)pLyr;
+            if (_QueriedServices.Contains(wqLyr.MapImageLayerId))
+            {
+              // skip - already queried this service using Web Service Identify
+              continue;
+            }
+            _QueriedServices.Add(wqLyr.MapImageLayerId);
+            LayerResults = await IdentifyFromWebLayerAsync(wqLyr.MapImageLayerId, LayerList);
           }
-          LayerResults.Add(idResult);
-        }
-
-        if (LayerResults == null)
-        {
-          continue;
-        }
-
-        foreach (IdentifyResult idResult in LayerResults)
-        {
-          if (_rcType == ResultCollectionType.Tree)
-            ResultList.Add(idResult);
           else
           {
-            // add each feature separately, skipping parent
-            foreach (IdentifyResult idFeatureResult in idResult.RelatedRecords)
-              ResultList.Add(idFeatureResult);
+            // use REST query
+            IdentifyResult idResult = await IdentifyFromLayerAsync(pLyr);
+            if (idResult == null)
+            {
+              continue;
+            }
+            LayerResults.Add(idResult);
           }
-          if (_idOption == IdentifyOption.Topmost)
+
+          if (LayerResults == null)
           {
-            _bBusy = false;
-            return ResultList;
+            continue;
+          }
+
+          foreach (IdentifyResult idResult in LayerResults)
+          {
+            if (_rcType == ResultCollectionType.Tree)
+              ResultList.Add(idResult);
+            else
+            {
+              // add each feature separately, skipping parent
+              foreach (IdentifyResult idFeatureResult in idResult.RelatedRecords)
+                ResultList.Add(idFeatureResult);
+            }
+            if (_idOption == IdentifyOption.Topmost)
+            {
+              _bBusy = false;
+              return ResultList;
+            }
           }
         }
-      }
 
-      _bBusy = false;
-      return ResultList;
+        return ResultList;
+      }
+      finally
+      {
+        _bBusy = false;
+      }
     }
 
     /// <summary>Queries single feature from single layer using ObjectID</summary>
@@ -179,29 +186,35 @@ namespace QueryAddin
 
       _bBusy = true;
 
-      IdentifyResult idResult;
-      if (pLyr.IsPopupEnabled)
-        idResult = BuildResult(Feat, pLyr.PopupDefinition);
-      else
-        idResult = BuildResult(Feat, pLyr.Fields, pLyr.DisplayField);
-      await QueryAttachments(idResult, pLyr);
-      if (QueryRelated && (_rcType == ResultCollectionType.Tree))
+      try
       {
-        idResult.RelatedRecords = new ObservableCollection<IdentifyResult>();
-        await QueryRelatedRecords(idResult, pLyr);
+        IdentifyResult idResult;
+        if (pLyr.IsPopupEnabled)
+          idResult = BuildResult(Feat, pLyr.PopupDefinition);
+        else
+          idResult = BuildResult(Feat, pLyr.Fields, pLyr.DisplayField);
+        await QueryAttachments(idResult, pLyr);
+        if (QueryRelated && (_rcType == ResultCollectionType.Tree))
+        {
+          idResult.RelatedRecords = new ObservableCollection<IdentifyResult>();
+          await QueryRelatedRecords(idResult, pLyr);
+        }
+
+        // create the layer header record
+        IdentifyResult idLayerResult = new IdentifyResult()
+        {
+          Value = pLyr.DisplayName,
+          RelatedRecords = new ObservableCollection<IdentifyResult>()
+        };
+        idLayerResult.RelatedRecords.Add(idResult);
+        idResult.Parent = idLayerResult;
+
+        return idLayerResult;
       }
-
-      // create the layer header record
-      IdentifyResult idLayerResult = new IdentifyResult()
+      finally
       {
-        Value = pLyr.DisplayName,
-        RelatedRecords = new ObservableCollection<IdentifyResult>()
-      };
-      idLayerResult.RelatedRecords.Add(idResult);
-      idResult.Parent = idLayerResult;
-
-      _bBusy = false;
-      return idLayerResult;
+        _bBusy = false;
+      }
     }
 
     public async Task<Geometry> FindFeatureGeometry(Geometry Geom)
@@ -211,31 +224,37 @@ namespace QueryAddin
 
       _bBusy = true;
 
-      _geomQuery = Geom;
-      _bQueryRelated = false;
-      double dScale = QueryViewExt.Current.MapScale;
-
-      List<IQueryableLayer> LayerList = GetSearchLayers();
-
-      foreach (IQueryableLayer pLyr in LayerList)
+      try
       {
-        if (!pLyr.IsVisible(dScale))
-        {
-          continue;
-        }
-        IdentifyResult idLayerResult = await IdentifyFromLayerAsync(pLyr);
-        if (idLayerResult == null)
-        {
-          continue;
-        }
-        IdentifyResult idFeatureResult = idLayerResult.RelatedRecords[0];
+        _geomQuery = Geom;
+        _bQueryRelated = false;
+        double dScale = QueryViewExt.Current.MapScale;
 
-        _bBusy = false;
-        return idFeatureResult.Feature.Geometry;
+        List<IQueryableLayer> LayerList = GetSearchLayers();
+
+        foreach (IQueryableLayer pLyr in LayerList)
+        {
+          if (!pLyr.IsVisible(dScale))
+          {
+            continue;
+          }
+          IdentifyResult idLayerResult = await IdentifyFromLayerAsync(pLyr);
+          if (idLayerResult == null)
+          {
+            continue;
+          }
+          IdentifyResult idFeatureResult = idLayerResult.RelatedRecords[0];
+
+          _bBusy = false;
+          return idFeatureResult.Feature.Geometry;
+        }
+
+        return null;
       }
-
-      _bBusy = false;
-      return null;
+      finally
+      {
+        _bBusy = false;
+      }
     }
 
     private List<IQueryableLayer> GetSearchLayers()
@@ -607,6 +626,7 @@ namespace QueryAddin
         dtVal = dtVal.ToLocalTime();
         if (dtVal.TimeOfDay == new TimeSpan())
           return dtVal.ToString("d");
+        return dtVal.ToString();
       }
 
       return oVal.ToString();

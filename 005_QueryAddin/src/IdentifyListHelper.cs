@@ -99,6 +99,8 @@ namespace QueryAddin
     private void GenerateList()
     {
       _ResultList = new List<IdentifyResult>();
+      if (_Results == null)
+        return;
 
       foreach (IdentifyResult id in _Results)
       {

@@ -143,8 +143,9 @@ namespace QueryAddin
         private async void GetQueryableLayers()
         {
             if (LayerHelper == null) return;
-            QueryableLayers.Clear();
             List<IQueryableLayer> NewList = await LayerHelper.GetQueryableLayers(_map);
+            // Cleared after the wait, so refreshes that overlap do not add their layers twice.
+            QueryableLayers.Clear();
             if (NewList != null)
             {
                 foreach (IQueryableLayer pLyr in NewList)

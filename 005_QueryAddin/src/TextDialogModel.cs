@@ -161,7 +161,8 @@ namespace QueryAddin
             get { return _dAngle.ToString(); }
             set
             {
-                if (!double.TryParse(value, out _dAngle) ) return;
+                if (!double.TryParse(value, out double dAngle) ) return;
+                _dAngle = dAngle;
                 RaisePropertyChanged();
             }
         }

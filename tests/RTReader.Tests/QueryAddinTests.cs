@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using Esri.ArcGISRuntime.ArcGISServices;
 using Esri.ArcGISRuntime.Data;
@@ -79,6 +80,8 @@ namespace RTReader.Tests
             var geo = (MapPoint)GeometryEngine.Project(new MapPoint(-122.505, 45.255, SpatialReferences.Wgs84), Sr);
             Assert.Equal((-122.505).ToString("N3") + " " + 45.255.ToString("N3"), UnitsHelper.GetLocationString(geo, IdentifyUnits.DD));
             Assert.Equal("122°30'" + 18.ToString("N3") + "\"W 45°15'" + 18.ToString("N3") + "\"N", UnitsHelper.GetLocationString(geo, IdentifyUnits.DMS));
+            Assert.Equal(-122.505, GeometryHelper.FromDMS("122°30'18\"W"), 9);
+            Assert.Equal(-122.505, GeometryHelper.FromDMS("-122°30'18\""), 9);
         }
 
         private static IdentifyResult Feature(string name, params IdentifyResult[] related)
@@ -135,6 +138,33 @@ namespace RTReader.Tests
             cmd.Execute("Previous");
             Assert.True(results[1].IsSelected);
             Assert.False(cmd.CanExecute("Unknown"));
+            Assert.False(ListHelper(null, false).CanExecute("Next"));
+        }
+
+        private class FailingLayer : IQueryableLayer
+        {
+            public string DisplayName => "Parcels";
+            public string LayerID => "1";
+            public bool IsVisible(double dScale) => true;
+            public bool IsPopupEnabled => false;
+            public PopupDefinition PopupDefinition => null;
+            public string DisplayField => null;
+            public IReadOnlyList<QueryFieldInfo> Fields => new List<QueryFieldInfo>();
+            public Task<List<Feature>> Query(string sWhere = null, Geometry geom = null) => throw new InvalidOperationException("Service down");
+            public bool HasAttachments => true;
+            public Task<List<Attachment>> GetAttachments(Feature feat) => throw new InvalidOperationException("Service down");
+            public Task<List<QueryRelatedResult>> GetRelatedFeatures(Feature feat) => throw new InvalidOperationException("Service down");
+            public Task<List<string>> GetUniqueValues(string sField, string sWhereClause = null) => throw new InvalidOperationException("Service down");
+        }
+
+        [Fact]
+        public async Task IdentifyEngineIsFreeAgainAfterAFailedQuery()
+        {
+            // A configured query layer helper may hand the engine layers whose queries fail.
+            var engine = new IdentifyEngine();
+            engine.Initialize(new List<IQueryableLayer> { new FailingLayer() }, ResultCollectionType.Tree);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => engine.IdentifyFeature(new FailingLayer(), Feature("a").Feature, false));
+            Assert.False(engine.IsBusy);
         }
 
         private static List<QueryFieldInfo> Infos(params (FieldType type, string name)[] fields) =>
