@@ -391,9 +391,10 @@ namespace RTReader
         private void Close()
         {
             // Set the current restore bounds
-            var sRect = Application.Current.MainWindow.RestoreBounds.ToString();
+            var sRect = Application.Current.MainWindow.RestoreBounds.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // RestoreBounds gives the normal-state bounds even while the window is maximised or
-            // minimised, so the next start restores a normal-size window from this Rect text.
+            // minimised, so the next start restores a normal-size window from this Rect text,
+            // written invariantly as Rect.Parse reads it.
             Settings.Default.WindowSettings = sRect;
             // Save persists the user-scoped setting so that Init on the next run can read it back.
             Settings.Default.Save();
