@@ -58,6 +58,8 @@ namespace Esri.ArcGISRuntime.UI
         /// <returns>An object that represents the converted value</returns>
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
         {
+            if (value is ObservableCollection<string>)
+                return ConvertFromStringInternal(String.Join(",", (ObservableCollection<string>)value));
             return ConvertFromStringInternal(value as string);
         }
 

@@ -98,7 +98,7 @@ namespace Esri.ArcGISRuntime.UI
                 {
                     if (stringBuilder.Length > 0)
                         stringBuilder.Append(',');
-                    stringBuilder.Append(index);
+                    stringBuilder.Append(index?.Replace(",", "&#44;"));
                 }
                 return stringBuilder.ToString();
             }
