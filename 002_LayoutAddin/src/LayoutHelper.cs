@@ -197,14 +197,7 @@ namespace LayoutAddin
             {
               System.Windows.Controls.PrintDialog PDialog = new System.Windows.Controls.PrintDialog();
               PDialog.PrintQueue = pq;
-              // Print the page at its own size, as the XPS export does, not at the view's zoom.
-              Transform trView = _LayoutControl.LayoutTransform;
-              _LayoutControl.LayoutTransform = null;
-              Size sizePage = new Size(_Layout.PageWidth, _Layout.PageHeight);
-              _LayoutControl.Measure(sizePage);
-              _LayoutControl.Arrange(new Rect(sizePage));
-              PDialog.PrintVisual(_LayoutControl, _Layout.DisplayName);
-              _LayoutControl.LayoutTransform = trView;
+              PrintPage(PDialog);
             }
           }
           catch (Exception ex)
@@ -242,13 +235,7 @@ namespace LayoutAddin
         await GenerateImage();
         System.Windows.Controls.PrintDialog PDialog = new System.Windows.Controls.PrintDialog();
         if (PDialog.ShowDialog() != true) return;
-        Transform tr = _LayoutControl.LayoutTransform;
-        _LayoutControl.LayoutTransform = null;
-        Size size = new Size(_Layout.PageWidth, _Layout.PageHeight);
-        _LayoutControl.Measure(size);
-        _LayoutControl.Arrange(new Rect(size));
-        PDialog.PrintVisual(_LayoutControl, _Layout.DisplayName);
-        _LayoutControl.LayoutTransform = tr;
+        PrintPage(PDialog);
       }
 
     #endregion
@@ -348,6 +335,20 @@ namespace LayoutAddin
           fLyrOut.DefinitionExpression = fLyrIn.DefinitionExpression;
 
         }
+      }
+
+      /// <summary>
+      /// Prints the page at its own size, as the XPS export does, not at the view's zoom.
+      /// </summary>
+      private void PrintPage(System.Windows.Controls.PrintDialog PDialog)
+      {
+        Transform tr = _LayoutControl.LayoutTransform;
+        _LayoutControl.LayoutTransform = null;
+        Size size = new Size(_Layout.PageWidth, _Layout.PageHeight);
+        _LayoutControl.Measure(size);
+        _LayoutControl.Arrange(new Rect(size));
+        PDialog.PrintVisual(_LayoutControl, _Layout.DisplayName);
+        _LayoutControl.LayoutTransform = tr;
       }
 
       private async Task GenerateImage()
