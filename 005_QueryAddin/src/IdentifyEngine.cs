@@ -160,7 +160,6 @@ namespace QueryAddin
             }
             if (_idOption == IdentifyOption.Topmost)
             {
-              _bBusy = false;
               return ResultList;
             }
           }
@@ -245,7 +244,6 @@ namespace QueryAddin
           }
           IdentifyResult idFeatureResult = idLayerResult.RelatedRecords[0];
 
-          _bBusy = false;
           return idFeatureResult.Feature.Geometry;
         }
 
