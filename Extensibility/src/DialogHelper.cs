@@ -9,7 +9,7 @@ namespace Extensibility
                 folderBrowserDialog.SelectedPath = sStartDir;
 
             var result = folderBrowserDialog.ShowDialog();
-            if (!(result == System.Windows.Forms.DialogResult.OK))
+            if (result != System.Windows.Forms.DialogResult.OK)
                 return null;
 
             string sFolderPath = folderBrowserDialog.SelectedPath;
